@@ -1,0 +1,9 @@
+using System.Text.Json.Nodes;
+
+namespace Prirovia.Desktop.Account;
+
+public sealed class LoginDeviceRequestException:AccountDeviceContractException{public LoginDeviceFailure? Failure{get;}}
+/// <summary>
+/// Removal, AttemptsLeft and RetryAfterSeconds are null when the server does not send them.
+/// </summary>
+public sealed record LoginDeviceFailure(int Status,string Code,JsonObject? Removal,int? AttemptsLeft,int? RetryAfterSeconds);

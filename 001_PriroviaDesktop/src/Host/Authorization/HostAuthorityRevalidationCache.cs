@@ -1,0 +1,22 @@
+namespace Prirovia.Desktop.Host.Authorization;
+
+public interface IHostDirectoryViewAccountService
+{
+    (string directoryFingerprint, System.Text.Json.Nodes.JsonObject hostState) View();
+    Task<string> CurrentAccessToken();
+}
+
+public interface IHostDirectoryViewConfirmer
+{
+    Task<string> Confirm(string expectedViewKey);
+    HostDirectoryViewAttempt LastAttempt { get; }
+
+}
+
+public interface IHostAuthorityRevalidationCache
+{
+    /// <summary>
+    /// The confirm delegate gets a key and returns the confirmed result.
+    /// </summary>
+    Task<string> Revalidate(Func<string, Task<string>> confirm);
+}

@@ -1,0 +1,23 @@
+namespace Prirovia.Desktop.Host.WindowsService;
+
+// Native process boundary.
+public interface IHostServiceNetworkClient
+{
+    Task Start();
+    Task Stop();
+    (string owner, long generation, string sessionId)? CurrentSession();
+    Task<bool> DesktopChanged();
+}
+
+// Private local pipe roles of a child process.
+public interface IPrivateChild
+{
+    Stream Stdin { get; }
+    Stream Stdout { get; }
+    Stream Stderr { get; }
+    /// <summary>
+    /// Completes with the exit code.
+    /// </summary>
+    Task<int> Exited { get; }
+    void Kill();
+}

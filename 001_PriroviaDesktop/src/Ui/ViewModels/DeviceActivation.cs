@@ -1,0 +1,8 @@
+namespace Prirovia.Desktop.Ui.ViewModels;
+
+public enum DeviceActivation
+{
+    Connected,
+    Offline,
+    Ignored
+}
