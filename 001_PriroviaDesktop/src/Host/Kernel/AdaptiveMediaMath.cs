@@ -37,6 +37,26 @@ public sealed class AdaptivePathWatch
     (string Local, string Remote, string Protocol)? pair;
     double? restarts, sequence;
     bool previousHadSequence;
+
+    /// <summary>
+    /// True when the selected path moved: another candidate pair, a new selection sequence where
+    /// both samples carry one, or one more completed NAT restart. The first selected pair only sets
+    /// the baseline, and samples without a selected pair say nothing.
+    /// </summary>
+    public bool Observe(JsonObject sample)
+    {
+        if (PairIdentity(sample) is not { } identity) return false;
+        var nextSequence = JsJson.Num(sample["selected_pair_seq"]);
+        var nextRestarts = JsJson.Num(sample["nat_restart_complete"]);
+        var changed = pair is { } previous && (previous != identity ||
+            previousHadSequence && nextSequence is { } next && next != sequence ||
+            restarts is { } before && nextRestarts is { } after && after > before);
+        pair = identity;
+        sequence = nextSequence;
+        previousHadSequence = nextSequence is not null;
+        restarts = nextRestarts ?? restarts;
+        return changed;
+    }
 }
 
 /// <summary>What one path sample tells that track's controller.</summary>
@@ -45,6 +65,12 @@ public readonly record struct AdaptiveMediaSample(
     int? Width, int? Height, bool? Relay)
 {
     public bool NetworkEstimate { get; init; } = true;
+
+    /// <summary>
+    /// Delivery feedback is a network estimate, a loss report or a round-trip time; a sample with
+    /// only the encoder's own target rate carries none.
+    /// </summary>
+    public bool HasFeedback => NetworkEstimate || LossFraction is not null || RttSeconds is not null;
 
     public static AdaptiveMediaSample From(JsonObject sample)
     {

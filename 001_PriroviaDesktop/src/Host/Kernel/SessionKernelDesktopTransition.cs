@@ -57,7 +57,7 @@ public sealed class SessionKernelDesktopTransition
         // session or with bad fields is consumed and ignored.
         if (HostJs.ByteLength(payload) > 1024) return false;
         if (!HostJs.TryParse(payload, out var raw) || raw is not JsonObject frame || !HostJs.Is(frame["type"], "DesktopReady")) return false;
-        if (!HostJs.Exact(frame, "generation", "nonce", "sessionId", "sourceEpoch", "type", "version") ||
+        if (!HostJs.Exact(frame, ["generation", "nonce", "sessionId", "sourceEpoch", "type", "version"]) ||
             !HostJs.Is(frame["version"], 1d) || !HostJs.Is(frame["sessionId"], binding.SessionId) ||
             !HostJs.Is(frame["generation"], binding.Generation) || !HostJs.Is(frame["nonce"], binding.Nonce) ||
             !JsJson.IsSafeInteger(JsJson.Num(frame["sourceEpoch"])) || JsJson.Num(frame["sourceEpoch"])! < 1 ||

@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json.Nodes;
 using Prirovia.Desktop.Account;
 using Prirovia.Desktop.Crypto;
-using Prirovia.Desktop.Device;
 using Prirovia.Desktop.Host.Preview;
 using Prirovia.Desktop.Kernel;
 using Prirovia.Desktop.Media;
@@ -177,6 +176,15 @@ public sealed partial class SessionKernelHostClient
     }
 
     /// <summary>
+    /// Without an admission callback, admission refreshes authority and reports no cached state.
+    /// </summary>
+    private static async Task<string?> RefreshAdmissionAuthority(Func<Task> refresh)
+    {
+        await refresh();
+        return null;
+    }
+
+    /// <summary>
     /// Purposes other than terminal and preview map to null, which matches only a client whose Lane
     /// is null.
     /// </summary>
@@ -243,31 +251,18 @@ public sealed partial class SessionKernelHostClient
 
     private void StartRelayRefresh(Active current, JsonObject initial)
     {
-        // Only one refresh schedule exists per session. Unsupported clears it, which allows a
-        // later restart.
+        // Only one refresh schedule exists per session.
         if (current.RelayRefresh is not null) return;
+        var refresher = new RelayCredentialRefresher { Host = this, current = current, initial = initial };
         current.RelayRefresh = RelayCredentialRefresh.Schedule(new()
         {
             Initial = new(JsJson.Str(initial["username"]), JsJson.Str(initial["credential"]), JsJson.Str(initial["expiresAt"])),
-            Live = () => active == current && options.IsCurrent() && current.Started && initial == current.Grant,
-            Now = Now, SetTimer = options.RelayRefreshTimer ?? RelayCredentialRefresh.SystemTimer,
-            Request = async () =>
-            {
-                using var response = await Post(new { sessionId = current.Session.SessionId, releaseFingerprint = options.ReleaseFingerprint, accountBaseUrl = options.BaseUrl, grant = current.Grant });
-                var root = await ReadObject(response) ?? throw new InvalidOperationException();
-                var relay = (JsonObject)root["relay"]!;
-                return new RelayCredential(JsJson.Str(relay["username"]), JsJson.Str(relay["credential"]), JsJson.Str(relay["expiresAt"]));
-            },
-            Apply = result =>
-            {
-                // Relay updates need the ready timestamp to compute elapsed time since media
-                // became ready.
-                if (current.ReadyAtMono is not { } ready) throw new InvalidOperationException();
-                return current.Media.UpdateRelayIceServers(
-                    RelayIceServerUpdate.Media(result.Username, result.Credential, result.ExpiresAt,
-                        MonoClock.NowMs - ready));
-            },
-            OnResult = result => { if (result.Outcome == RelayCredentialRefreshOutcome.Applied) initial = result.Credential!.ToJsonObject(); if (result.Outcome == RelayCredentialRefreshOutcome.Unsupported) current.RelayRefresh = null; }
+            Live = refresher.IsSessionActive,
+            Now = Now,
+            SetTimer = options.RelayRefreshTimer ?? ((callback, delay) => new LoopTimer(KernelLoop.Timeout(callback, delay))),
+            Request = refresher.RequestRelayCredentialAsync,
+            Apply = refresher.RefreshRelayCredentialAsync,
+            OnResult = refresher.ReportCredentialRefresh
         });
     }
 
@@ -345,6 +340,12 @@ public sealed partial class SessionKernelHostClient
         // one failure does not block later sends.
         current.Outbound = sent.ContinueWith(_ => { }, TaskScheduler.Default);
         return sent;
+    }
+
+    private static async Task<T> ContinueAfter<T>(Task previous, Func<Task<T>> next)
+    {
+        try { await previous; } catch { }
+        return await next();
     }
 
     private async Task<bool> SendBodyNow(Active current, JsonObject body)

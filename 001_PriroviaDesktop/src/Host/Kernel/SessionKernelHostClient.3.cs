@@ -10,7 +10,6 @@ using Prirovia.Desktop.Account;
 using Prirovia.Desktop.Host.WindowsService;
 using Prirovia.Desktop.Kernel;
 using Prirovia.Desktop.Media;
-using Prirovia.Desktop.Media.Media;
 using Prirovia.Desktop.Protocol;
 using Prirovia.Desktop.Session;
 using Prirovia.Desktop.Signal;
@@ -175,7 +174,7 @@ public sealed partial class SessionKernelHostClient
     /// <summary>
     /// Ends the live session once: active is cleared first so every later check sees no session and
     /// a second call only waits on media cleanup (and stops the TV display). Returns a task that
-    /// completes after the cancel notice, socket close and earlier cleanup settle.
+    /// completes after earlier cleanup, the media stop and the cancel notice settle.
     /// </summary>
     private Task End(bool notify, string reason = "user", string? quality = null, string? code = null, bool normalTvDisconnect = false)
     {
@@ -227,11 +226,16 @@ public sealed partial class SessionKernelHostClient
         if (notify && reason == "media-failed")
             Diagnostic("kernel-cancel-code", current.CancelCode ?? "other");
         Task closing = Task.CompletedTask;
+        var state = new EndState
+        {
+            notify = notify, Host = this, closingSocket = closingSocket, current = current,
+            cancelFields = cancelFields, normalTvDisconnect = normalTvDisconnect
+        };
         // With a delegated session signer, signing is asynchronous, so the cancel goes through
-        // CloseSessionAsync; otherwise it is signed and sent inline.
+        // CancelSendAsync; otherwise it is signed and sent inline.
         if (options.HostService?.SignSession != null)
         {
-            closing = CloseSessionAsync();
+            closing = state.CancelSendAsync();
         }
         else if (notify && ReferenceEquals(socket, closingSocket) && SocketOpen(closingSocket!) && options.IsCurrent())
         {
@@ -251,62 +255,15 @@ public sealed partial class SessionKernelHostClient
                 if (ReferenceEquals(socket, closingSocket) && active == null) Terminate(closingSocket);
             }
         }
-        var previous = mediaCleanup;
-        // The new mediaCleanup task completes only after this teardown finishes, and it then
-        // awaits the previous cleanup, so teardowns chain in order. RunContinuationsAsynchronously
+        state.closing = closing;
+        state.previous = mediaCleanup;
+        // The new mediaCleanup task completes only after this teardown finishes, and the teardown
+        // first awaits the previous cleanup, so teardowns chain in order. RunContinuationsAsynchronously
         // keeps waiters off the completing thread.
-        var completion = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        mediaCleanup = completion.Task;
+        state.completion = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        mediaCleanup = state.completion.Task;
         KernelLoop.Forget(mediaCleanup);
-        return CloseSessionNotifyAsync();
-
-        async Task CloseSessionAsync()
-        {
-            try
-            {
-                // closing starts as the completed task, so the first await here continues
-                // immediately.
-                await closing.ConfigureAwait(false);
-                if (!notify || !ReferenceEquals(socket, closingSocket) || active != null ||
-                    !SocketOpen(closingSocket!) || !options.IsCurrent()) return;
-                var request = await SignAsync(Bound(current.Intent, "Cancel", cancelFields)).ConfigureAwait(false);
-                if (ReferenceEquals(socket, closingSocket) && active == null && SocketOpen(closingSocket!) && options.IsCurrent())
-                    Send(request);
-            }
-            catch
-            {
-                if (ReferenceEquals(socket, closingSocket) && active == null) Terminate(closingSocket);
-            }
-        }
-
-        async Task CloseSessionNotifyAsync()
-        {
-            if (options.HostService?.SignSession != null)
-            {
-                // Public live-session cancellation precedes socket teardown.
-                await TimedClose(CloseSessionAsync(), "cancel");
-            }
-            // Closing runs on the thread pool so a blocking transport close does not stall the
-            // caller.
-            await Task.Run(() => closingSocket?.Transport.Close());
-            if (normalTvDisconnect)
-            {
-                var display = tvDisplay;
-                if (display != null)
-                {
-                    await TimedClose(display.Stop(), "tv-display");
-                    // The TV display reference is only cleared if no new socket took over while it
-                    // was stopping.
-                    if (ReferenceEquals(socket, closingSocket)) tvDisplay = null;
-                }
-            }
-            completion.TrySetResult();
-            await Swallow(previous);
-            // The relaunch is scheduled only for a normal TV disconnect without a delegated
-            // session signer, and only when PrepareTeardownRelaunch agrees.
-            if (normalTvDisconnect && this.options.HostService?.SignSession == null && PrepareTeardownRelaunch())
-                KernelLoop.ScheduleTeardownRelaunch();
-        }
+        return state.CloseSequenceAsync();
     }
 
     /// <summary>
@@ -389,7 +346,7 @@ public sealed partial class SessionKernelHostClient
         // explicitly. The body must hold exactly the credential and a schemaVersion of 1.
         if (response.Body.Length > 8192) throw new InvalidOperationException("session-kernel-host-turn-response-invalid");
         if (JsJson.Parse(response.Body) is not JsonObject body ||
-            !HostJs.Exact(body, "credential", "schemaVersion") || !HostJs.Is(body["schemaVersion"], 1))
+            !HostJs.Exact(body, ["credential", "schemaVersion"]) || !HostJs.Is(body["schemaVersion"], 1))
             throw new InvalidOperationException("session-kernel-host-turn-response-invalid");
         var credential = PublicSignalTransport.ValidateTurnCredential(body["credential"]);
         // The credential must name this session, this host device and this controller, and must

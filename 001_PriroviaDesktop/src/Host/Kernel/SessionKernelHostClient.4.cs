@@ -1,9 +1,6 @@
 using System.Text.Json.Nodes;
 using Prirovia.Desktop.Account;
-using Prirovia.Desktop.Commands;
-using Prirovia.Desktop.Host.Diagnostics;
 using Prirovia.Desktop.Host.Preview;
-using Prirovia.Desktop.Host.Remote;
 using Prirovia.Desktop.Kernel;
 using Prirovia.Desktop.Media;
 using Prirovia.Desktop.Protocol;
@@ -15,6 +12,87 @@ partial class SessionKernelHostClient
 {
 	private sealed partial class ChannelSession
 	{
+		public SessionKernelHostClient Host = null!;
+
+		public long connectEpoch;
+
+		public Channel channel = null!;
+
+		public PublicDeviceAccessGrant grant = null!;
+
+		public TaskCompletionSource<bool> ready = null!;
+
+		public Task chain = Task.CompletedTask;
+
+		public int queued;
+
+		public KernelChannelHeartbeat? heartbeat;
+
+		public Action? heartbeatPoll;
+
+		public Action? openTimeout;
+
+		public string? helloRequestId;
+
+		public string? upgradeRejection;
+
+		/// <summary>
+		/// The open window runs until ChannelReady; a channel still not ready when it ends is
+		/// recorded as timed out and closed.
+		/// </summary>
+		internal void ArmOpenTimeout()
+		{
+			openTimeout?.Invoke();
+			openTimeout = KernelLoop.Timeout(() =>
+			{
+				if (ready.Task.IsCompleted || !ReferenceEquals(Host.socket, channel))
+				{
+					return;
+				}
+				upgradeRejection ??= "kernel-channel-timeout";
+				Host.Terminate(channel);
+			}, OpenTimeoutMs);
+		}
+
+		internal void StopHeartbeat()
+		{
+			heartbeat?.Stop();
+			heartbeat = null;
+			heartbeatPoll?.Invoke();
+			heartbeatPoll = null;
+		}
+
+		/// <summary>
+		/// The Hello names this host's role, its network generation and, for an auxiliary client,
+		/// its lane; ChannelReady must follow within the open window.
+		/// </summary>
+		internal void SendHello()
+		{
+			helloRequestId = "hello_" + Guid.NewGuid().ToString("D");
+			var hello = new JsonObject
+			{
+				["version"] = 1,
+				["type"] = "Hello",
+				["requestId"] = helloRequestId,
+				["generation"] = 0,
+				["role"] = "host",
+				["networkGeneration"] = Host.networkGeneration,
+				["renewalVersion"] = 1
+			};
+			if (Host.options.Lane is { } lane)
+			{
+				hello["lane"] = lane;
+			}
+			try
+			{
+				channel.Transport.Send(JsJson.Stringify(hello));
+			}
+			catch
+			{
+				Host.Terminate(channel);
+			}
+		}
+
 		internal void OnMessage(string data, bool binary)
 		{
 			// Events from a superseded connect attempt or a replaced socket are dropped so they
@@ -448,7 +526,7 @@ partial class SessionKernelHostClient
 					device,
 					binding,
 					selected,
-					() => allowed() && !current.TvRestrictedForPrivacy && Host.InputAuthorityActive(binding.SessionId, generation));
+					new TvInputGate { Session = this, allowed = allowed }.IsTvInputAllowed);
 		}
 
 		internal Task<IReadOnlyList<KernelDisplay>> ListDisplaysAsync(Func<bool> allowed)

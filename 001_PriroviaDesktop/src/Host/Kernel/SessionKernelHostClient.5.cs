@@ -8,58 +8,12 @@ using System.Text.Json.Nodes;
 using Prirovia.Desktop.Kernel;
 using Prirovia.Desktop.Protocol;
 using Prirovia.Desktop.Session;
-using Prirovia.Desktop.Transport;
-using Prirovia.Desktop.Windows;
-using Prirovia.Desktop.Host.Media;
-using Prirovia.Desktop.Host.Portable;
 using Prirovia.Desktop.Host.Preview;
 
 namespace Prirovia.Desktop.Host.Kernel;
 
 public sealed partial class SessionKernelHostClient
 {
-    private sealed class Active
-    {
-        public long Generation;
-        public SessionKernelInputBinding Binding = null!;
-        public HostGrant Grant = HostGrant.Empty;
-        public long ExpiresAtMs;
-        public bool Control;
-        public bool OfferReceived;
-        public bool Started;
-        public ulong? NextSeq;
-        public ulong InitialAck = 1;
-        public string? Bootstrap;
-        public Channel? Socket;
-        public TaskCompletionSource? Stopped;
-        public HostPreviewSession? Preview;
-        public ulong PreviewEpoch;
-        public int ResizeInFlight;
-        public ResizeSnapshot? PendingResize;
-        public ulong ResizeSeq;
-        public bool PreviewUnsubscribeQueued;
-        public bool Canceling;
-        public string? CancelCode;
-        public KernelDesktopTransition? DesktopTransition;
-        public bool PrivacyRequested;
-        public bool TvRestrictedForPrivacy;
-        public KernelMediaProfile? HighestMediaProfile;
-        public string? TransitionApprovalId;
-        public ulong TransitionStateSeq;
-        public long TransitionExpiresAt;
-        public bool TransitionConfirmedForCancel;
-    }
-    private sealed class Channel : IDisposable
-    {
-        public WebSocket Socket = null!;
-        public CancellationTokenSource Cancel = null!;
-        public byte[][]? InitialPackets;
-        public int InitialCount;
-        public Task? Reader;
-        public TaskCompletionSource? Stopped;
-        public int Closed;
-    }
-
     private sealed partial class ActiveRequestScope
     {
         internal void SendAnswer(string answerSdp)

@@ -10,7 +10,7 @@ namespace Prirovia.Desktop.Host.Kernel;
 
 public sealed partial class SessionKernelHostClient
 {
-    private async Task ReadyAsync(JsonObject message)
+    private async Task AcceptReady(JsonObject message)
     {
         Diagnostic("kernel-ready-received");
         var current = active;
@@ -46,6 +46,7 @@ public sealed partial class SessionKernelHostClient
             throw new InvalidOperationException(
                 "session-kernel-host-authority-changed");
         }
+        var scope = new ActiveRequestScope { Host = this, current = current, message = message, grant = grant };
         // Session state is mutated only after all validation above has passed.
         current.Ready = true;
         current.ExpiresAtMs = expiry;
@@ -65,14 +66,11 @@ public sealed partial class SessionKernelHostClient
                 }
             }
             // The generation is captured so later policy calls target this session's generation.
-            var previewGeneration = current.Binding.Generation;
+            var previewGeneration = new PreviewClosure { previewGeneration = current.Binding.Generation, Session = scope };
             current.Preview = new HostPreviewSession(
                 options.Preview,
                 allowance,
-                async policy =>
-                    await options.Media.SetPreviewPolicy(
-                        previewGeneration,
-                        policy));
+                previewGeneration.SetPreviewPolicy);
             if (allowance is not null) {
                 current.Usage = new PreviewUsageReporter(Now());
             }
@@ -91,7 +89,7 @@ public sealed partial class SessionKernelHostClient
         // Any earlier deadline is cancelled first so only one expiry timer runs. The delay is the
         // time remaining: an expiry 60000 ms ahead arms a 60 s timer.
         current.Deadline?.Invoke();
-        current.Deadline = KernelLoop.Timeout(() => _ = ExpireAsync(current),
+        current.Deadline = KernelLoop.Timeout(scope.RevokeActive,
             expiry - Now());
         Diagnostic("kernel-turn-started");
         JsonObject? turn;
@@ -127,6 +125,9 @@ public sealed partial class SessionKernelHostClient
         var binding = new SessionKernelInputBinding(current.Binding.SessionId,
             current.Binding.Generation, current.Binding.Nonce);
         var generation = current.Binding.Generation;
+        scope.binding = binding;
+        scope.generation = generation;
+        scope.dataOnly = dataOnly;
         // The desktop transition exists only when both the input boundary and the replace callback
         // are supplied.
         if (options.InputBoundary is not null && options.ReplaceDesktop is not null) {
@@ -135,65 +136,58 @@ public sealed partial class SessionKernelHostClient
                     Boundary = options.InputBoundary,
                     Live = () => ReferenceEquals(active, current) && active?.Ready == true,
                     Replace = options.ReplaceDesktop,
-                    Send = async line => await current.Sender.SendAsync(line)
+                    Send = scope.SendControlReply
                 });
         }
         var grantCapabilities = (JsonArray)grant["capabilities"]!;
+        scope.grantCapabilities = grantCapabilities;
+        scope.privacyScreen = options.PrivacyScreen!;
+        scope.selected = options.CurrentDisplaySource!;
+        // The TV display relay is offered only to a plain remote session on the native process
+        // media, and only when the current display source can be read.
+        scope.native = (options.Media as SessionKernelProcessMedia)!;
         var input = new SessionKernelInputGate(binding,
-            () => ReferenceEquals(active, current) && active?.Ready == true,
+            scope.CanInput,
             options.ApplyInput,
             options.InputBoundary);
+        scope.input = input;
         var view = new SessionKernelViewGate(binding,
-            () => ReferenceEquals(active, current) && active?.Ready == true, new SessionKernelViewGate.Options {
-                List = async alive => await options.Media.ListSources(generation, alive),
+            scope.IsViewAllowed, new SessionKernelViewGate.Options {
+                List = scope.ListSourcesAsync,
                 TvDisplay = options.Lane is null && !dataOnly &&
                     JsJson.Str(current.Intent["purpose"]) is null or "remote"
                     && options.CurrentDisplaySource is not null &&
-                    options.Media is SessionKernelProcessMedia native ?
-                    async (source, attempt, alive) => await native.TvDisplay(
-                        generation,
-                        attempt,
-                        options.CurrentDisplaySource() == source ? "on" : "off",
-                        alive) : null,
+                    scope.native is not null ? scope.ReceiveTvDisplay : null,
                 CursorState = options.CursorState,
                 Select = options.SelectSource,
                 Displays = options.ListDisplays is null ||
                     options.SelectDisplay is null ? null :
-                    (options.ListDisplays, (display, alive) =>
-                        options.SelectDisplay(generation, display, alive)),
+                    (scope.ListDisplaysAsync, scope.SelectDisplayAsync),
                 Thumbnail = options.Thumbnail,
-                Profile = async (profile, alive) =>
-                    await options.Media.SetProfile(generation, profile, alive),
-                FocusedInput = async (attempt, alive) => await options.Media
-                    .FocusedInput(generation, attempt, alive),
+                Profile = (profile, alive) => scope.ApplyMediaProfileAsync(alive, profile),
+                FocusedInput = scope.FocusInputAsync,
                 MagicButtonFocus = options.MagicButtonFocus is null ? null :
-                    async (attempt, alive) =>
-                        await options.MagicButtonFocus(generation, attempt, alive),
+                    scope.FocusMagicButtonAsync,
                 Applications = options.Applications is null ? null :
-                    new GatedApplications(options.Applications,
-                        () => ReferenceEquals(active, current) && active.Ready),
-                InputContext = async (attempt, alive) => await options.Media
-                    .InputContext(generation, attempt, alive),
+                    new GatedApplications(options.Applications, scope.IsControlGrantActive),
+                InputContext = scope.GetInputContextAsync,
                 Wallpaper = null,
-                HostTiming = async alive => await options.Media.HostTiming(
-                    generation, alive),
-                NetworkStatus = async alive => await options.Media.NetworkStatus(
-                    generation, alive),
-                MediaState = alive => options.Media.MediaState(generation, alive),
-                MediaFeedback = feedback => options.Media.MediaFeedback(generation, feedback),
-                CodecFallback = async alive => await options.Media.CodecFallback(generation, alive),
-                CaptureCursor = async (visible, alive) => await options.Media.CaptureCursor(
-                    generation, visible, alive),
-                PrivacyScreen = options.PrivacyScreen is null ? null : async (enabled, alive) =>
-                    await options.PrivacyScreen(enabled, alive)
+                HostTiming = scope.GetHostTimingAsync,
+                NetworkStatus = scope.GetNetworkStatusAsync,
+                MediaState = scope.GetMediaState,
+                MediaFeedback = scope.ReportMediaFeedback,
+                CodecFallback = scope.RequestH264FallbackAsync,
+                CaptureCursor = scope.SetCaptureCursorAsync,
+                PrivacyScreen = options.PrivacyScreen is null ? null : scope.SetPrivacyScreenAsync
             });
+        scope.view = view;
         var preview = current.Preview;
         string[] serviceCapabilities = ["visual.view", "input.control", "transfer.upload",
             "transfer.download", "clipboard.write", "system.restart", "system.shutdown"];
+        scope.serviceCapabilities = serviceCapabilities;
         var service = new SessionKernelServiceGate(binding,
             options.ServiceProtocol,
-            command => ReferenceEquals(active, current) && active?.Ready == true &&
-                Includes((JsonArray?)grant["capabilities"], command),
+            scope.IsCapabilityAllowed,
             options.Services ?? new KernelServiceHandlers(),
             options.HostService is null ? new KernelPowerOwner(JsJson.Str(grant["accountId"])!,
                 JsJson.Str(grant["controllerPublicKeyFingerprintSha256"])!) : null,
@@ -207,6 +201,7 @@ public sealed partial class SessionKernelHostClient
                     JsJson.Num(terminalPlan["terminalsPerHost"]) is { } terminalLimit ?
                     (int)terminalLimit : null) : null,
             preview is null ? null : (request, alive) => preview.Handle(request, alive));
+        scope.service = service;
         // The dispose callback is kept so the service gate is torn down with the session.
         current.DisposeService = service.Dispose;
         NotifySession(current, "preparing");
@@ -214,12 +209,12 @@ public sealed partial class SessionKernelHostClient
         // HostService, gives 1|2|4 = 7. Without input.control and with a HostService, it gives 1.
         var supports = PreviewLane ? 21 : dataOnly ? 5 :
             1 | (Includes(grantCapabilities, "input.control") ? 2 : 0) |
-            (options.HostService is null && grantCapabilities.Any(capability =>
-                serviceCapabilities.Contains(JsJson.Str(capability))) ? 4 : 0);
+            (options.HostService is null && grantCapabilities.Any(scope.HasServiceCapability) ? 4 : 0);
         var attempt = SessionKernelMessages.ConnectionAttemptId(
             current.Binding,
             current.ControllerDeviceId,
             hostDeviceId);
+        scope.attempt = attempt;
         var iceServers = new JsonArray();
         // If the credential fetch failed, probe URLs remembered from an earlier session are
         // reused. Probe entries carry an empty username and credential.
@@ -246,22 +241,15 @@ public sealed partial class SessionKernelHostClient
             LanCeiling = dataOnly ? null : current.Tunables.LanCeiling,
             Perf = dataOnly ? null : current.Tunables.Perf
         }, new SessionKernelNativeEvents {
-            TransportReady = () => _ = OfferAsync(current),
-            Answer = sdp => _ = AnswerAsync(current, sdp),
-            Ice = candidate => _ = current.Sender.CommandAsync(new JsonObject {
-                ["type"] = SessionKernelMessages.HostIce,
-                ["generation"] = current.Binding.Generation,
-                ["nonce"] = current.Binding.Nonce,
-                ["candidate"] = candidate
-            }),
-            FailureCode = code => _ = FailedAsync(current, code),
-            Failed = () => _ = EndAsync(current),
-            Control = detail => current.Sender.SendAsync(
-                new JsonObject { ["jsonrpc"] = "2.0", ["method"] = "control", ["params"] =
-                    new JsonObject { ["detail"] = detail } }),
-            SourceClosed = closed => _ = SourceClosedAsync(current, closed),
-            PreviewStatus = status => _ = previewStatus(current, status),
-            Service = line => _ = ServiceRpcAsync(current, line)
+            TransportReady = scope.NotifyConnected,
+            Answer = scope.SendAnswer,
+            Ice = scope.SendIceCandidate,
+            FailureCode = scope.SetCancelCode,
+            Failed = scope.HandleDesktopInputFailure,
+            Control = scope.RelayControlMessage,
+            SourceClosed = scope.OnSourceClosed2,
+            PreviewStatus = scope.ObservePreviewStatus,
+            Service = scope.RelayServiceMessage
         });
         // Start is awaited, so the session can change meanwhile. In that case the media just
         // started for this generation is stopped rather than left running.
@@ -270,12 +258,13 @@ public sealed partial class SessionKernelHostClient
             return;
         }
         var previewNow = current.Preview;
+        scope.previewNow = previewNow!;
         if (previewNow is not null) {
             await previewNow.Start();
             // Preview start is awaited, so the session is checked again before the poll is armed.
             if (!ReferenceEquals(active, current) || !options.IsCurrent()) return;
             current.PreviewPoll = KernelLoop.Interval(
-                () => _ = previewSettings(current), options.Preview.SettingPollMs);
+                scope.RefreshPreview, options.Preview!.SettingPollMs);
         }
         if (turn is not null) StartRelayRefresh(current, turn);
         // The relay ceiling is cleared when the plan omits relayMaxBitrateKbps.

@@ -52,6 +52,10 @@ public sealed partial class SessionKernelHostClient
     private long networkGeneration;
     private bool online;
     private double retryMs = 250;
+    /// <summary>
+    /// How long a new channel may take to answer its Hello with ChannelReady.
+    /// </summary>
+    private const double OpenTimeoutMs = 12_000;
     private System.Action? stopNetworkObservation;
     private Task networkCleanup = Task.CompletedTask, mediaCleanup = Task.CompletedTask;
     private string? boundAccountId;
@@ -181,6 +185,7 @@ public sealed partial class SessionKernelHostClient
     }
 
     private static async Task Swallow(Task task) { try { await task; } catch { } }
+    private static async Task SwallowBoth(Task first, Task second) { await Swallow(first); await Swallow(second); }
 
     private async Task EndSafe(bool notify, string reason = "user", string? quality = null) =>
         await End(notify, reason, quality);
@@ -417,152 +422,32 @@ public sealed partial class SessionKernelHostClient
         // Each new channel starts a new network generation, so state tied to an earlier channel
         // can be told apart.
         networkGeneration++;
-        var ready = KernelLoop.Deferred<bool>();
-        var chain = Task.CompletedTask;
-        var queued = 0;
-        System.Action? heartbeat = null, heartbeatPoll = null, openTimeout = null;
-        string? helloRequestId = null, upgradeRejection = null;
-        void ArmOpenTimeout() => openTimeout = KernelLoop.Timeout(CheckOpenTimeout, options.IdleTimeoutMs);
-        void CheckOpenTimeout()
+        var session = new ChannelSession
         {
-            // Until the handshake completes, a timeout is recorded as an upgrade rejection and the
-            // transport is closed; an earlier rejection code is kept.
-            if (!ready.Task.IsCompleted) { upgradeRejection ??= SessionKernelV1.ErrorOpenTimeout; channel.Transport?.Close(); }
-        }
-        void Arm()
-        {
-            heartbeat?.Invoke();
-            heartbeatPoll?.Invoke();
-            heartbeatPoll = heartbeat = null;
-            heartbeat = KernelLoop.Timeout(() =>
-            {
-                // The same idle timer also enforces the open deadline if it fires before the
-                // channel is ready.
-                if (!ready.Task.IsCompleted)
-                {
-                    upgradeRejection ??= SessionKernelV1.ErrorOpenTimeout;
-                    channel.Transport?.Close();
-                    return;
-                }
-                Terminate(channel); Fail(SessionKernelV1.ErrorIdleTimeout);
-                var closing = EndSafe(true);
-                if (Current(connectEpoch)) ScheduleReconnect(connectEpoch);
-            }, options.IdleTimeoutMs);
-            // Polled at half the idle timeout. A non-terminal status re-arms both timers, and a
-            // terminal reason tears the channel down and reconnects. A failed or late poll is
-            // ignored and leaves the idle timer to decide.
-            async Task check()
-            {
-                JsonObject status;
-                try
-                {
-                    status = await options.PollStatus().WaitAsync(
-                        TimeSpan.FromMilliseconds(options.ProbeTimeoutMs));
-                }
-                catch { return; }
-                if (!Current(connectEpoch) || !ReferenceEquals(socket, channel)) return;
-                if (!SessionKernelV1.TerminalReasons.Contains(JsJson.Str(status["reason"])))
-                { Arm(); return; }
-                Terminate(channel); Fail(SessionKernelV1.ErrorTerminalStatus);
-                var closing = EndSafe(true);
-                if (Current(connectEpoch)) ScheduleReconnect(connectEpoch);
-            }
-            var pollTimer = KernelLoop.Timeout(() => KernelLoop.Forget(check()),
-                options.IdleTimeoutMs / 2.0);
-            heartbeatPoll = () => KernelLoop.Cancel(pollTimer);
-        }
-        void Fail(string code)
-        {
-            if (!ready.Task.IsCompleted) { upgradeRejection ??= code; channel.Transport?.Close(); }
-            openTimeout?.Invoke();
-            Terminate(channel); Diagnostic("kernel-channel-failed", code);
-            TerminalLost();
-        }
-        async Task Exchange(JsonObject message)
-        {
-            // Bounds how many messages may wait behind the chain at once; the 65th concurrent
-            // caller is rejected with the rate-limited code rather than queued.
-            const int MaximumUnscheduledMessages = 64;
-            if (queued >= MaximumUnscheduledMessages)
-                throw new InvalidOperationException(SessionKernelV1.DiagnosticRateLimited);
-            Interlocked.Increment(ref queued);
-            try { await chain; }
-            catch { }
-            finally { Interlocked.Decrement(ref queued); }
-            // Rechecked after waiting, because the epoch, the current socket or the open state may
-            // all have changed while earlier messages ran.
-            if (!Current(connectEpoch) || !ReferenceEquals(socket, channel) || !SocketOpen(channel))
-                throw new InvalidOperationException(SessionKernelV1.ErrorHostNotReady);
-            await Handle(message);
-            Arm();
-        }
-        void TerminalLost()
-        {
-            // Before the channel is ready, the loss is reported as an exception to whoever is
-            // waiting, not as a reconnect.
-            if (!ready.Task.IsCompleted) throw new InvalidOperationException(SessionKernelV1.ErrorNotReady);
-            // Only the channel that is still current goes offline and schedules a reconnect;
-            // closes from replaced channels are ignored.
-            if (ReferenceEquals(socket, channel))
-            {
-                Terminate(channel); socket = null; online = false;
-                options.OnState?.Invoke("offline");
-                stopNetworkObservation?.Invoke(); stopNetworkObservation = null;
-                if (Current(connectEpoch)) ScheduleReconnect(connectEpoch);
-            }
-        }
-        void OnOpen()
-        {
-            openTimeout?.Invoke(); heartbeat?.Invoke(); heartbeatPoll?.Invoke();
-            online = true; retryMs = 250;
-            options.OnState?.Invoke("online");
-        }
-        void OnMessage(string payload, bool binary)
-        {
-            // Messages are handled strictly one after another by chaining each onto the previous
-            // task, so a slow handler delays later messages instead of running alongside them.
-            chain = KernelLoop.Guard(chain, async () =>
-            {
-                try
-                {
-                    await Receive(connectEpoch, payload, binary, Exchange, TerminalLost, onOpen: null);
-                }
-                catch (Exception failure) when (IsKernelError(failure))
-                {
-                    Fail(((KernelProtocolException)failure).Code); throw;
-                }
-                catch { Fail(SessionKernelV1.ErrorInvalidMessage); throw; }
-            });
-            // Observes the chain's fault so it never surfaces as an unobserved task exception; the
-            // failure was already reported through Fail inside the guarded step.
-            _ = chain.ContinueWith(_ => { },
-                TaskContinuationOptions.OnlyOnFaulted |
-                TaskContinuationOptions.ExecuteSynchronously);
-        }
-        void OnChannelClosed() { Terminate(channel); TerminalLost(); }
-        void SetUpgradeRejection(string code) => upgradeRejection = code;
-        void OnChannelFailed() => OnChannelClosed();
-        ArmOpenTimeout();
+            Host = this, connectEpoch = connectEpoch, channel = channel, grant = grant,
+            ready = KernelLoop.Deferred<bool>()
+        };
+        session.ArmOpenTimeout();
         try
         {
             channel.Transport = createTransport(new KernelChannelTransportOptions
             {
                 Url = channelUrl, AccessToken = grant.AccessToken, Signal = channel.Abort.Token,
                 Features = ["session-plan-v2", "session-plan-v3", "session-tunables-v1", "cancel-code-v1"],
-                OnOpen = OnOpen,
-                OnMessage = OnMessage,
-                OnClose = OnChannelClosed,
-                OnRouted = CheckOpenTimeout,
-                OnRejected = SetUpgradeRejection,
-                OnError = OnChannelFailed
+                OnOpen = session.OnOpen,
+                OnMessage = session.OnMessage,
+                OnClose = session.OnChannelClosed,
+                OnRouted = session.CheckOpenTimeout,
+                OnRejected = session.SetUpgradeRejection,
+                OnError = session.OnChannelFailed
             });
         }
         catch
         {
-            openTimeout?.Invoke(); Diagnostic("kernel-channel-failed", "kernel-channel-failed");
-            OnChannelClosed(); throw new InvalidOperationException("session-kernel-host-channel-failed");
+            session.openTimeout?.Invoke(); Diagnostic("kernel-channel-failed", "kernel-channel-failed");
+            session.OnChannelClosed(); throw new InvalidOperationException("session-kernel-host-channel-failed");
         }
-        await ready.Task;
+        await session.ready.Task;
     }
     private void ScheduleChannelExpiry(Channel channel, long connectEpoch, string expiresAt, bool renewable)
     {

@@ -201,10 +201,10 @@ public sealed class SessionKernelInputGate
             || !Envelope(value)
             || !(JsJson.Num(value["sequence"]) is double s && s > highest)
             || value["operation"] is not JsonObject operation
-            || !HostJs.Exact(operation, "kind", "body")
+            || !HostJs.Exact(operation, ["kind", "body"])
             || !HostJs.Is(operation["kind"], "pointer-move")
             || operation["body"] is not JsonObject body
-            || !HostJs.Exact(body, "sourceId", "sourceEpoch", "normalizedX", "normalizedY")
+            || !HostJs.Exact(body, ["sourceId", "sourceEpoch", "normalizedX", "normalizedY"])
             || JsJson.Str(body["sourceId"]) is not { } sourceId
             || !(JsJson.Num(body["sourceEpoch"]) is double epoch && JsJson.IsSafeInteger(epoch) && epoch >= 0)
             || !(JsJson.Num(body["normalizedX"]) is double x && double.IsFinite(x) && x is >= 0 and <= 1)
@@ -223,7 +223,7 @@ public sealed class SessionKernelInputGate
             || !Envelope(value)
             || !(JsJson.Num(value["sequence"]) is >= 1)
             || value["operation"] is not JsonObject operation
-            || !HostJs.Exact(operation, "kind", "body")
+            || !HostJs.Exact(operation, ["kind", "body"])
             || !Kinds.Contains(JsJson.JsString(operation["kind"]))
             || operation["body"] is not JsonObject body)
             return null;

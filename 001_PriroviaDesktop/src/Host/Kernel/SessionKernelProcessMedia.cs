@@ -681,6 +681,62 @@ public sealed partial class SessionKernelProcessMedia : ISessionKernelNativeMedi
     }
 
     /// <summary>
+    /// A legacy profile has no adaptive engine: adaptive runs as its fixed start rung, and the plan
+    /// relay cap rides along while the path is relayed. A V2 profile is resolved by
+    /// SetMediaProfileV2.
+    /// </summary>
+    public async Task SetMediaProfile(long generation, KernelMediaProfile profile)
+    {
+        Active current = Current(generation);
+        if (current.Mode != "session") throw new InvalidOperationException("session-kernel-profile-invalid");
+        if (profile.V2 is not null)
+        {
+            await SetMediaProfileV2(current, profile);
+            return;
+        }
+        KernelMediaProfile fixedProfile = AdaptiveMediaQuality.Fixed(profile);
+        JsonObject body = new() { ["generation"] = current.NativeGeneration, ["quality"] = fixedProfile.Quality, ["maxFps"] = fixedProfile.MaxFps };
+        AddCeiling(current, body);
+        await Command("profile", body);
+        if (active != current) throw new InvalidOperationException("session-kernel-profile-retired");
+        if (current.Adaptive is { } previous) KeepSwitches(current, previous);
+        current.Adaptive = null;
+        current.V2Request = null;
+        current.V2Applied = null;
+        current.Profile = fixedProfile;
+        bool relayBound = current.RelayRoute.GetValueOrDefault() && current.RelayCapKbps is not null;
+        current.Media.Asked(fixedProfile.MaxFps, relayBound ? current.RelayCapKbps!.Value : 0, [], relayBound);
+        current.Media.Applied(HostMediaState.RequestedOf(profile));
+    }
+    /// <summary>
+    /// Sends the profile for a new adaptive level. A step the child rejects is handed back to the
+    /// engine, which reverts to the previous level.
+    /// </summary>
+    void ApplyAdaptive(Active current, AdaptiveMediaQuality engine, AdaptiveMediaLevel level)
+    {
+        if (active != current || current.Adaptive != engine || current.V2Request is not KernelMediaProfile requested) return;
+        HostMediaRequest request = Resolve(current, requested, level);
+        EngineRejectionHandler handler = new() { Owner = this, current = current, engine = engine, previous = current.Profile };
+        current.Profile = new KernelMediaProfile(request.Quality, request.Fps);
+        current.V2Applied = request;
+        current.Media.Asked(request.Fps, request.CapKbps, request.Limits, request.RelayBound);
+        Command("profile", request.KernelBody(current.NativeGeneration)).ContinueWith(handler.OnCommandCompleted, TaskScheduler.Default);
+    }
+    /// <summary>
+    /// The LAN route matters only under a LAN ceiling. Only the selected pair tells the route; a
+    /// change is reported and returns true so the profile is resolved again.
+    /// </summary>
+    bool ObserveLanRoute(Active current, JsonObject sample)
+    {
+        if (current.LanCeiling is null || JsJson.Num(sample["selected_pair"]) != 1) return false;
+        bool lan = MediaLanCeiling.LanRouteOf(sample);
+        if (lan == current.LanRoute) return false;
+        current.LanRoute = lan;
+        SessionKernelDiagnostics.Emit(onDiagnostic, lan ? "media-lan-route-on" : "media-lan-route-off", null);
+        return true;
+    }
+
+    /// <summary>
     /// The refresh rate is read first without reapplying, so the profile is resolved against the
     /// current display Hz.
     /// </summary>
@@ -1641,6 +1697,16 @@ public sealed partial class SessionKernelProcessMedia : ISessionKernelNativeMedi
             _ = task.Exception;
             if (!task.IsFaulted) return;
             Owner.Post(RestoreAction ??= Restore);
+        }
+        /// <summary>
+        /// The child kept its previous cap, so the route goes back to what it was; the next sample
+        /// on the new route tries again. Nothing is restored once the session or profile changed.
+        /// </summary>
+        internal void Restore()
+        {
+            if (Owner.active != current || current.Profile != profile) return;
+            current.RelayRoute = wasRelay;
+            current.Media.Asked(profile.MaxFps, wasRelay && current.RelayCapKbps is int cap ? cap : 0, current.Media.Resolved, wasRelay);
         }
     }
 }

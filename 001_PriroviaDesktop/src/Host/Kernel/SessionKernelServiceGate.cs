@@ -1,6 +1,6 @@
 using System.Text.Json.Nodes;
 using Prirovia.Desktop.Protocol;
-using static Prirovia.Desktop.Host.Kernel.HostJs;
+using static Prirovia.Desktop.Host.HostJs;
 
 namespace Prirovia.Desktop.Host.Kernel;
 

@@ -20,7 +20,7 @@ public static partial class SessionKernelView
     {
         // The legacy profile must have exactly the two keys, a known quality and a frame rate of
         // 15, 30 or 60; anything else yields null.
-        if (value is not JsonObject profile || !HostJs.Exact(profile, "maxFps", "quality")
+        if (value is not JsonObject profile || !HostJs.Exact(profile, ["maxFps", "quality"])
             || JsJson.Str(profile["quality"]) is not { } quality || Array.IndexOf(Qualities, quality) < 0
             || JsJson.Num(profile["maxFps"]) is not (15 or 30 or 60)) return null;
         return new((string)quality, (int)JsJson.Num(profile["maxFps"])!.Value);

@@ -9,7 +9,7 @@ namespace Prirovia.Desktop.Host.Kernel;
 
 public sealed partial class SessionKernelHostClient
 {
-    private async Task HandleSignal(JsonObject message)
+    private async Task AcceptSignal(JsonObject message)
     {
         Active activeEntry = active;
         // Signals are accepted only for a started, ready, unexpired session whose intent matches
@@ -33,9 +33,7 @@ public sealed partial class SessionKernelHostClient
                 || JsJson.Str(body["sourceId"]) != "screen:primary"
                 || JsJson.Str(body["controllerNonce"]) != activeEntry.Binding.Nonce
                 || ((JsonArray)body["requestedCapabilities"])
-                    .Any(capability =>
-                        !Includes(grant["capabilities"], JsJson.Str(capability))
-                    )
+                    .Any(new CapabilityDenialCheck { grant = grant }.IsCapabilityMissing)
                 || body.ContainsKey("slotId")
                 || body.ContainsKey("requiredFrameBinding")
             )
