@@ -5,6 +5,7 @@ using Prirovia.Desktop.Kernel;
 using Prirovia.Desktop.Media;
 using Prirovia.Desktop.Protocol;
 using Prirovia.Desktop.Session;
+using Prirovia.Desktop.Signal;
 
 namespace Prirovia.Desktop.Host.Kernel;
 
