@@ -68,6 +68,8 @@ public sealed partial record MediaProfileV2(
     string Quality, int MaxFps, string BitrateMode,
     int? MaxBitrateKbps = null, int? MaxWidth = null, int? MaxHeight = null)
 {
+    public bool HasBox => MaxWidth is not null && MaxHeight is not null;
+
     public JsonObject ToJson()
     {
         var obj = new JsonObject { ["quality"] = Quality, ["maxFps"] = MaxFps, ["bitrateMode"] = BitrateMode };
