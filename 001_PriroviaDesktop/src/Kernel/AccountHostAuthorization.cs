@@ -58,6 +58,7 @@ public static partial class AccountHostAuthorization
     private static AccountDeviceContractException Fail(string code, string message) => new(code, message);
     private static bool Test(Regex regex, JsonNode? node) => JsJson.Str(node) is { } s && regex.IsMatch(s);
     private static double Time(JsonNode? node) => JsDate.Parse(JsJson.Str(node));
+    private static bool Iso(JsonNode? node) => AccountRules.IsIso(node);
     private static bool BoundedText(JsonNode? node, int maximum = 128)
         => JsJson.Str(node) is { Length: > 0 } s && s.Length <= maximum && !Control().IsMatch(s);
     private static bool Platform(JsonNode? node) => JsJson.Str(node) is { } s && Platforms.Contains(s);

@@ -236,7 +236,7 @@ public interface IDesktopKernelSessionBroker
       DesktopKernelWindowOwner owner, string hostDeviceId,
       IReadOnlyList<string>? optionalCapabilities = null, bool prewarmedWindow = false,
       bool takeover = false);
-  Task<(IDesktopKernelNativeMedia Media, string Profile)> StartNative(
+  Task<(IDesktopKernelNativeMedia Media, string StandbyUse)> StartNative(
       DesktopKernelWindowOwner owner, string handle, double fps, string quality,
       string? profileLevelId, IReadOnlyList<int>? hevcTiers, Action<NativePeerEvent> onPeer,
       Action<NativeFrame> onFrame, Action onCodecFailure, Action? onOfferSent = null);

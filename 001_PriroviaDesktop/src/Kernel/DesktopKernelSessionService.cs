@@ -405,7 +405,7 @@ public sealed partial class DesktopKernelSessionService : IDesktopKernelSessionB
     }
 
     private static readonly string[] OfferQualities = ["auto", "smooth", "clear"];
-    public async Task<(IDesktopKernelNativeMedia Native, string Standby)> StartNative(
+    public async Task<(IDesktopKernelNativeMedia Media, string StandbyUse)> StartNative(
         DesktopKernelWindowOwner owner, string handle, double fps, string quality,
         string profileLevelId, IReadOnlyList<int> hevcTiers, Action<NativePeerEvent> onPeer,
         Action<NativeFrame> onFrame, Action onCodecFailure, Action? onOfferSent = null)

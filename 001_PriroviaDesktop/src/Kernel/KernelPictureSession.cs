@@ -156,7 +156,7 @@ public sealed class KernelPictureSession<TFrame> where TFrame : class, IKernelPi
             picture = presentation;
             var negotiated = await presentation.BeginAsync(profile.Uhd);
             var answer = await options.Service.StartNative(
-                owner, value.Handle, profile.Fps, quality, negotiated.H264Profile, negotiated.Extensions,
+                owner, value.Handle, profile.Fps, quality, negotiated.level, negotiated.hevcTiers,
                 e => connection?.Peer(e), frame => connection?.Frame(frame),
                 () => presentation.OnNativeCodecFailure(), () => Mark("offer-sent", MonoClock.NowMs));
             var media = answer.Media;

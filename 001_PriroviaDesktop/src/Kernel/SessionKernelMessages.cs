@@ -97,6 +97,7 @@ public static partial class SessionKernelMessages
     }
 
     private static double Time(JsonNode? node) => JsDate.Parse(JsJson.Str(node));
+    private static bool Timestamp(JsonNode? node) => AccountRules.IsIso(node);
 
     private static bool Code(JsonNode? node) => Test(CodePattern(), node);
 

@@ -2,7 +2,6 @@ using System.Linq;
 using System.Text;
 using System.Text.Json.Nodes;
 using Prirovia.Desktop.Crypto;
-using Prirovia.Desktop.PortableBody;
 using Prirovia.Desktop.Protocol;
 using Prirovia.Desktop.Session;
 using Prirovia.Desktop.Signal;
@@ -46,8 +45,8 @@ public sealed class SessionKernelNegotiation
                     Binding,
                     controllerDeviceId,
                     hostDeviceId),
-                ControllerDeviceId: controllerDeviceId,
-                HostDeviceId: hostDeviceId),
+                FromDeviceId: controllerDeviceId,
+                ToDeviceId: hostDeviceId),
             options.HostPublicKeySpkiBase64,
             options.SignSerializedPayload,
             options.Now,

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Text.Json.Nodes;
-using Prirovia.Desktop.Media.Native;
 using Prirovia.Desktop.Session;
 namespace Prirovia.Desktop.Media;
 

@@ -408,7 +408,7 @@ public sealed class NativeKernelDataPeer : IKernelDataPeer, IKernelPreviewChanne
             ended = true;
             if (notify) try { events.Closed(); } catch { }
         }
-        public async Task<(bool Accepted, long Buffered)> SendAsync(byte[] bytes, bool binary)
+        public async Task<(bool, long)> SendAsync(byte[] bytes, bool binary)
         {
             if (ended)
             {

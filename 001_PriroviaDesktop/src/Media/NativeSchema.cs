@@ -39,3 +39,29 @@ public sealed record NativePeerEvent(
     string? UsernameFragment,
     bool Binary,
     byte[] Payload);
+
+/// <summary>
+/// The peer event kinds the kernel handles itself: the local SDP offer, a local ICE candidate,
+/// and the end of the connection.
+/// </summary>
+public static class NativePeerEventKind
+{
+    public const int Offer = 0;
+    public const int LocalCandidate = 1;
+    public const int ConnectionClosed = 6;
+}
+
+/// <summary>
+/// The native runtime's peer event kinds and data channel states as the data peer reads them.
+/// </summary>
+public static class NativeRuntime
+{
+    public const int EventAnswer = 0;
+    public const int EventCandidate = 1;
+    public const int EventChannel = 4;
+    public const int EventMessage = 5;
+    public const int EventFailed = 6;
+    public const int EventChannelBufferedLow = 7;
+    public const int ChannelOpen = 1;
+    public const int ChannelClosed = 3;
+}

@@ -101,7 +101,7 @@ public sealed class SurfaceBrokerClient : IDesktopKernelSessionBroker, IKernelDa
         return value;
     }
 
-    public async Task<(IDesktopKernelNativeMedia Media, string AnswerCodec)> StartNative(
+    public async Task<(IDesktopKernelNativeMedia Media, string StandbyUse)> StartNative(
         DesktopKernelWindowOwner owner, string handle, double fps, string quality,
         string profileLevelId, IReadOnlyList<int> hevcTiers,
         Action<NativePeerEvent> onPeer, Action<NativeFrame> onFrame, Action onCodecFailure,

@@ -7,7 +7,7 @@ namespace Prirovia.Desktop.Session;
 /// the host last caused a step, when the receiver last reported, and whether either side is
 /// currently overloaded.
 public sealed record DeviceCeilingState(
-    IReadOnlyList<(MediaDeviceCeiling Ceiling, string Reason)> Steps,
+    IReadOnlyList<(MediaDeviceCeiling Profile, string Cause)> Steps,
     double RetryWaitMs,
     double? OkSinceMs,
     double? RestoredAtMs,

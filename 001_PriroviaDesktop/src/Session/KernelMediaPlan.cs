@@ -1,5 +1,3 @@
-using Prirovia.Desktop.Models;
-
 namespace Prirovia.Desktop.Session;
 
 // Advisory display budget received before media setup.  The host clamps an

@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using Prirovia.Stream;
 
 namespace Prirovia.Desktop.Session;
 

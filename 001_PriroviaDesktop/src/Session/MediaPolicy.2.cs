@@ -6,7 +6,10 @@ namespace Prirovia.Desktop.Session;
 /// <summary>
 /// ExpiresAt is kept as a string, so its format is whatever the relay supplies.
 /// </summary>
-public sealed record RelayCredential(string Username, string Credential, string ExpiresAt);
+public sealed record RelayCredential(string Username, string Credential, string ExpiresAt)
+{
+    public JsonObject ToJsonObject() => new() { ["username"] = Username, ["credential"] = Credential, ["expiresAt"] = ExpiresAt };
+}
 
 /// <summary>
 /// One instance per display language; ToJson exports every string under camelCase keys for the UI.

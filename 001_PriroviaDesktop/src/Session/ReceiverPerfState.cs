@@ -23,7 +23,7 @@ public sealed record ReceiverPerfState(
       double StartedAtMs,
       double SettleUntilMs,
       double? LastAtMs,
-      IReadOnlyList<(double AtMs, bool Loss)>? Window,
+      IReadOnlyList<(double At, bool Overloaded)>? Window,
       double? ThermalSinceMs,
       double? HeldAtMs,
       bool Overloaded,

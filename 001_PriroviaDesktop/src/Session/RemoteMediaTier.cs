@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Prirovia.Desktop.Models;
 using Prirovia.Desktop.Ui;
 
 namespace Prirovia.Desktop.Session;
@@ -19,6 +18,18 @@ public readonly record struct KernelTierResult(
     bool Applied,
     string? Wire,
     string? Notice);
+
+// What the session has learned about the two peers: whether the host accepts named tiers and
+// adaptive (null while unprobed), and whether this receiver can take 4K.
+public sealed class KernelTierState
+{
+    public bool HostAcceptsTiers { get; set; }
+    public bool? HostAcceptsAdaptive { get; set; }
+    public bool ReceiverSupports4K { get; set; }
+}
+
+// A tier and frame rate after the plan's ceiling.
+public readonly record struct KernelMediaRequest(string Tier, int MaxFps);
 
 public static class RemoteMediaTier
 {

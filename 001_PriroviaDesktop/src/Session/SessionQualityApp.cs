@@ -13,7 +13,7 @@ public static class SessionQualityApp
     /// Null when the assembly carries no file-version attribute or its text does not parse, so
     /// every reader below must handle a missing version.
     /// </summary>
-    private static readonly Version? File = Version.TryParse(
+    private static readonly Version? File = System.Version.TryParse(
         typeof(SessionQualityApp).Assembly.GetCustomAttribute<AssemblyFileVersionAttribute>()?.Version,
         out var parsed)
             ? parsed

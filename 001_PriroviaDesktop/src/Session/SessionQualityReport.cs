@@ -96,6 +96,72 @@ public sealed record SessionQualityReport
     public static string PlanTierOf(JsonObject? plan) =>
         JsJson.Str(plan?["tier"]) is "free" or "pro" or "flagship" ? JsJson.Str(plan!["tier"])! : "unknown";
 
+    /// <summary>Wire view: every key of <see cref="Keys"/> in that order, a missing value as null,
+    /// each number clamped so the body stays within <see cref="MaxBodyBytes"/>.</summary>
+    public JsonObject ToJson() => new()
+    {
+        ["schemaVersion"] = SchemaVersion,
+        ["kind"] = Kind,
+        ["platform"] = Platform,
+        ["appVersion"] = AppVersion,
+        ["build"] = CreateLongNode(Build, int.MaxValue),
+        ["tunablesRevision"] = CreateLongNode(TunablesRevision, int.MaxValue),
+        ["route"] = Route,
+        ["planTier"] = PlanTier,
+        ["networkType"] = NetworkType,
+        ["quality"] = Quality,
+        ["maxFps"] = CreateLongNode(MaxFps, 240),
+        ["durationSeconds"] = CreateLongNode(DurationSeconds, 604_800),
+        ["firstFrameMs"] = CreateLongNode(FirstFrameMs, 60_000),
+        ["rttAvgMs"] = CreateLongNode(RttAvgMs, 60_000),
+        ["rttP90Ms"] = CreateLongNode(RttP90Ms, 60_000),
+        ["fpsAvg"] = CreateDoubleNode(FpsAvg, 240),
+        ["bitrateKbpsAvg"] = CreateLongNode(BitrateKbpsAvg, 10_000_000),
+        ["lossPercent"] = CreateDoubleNode(LossPercent, 100),
+        ["frameDelayMsAvg"] = CreateLongNode(FrameDelayMsAvg, 60_000),
+        ["resolutions"] = new JsonArray([.. Resolutions.Where(ResolutionBuckets.Contains).Select(bucket => (JsonNode?)bucket)]),
+        ["switches"] = Switches?.ToJson(),
+        ["endReason"] = EndReasons.Contains(EndReason) ? EndReason : "unknown",
+    };
+
+    /// <summary>Reads the wire view back; null unless it has exactly <see cref="Keys"/>, schema
+    /// version 1, a known kind and end reason, and known resolution buckets. Switches are not
+    /// read back.</summary>
+    public static SessionQualityReport? FromJson(JsonNode? value)
+    {
+        if (value is not JsonObject o || o.Count != Keys.Length || !Keys.All(o.ContainsKey)
+            || JsJson.Num(o["schemaVersion"]) != SchemaVersion
+            || JsJson.Str(o["kind"]) is not ("controller" or "host") || o["resolutions"] is not JsonArray buckets
+            || !EndReasons.Contains(JsJson.Str(o["endReason"])) || ParseLong(o["durationSeconds"]) is not { } duration)
+            return null;
+        var resolutions = buckets.Select(JsJson.Str).ToArray();
+        if (!resolutions.All(Resolutions.Contains)) return null;
+        string Text(string key) => JsJson.Str(o[key]) ?? "unknown";
+        return new SessionQualityReport
+        {
+            Kind = Text("kind"),
+            Platform = Text("platform"),
+            AppVersion = Text("appVersion"),
+            Build = (int?)ParseLong(o["build"]),
+            TunablesRevision = (int?)ParseLong(o["tunablesRevision"]),
+            Route = Text("route"),
+            PlanTier = Text("planTier"),
+            NetworkType = Text("networkType"),
+            Quality = Text("quality"),
+            MaxFps = (int?)ParseLong(o["maxFps"]),
+            DurationSeconds = duration,
+            FirstFrameMs = ParseLong(o["firstFrameMs"]),
+            RttAvgMs = ParseLong(o["rttAvgMs"]),
+            RttP90Ms = ParseLong(o["rttP90Ms"]),
+            FpsAvg = ParseDouble(o["fpsAvg"]),
+            BitrateKbpsAvg = ParseLong(o["bitrateKbpsAvg"]),
+            LossPercent = ParseDouble(o["lossPercent"]),
+            FrameDelayMsAvg = ParseLong(o["frameDelayMsAvg"]),
+            ResolutionBuckets = resolutions!,
+            EndReason = Text("endReason"),
+        };
+    }
+
     /// <summary>Null for a missing or negative value; otherwise the value clamped to
     /// <paramref name="max"/>. JsonValue.Create returns a fresh unparented node, so callers embed it
     /// without cloning.</summary>

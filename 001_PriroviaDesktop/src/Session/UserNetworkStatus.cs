@@ -288,6 +288,34 @@ public static partial class UserNetworkStatus
         _ => null,
     };
 
+    static long networkGeneration;
+
+    static UserNetworkStatus() =>
+        NetworkChange.NetworkAddressChanged += (_, _) => Interlocked.Increment(ref networkGeneration);
+
+    /// <summary>
+    /// The type of the interface holding the default route, cached until the machine's addresses
+    /// change; null when there is none or the route table cannot be read.
+    /// </summary>
+    public static NetworkInterfaceType? CurrentInterfaceType()
+    {
+        var generation = Interlocked.Read(ref networkGeneration);
+        lock (TypeLock)
+        {
+            if (cachedType is { } cached && cached.Generation == generation) return cached.Type;
+        }
+        NetworkInterfaceType? type = null;
+        try
+        {
+            if (GetBestInterface(0, out var index) == 0)
+                type = NetworkInterface.GetAllNetworkInterfaces()
+                    .FirstOrDefault(item => item.GetIPProperties().GetIPv4Properties()?.Index == index)?.NetworkInterfaceType;
+        }
+        catch { }
+        lock (TypeLock) cachedType = (generation, type);
+        return type;
+    }
+
     /// The machine's interface the OS actually routes us out through right now.
     public static string? CurrentNetworkType()
     {
