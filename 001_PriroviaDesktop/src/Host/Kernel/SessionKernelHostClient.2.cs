@@ -262,7 +262,12 @@ public sealed partial class SessionKernelHostClient
             SetTimer = options.RelayRefreshTimer ?? ((callback, delay) => new LoopTimer(KernelLoop.Timeout(callback, delay))),
             Request = refresher.RequestRelayCredentialAsync,
             Apply = refresher.RefreshRelayCredentialAsync,
-            OnResult = refresher.ReportCredentialRefresh
+            OnResult = result => refresher.ReportCredentialRefresh(result.Outcome switch
+            {
+                RelayCredentialRefreshOutcome.Applied => RelayCredentialRefreshResult.Refreshed,
+                RelayCredentialRefreshOutcome.Failed => RelayCredentialRefreshResult.Failed,
+                _ => RelayCredentialRefreshResult.Stopped
+            })
         });
     }
 
