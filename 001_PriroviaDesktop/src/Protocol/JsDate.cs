@@ -14,9 +14,10 @@ public static partial class JsDate
 
     /// <summary>
     /// Date.parse of the ECMAScript date-time format (YYYY, ±YYYYYY, -MM, -DD, THH:mm, :ss, .sss,
-    /// Z or ±HH:mm). As in V8, a day up to 31 rolls into the next month and any number of
-    /// fraction digits is read to the millisecond; a date alone is UTC and a date-time with no
-    /// offset is local time. Anything else is NaN.
+    /// Z or ±HH:mm). As in V8, a day up to 31 rolls into the next month, T and Z may be lower
+    /// case and any number of fraction digits is read to the millisecond; a date alone is UTC and
+    /// a date-time with no offset is local time. Other text, which V8 reads with its legacy
+    /// parser, is NaN here.
     /// </summary>
     public static double Parse(string? text)
     {
@@ -31,7 +32,7 @@ public static partial class JsDate
             || hour > 24 || hour == 24 && (minute != 0 || second != 0 || fraction != 0)) return double.NaN;
         double time = DaysFromCivil(year, month, 1) * DayMs + (day - 1) * DayMs + ((hour * 60L + minute) * 60 + second) * 1000 + fraction;
         var zone = match.Groups[8];
-        if (zone.Success && zone.Value != "Z")
+        if (zone.Success && zone.Length > 1)
         {
             var (offsetHours, offsetMinutes) = (int.Parse(zone.ValueSpan[1..3], CultureInfo.InvariantCulture), int.Parse(zone.ValueSpan[4..], CultureInfo.InvariantCulture));
             if (offsetHours > 23 || offsetMinutes > 59) return double.NaN;
@@ -96,7 +97,7 @@ public static partial class JsDate
         return (yearOfEra + era * 400 + (month <= 2 ? 1 : 0), month, day);
     }
 
-    [GeneratedRegex(@"^([+-][0-9]{6}|[0-9]{4})(?:-([0-9]{2})(?:-([0-9]{2}))?)?(?:T([0-9]{2}):([0-9]{2})(?::([0-9]{2})(?:\.([0-9]+))?)?(Z|[+-][0-9]{2}:[0-9]{2})?)?\z")]
+    [GeneratedRegex(@"^([+-][0-9]{6}|[0-9]{4})(?:-([0-9]{2})(?:-([0-9]{2}))?)?(?:[Tt]([0-9]{2}):([0-9]{2})(?::([0-9]{2})(?:\.([0-9]+))?)?([Zz]|[+-][0-9]{2}:[0-9]{2})?)?\z")]
     private static partial Regex IsoPattern();
 
     [GeneratedRegex(@"^[0-9]{4}-[0-9]{2}-[0-9]{2}T[0-9]{2}:[0-9]{2}:[0-9]{2}\.[0-9]{3}Z\z")]
