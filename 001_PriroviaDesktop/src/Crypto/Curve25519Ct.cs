@@ -17,21 +17,21 @@ public static class Curve25519Ct
     public static byte[] Ed25519PublicKey(byte[] seed)
     {
         var publicKey = new byte[Ed25519.PublicKeySize];
-        Ed25519.GeneratePublicKey(Key(seed), 0, publicKey, 0);
+        Ed25519.GeneratePublicKey(Key(seed), publicKey);
         return publicKey;
     }
 
-    public static byte[] Ed25519Sign(byte[] seed, byte[] message)
+    public static byte[] Ed25519Sign(ReadOnlySpan<byte> seed, byte[] message)
     {
         var signature = new byte[Ed25519.SignatureSize];
-        Ed25519.Sign(Key(seed), 0, message, 0, message.Length, signature, 0);
+        Ed25519.Sign(Key(seed), message, signature);
         return signature;
     }
 
     /// <summary>A key or signature of another length, or a key off the curve, does not verify.</summary>
     public static bool Ed25519Verify(byte[] publicKey, byte[] message, byte[] signature) =>
         publicKey.Length == Ed25519.PublicKeySize && signature.Length == Ed25519.SignatureSize
-        && Ed25519.Verify(signature, 0, publicKey, 0, message, 0, message.Length);
+        && Ed25519.Verify(signature, publicKey, message);
 
     public static byte[] Ed25519Spki(byte[] publicKey) => [.. Ed25519SpkiPrefix, .. Key(publicKey)];
 
@@ -42,7 +42,7 @@ public static class Curve25519Ct
     public static byte[] X25519(byte[] scalar, byte[] publicKey)
     {
         var shared = new byte[X25519Curve.PointSize];
-        if (!X25519Curve.CalculateAgreement(Key(scalar), 0, Key(publicKey), 0, shared, 0))
+        if (!X25519Curve.CalculateAgreement(Key(scalar), Key(publicKey), shared))
             throw new CryptographicException("x25519-agreement-failed");
         return shared;
     }
@@ -50,7 +50,7 @@ public static class Curve25519Ct
     public static byte[] X25519PublicKey(byte[] scalar)
     {
         var publicKey = new byte[X25519Curve.PointSize];
-        X25519Curve.ScalarMultBase(Key(scalar), 0, publicKey, 0);
+        X25519Curve.ScalarMultBase(Key(scalar), publicKey);
         return publicKey;
     }
 
@@ -59,7 +59,7 @@ public static class Curve25519Ct
     /// <summary>The raw key of an exact X25519 SPKI; null for anything else.</summary>
     public static byte[]? X25519RawFromSpki(byte[] spki) => Raw(spki, X25519SpkiPrefix);
 
-    private static byte[] Key(byte[] key) =>
+    private static ReadOnlySpan<byte> Key(ReadOnlySpan<byte> key) =>
         key.Length == 32 ? key : throw new ArgumentException("A Curve25519 key is 32 bytes.", nameof(key));
 
     private static byte[]? Raw(byte[] spki, byte[] prefix) =>
