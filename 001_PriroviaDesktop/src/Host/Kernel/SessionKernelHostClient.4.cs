@@ -38,8 +38,8 @@ partial class SessionKernelHostClient
 		public string? upgradeRejection;
 
 		/// <summary>
-		/// The open window runs until ChannelReady; a channel still not ready when it ends is
-		/// recorded as timed out and closed.
+		/// The open window runs until ChannelReady; a channel still not ready when it ends fails as
+		/// timed out and is closed.
 		/// </summary>
 		internal void ArmOpenTimeout()
 		{
@@ -51,6 +51,7 @@ partial class SessionKernelHostClient
 					return;
 				}
 				upgradeRejection ??= "kernel-channel-timeout";
+				OnChannelFailed();
 				Host.Terminate(channel);
 			}, OpenTimeoutMs);
 		}
