@@ -3,12 +3,6 @@ using System.Threading.Tasks;
 
 namespace Prirovia.Desktop.Reminders;
 
-public interface IReminderRelayRuntime
-{
-    Task StartAsync();
-    Task StopAsync();
-}
-
 public sealed record DesktopReminderRuntimeStatus(
     bool MasterEnabled,
     bool AccountAvailable,

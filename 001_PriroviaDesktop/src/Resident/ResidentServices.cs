@@ -916,7 +916,7 @@ public sealed class ResidentServices
             // because the call itself can end the session.
             return result with { DeviceRemoved = after.DeviceRemoved.Item1, SignedIn = after.Status == "signed-in" };
         }
-        public Task<AccountSecurityResult> ConnectionRecordsAsync(string? before, string hostDeviceId)
+        public Task<AccountSecurityResult> ConnectionRecordsAsync(string? before, string? hostDeviceId)
             => Call("records", service => service.ConnectionRecords(before, hostDeviceId));
     }
     /// <summary>One two-option choice; unavailable when setup is unavailable.</summary>
@@ -1177,7 +1177,7 @@ public sealed class ResidentServices
                     ErrorCode(error), null, PhoneLogin.RetryAfterSeconds(error));
             }
         }
-        public async Task<(string? Code, int? RetryAfterSeconds)> SignInAsync(string code, CancellationToken cancellation = default)
+        public async Task<(string? ErrorCode, int? ErrorLimit)> SignInAsync(string code, CancellationToken cancellation = default)
         {
             var service = owner.account;
             if (service == null) return ("account-provider-not-configured", null);
@@ -1291,9 +1291,9 @@ public sealed class ResidentServices
                 !JsJson.IsNullProperty(device, "revokedAt"), false, null, false)).ToList();
         }
         public bool RefreshFailed => owner.view is { Status: "signed-in", ErrorCode: not null };
-        /// <summary>(limit, current-count) when the signed-in account's newest read was at capacity;
+        /// <summary>(code, limit) when the signed-in account's newest read was at capacity;
         /// null otherwise.</summary>
-        public (string Limit, int? ActiveLoginDevices)? RefreshLimit
+        public (string Code, int? Limit)? RefreshLimit
             => owner.view is { Status: "signed-in" } signed ? signed.ClaimLimit : null;
         public async Task RefreshAsync()
         {

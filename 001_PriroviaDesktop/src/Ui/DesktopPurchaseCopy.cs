@@ -136,7 +136,7 @@ public static class DesktopPurchaseCopy
 				return CampaignOption(product, campaign);
 			}
 			var offer = product.Billing is "annual" or "monthly-auto" && product.AmountMinor <= int.MaxValue
-				? new AccountPlanOffer(product.Billing, (int)product.AmountMinor, annual: product.Billing == "annual")
+				? new AccountPlanOffer(product.Billing, (int)product.AmountMinor, null, product.Billing == "annual")
 				: null;
 			var unit = product.Billing switch
 			{

@@ -181,7 +181,7 @@ public static partial class ElectronSettingsFiles {
     }
 
     public static string MarkerFile(DiagnosticSwitch which) =>
-        which == DiagnosticSwitch.ConnectionStats ? ConnectionStatsOverlayMarker : ConnectionDiagnosticsMarker;
+        which == DiagnosticSwitch.ConnectionStatsOverlay ? ConnectionStatsOverlayMarker : ConnectionDiagnosticsMarker;
 
     public static Dictionary<string, string> ParseRendererStorage(string? text) {
         var result = new Dictionary<string, string>(StringComparer.Ordinal);

@@ -82,17 +82,6 @@ public static class LegalDocuments
         """;
 }
 
-public enum LegalNavigation { Allow, Block, Retry, Fail }
-
-public interface ILegalReaderView
-{
-    void ShowStatus(string html);
-    void Show();
-    void Navigate(string url);
-    void Stop();
-    IDisposable StartTimer(TimeSpan delay, Action expired);
-}
-
 /// <summary>
 /// Navigation policy for one public document. Status pages are the only
 /// data URIs allowed; document navigation stays pinned to the document's

@@ -156,7 +156,7 @@ public static partial class PlansPages
             string? chip;
             // The annual offer carries the saving ratio in its chip, worded for the recommended
             // case when it is recommended.
-            if (offer.Billing == "annual" && saving is { } basis) { chip = UiL10n.Format(offer.Recommended ? "plan.recommended_saving" : "plan.saving", basis.Ratio); }
+            if (offer.Billing == "annual" && saving is { } basis) { chip = UiL10n.Format(offer.Recommended ? "plan.recommended_saving" : "plan.saving", basis.Percent); }
             else if (!offer.Recommended) { chip = null; }
             else { chip = UiL10n.Text("plan.recommended"); }
             return new PlansOffer(name, offer.Recommended, amount, per, chip, null);
@@ -166,8 +166,8 @@ public static partial class PlansPages
             "", !status.HasValue && built.Count == 0,
             AccountPlans.ComparisonRows, AccountPlans.QualityFootnote, true, purchase, appleC, membership,
             saving is { } savingBasis
-                ? UiL10n.Format("plan.annual_saving_basis", DesktopPurchaseCopy.Yen(savingBasis.Saving),
-                    DesktopPurchaseCopy.Yen(savingBasis.AnnualAmount), DesktopPurchaseCopy.Yen(savingBasis.AnnualMonth))
+                ? UiL10n.Format("plan.annual_saving_basis", DesktopPurchaseCopy.Yen(savingBasis.SavingMinor),
+                    DesktopPurchaseCopy.Yen(savingBasis.AnnualMinor), DesktopPurchaseCopy.Yen(savingBasis.MonthlyTotalMinor))
                 : null);
     }
 

@@ -249,8 +249,8 @@ public static partial class UiPresentation
         // without the shells translating gating text.
         var terminalUnsupported = UiL10n.Text("terminal.unsupported");
         var powerUnsupported = UiL10n.Text("power.unsupported");
-        var items = new List<MenuItemView>
-        {
+        List<MenuItemView> items =
+        [
             new("connect", UiL10n.Text("connection.connect"), online, "", false, "", false),
             new("terminal", UiL10n.Text("terminal.title"), online && terminalAvailable && canControl, "", false, canControl ? "" : terminalUnsupported, false),
             new("port-mapping", UiL10n.Text("port_mapping.title"), online && terminalAvailable && canControl, "", false, "", false),
@@ -259,7 +259,7 @@ public static partial class UiPresentation
             new("shutdown", UiL10n.Text("power.shutdown_menu"), online && canPowerSwitch, "", false, canPowerSwitch ? "" : powerUnsupported, false),
             MenuItemView.Line("line-2"),
             ..(renameAvailable ? [new MenuItemView("rename", UiL10n.Text("device.rename_menu"), true, "", false, "", false)] : Array.Empty<MenuItemView>())
-        };
+        ];
         items.Add(new MenuItemView("copy-name", UiL10n.Text("device.copy_name"), true, "", false, "", false));
         items.Add(new MenuItemView("refresh", UiL10n.Text("devices.refresh_list"), true, "F5", false, "", false));
         items.Add(MenuItemView.Line("line-3"));

@@ -4,7 +4,7 @@ namespace Prirovia.Desktop.Ui.Contracts;
 
 public interface IAccountSecurity
 {
-    Task<AccountSecurityResult> ConnectionRecordsAsync(string before, string hostDeviceId);
+    Task<AccountSecurityResult> ConnectionRecordsAsync(string? before, string? hostDeviceId);
 }
 
 public enum DiagnosticSwitch

@@ -52,10 +52,10 @@ public interface IAccountState
     Task<PhoneLoginStepResult> RequestPhoneCodeAsync(string phone, CancellationToken cancellation = default);
 
     /// <summary>
-    /// DevLoginCode is nullable and may be absent on a successful sign-in, so callers must handle
-    /// null.
+    /// ErrorCode is null on a successful sign-in; ErrorLimit may be absent even on a failure, so
+    /// callers must handle null.
     /// </summary>
-    Task<(string Phone, int? DevLoginCode)> SignInAsync(string code, CancellationToken cancellation = default);
+    Task<(string? ErrorCode, int? ErrorLimit)> SignInAsync(string code, CancellationToken cancellation = default);
 
     Task SignOutAsync();
 
@@ -103,8 +103,8 @@ public interface IDeviceDirectory
     /// </summary>
     Task<DeviceDeleteResult> DeleteAsync(string deviceId);
 
-    /// <summary>Seconds left on the device-refresh cooldown, or null when unthrottled.</summary>
-    (string Scope, int? RetryAfterSeconds)? RefreshLimit => null;
+    /// <summary>The device-limit code and limit when the newest read was at capacity, or null.</summary>
+    (string Code, int? Limit)? RefreshLimit => null;
 
     /// <summary>Device aliases; null by default.</summary>
     Task<IReadOnlyList<DeviceAliasEntry>?> ReadAliasesAsync() => Task.FromResult<IReadOnlyList<DeviceAliasEntry>?>(null);

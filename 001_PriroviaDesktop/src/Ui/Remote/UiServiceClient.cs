@@ -400,7 +400,7 @@ public sealed class UiServiceClient
         public IReadOnlyList<AccountDevice> Devices => UiServiceProtocol.Devices(client.Section("devices"));
         public bool RefreshFailed => JsJson.Bool(client.Section("devicesRefreshFailed")) == true;
 
-        public (string Message, int? Limit)? RefreshLimit
+        public (string Code, int? Limit)? RefreshLimit
             => UiServiceProtocol.RefreshLimit(client.Section("devicesRefreshLimit"));
 
         public event EventHandler? Changed;
@@ -422,7 +422,7 @@ public sealed class UiServiceClient
             // An unknown or missing outcome is treated as the server being unavailable.
             var outcome = Enum.TryParse<DeviceDeleteOutcome>(
                 JsJson.Str(reply["outcome"]), out var parsed)
-                ? parsed : DeviceDeleteOutcome.ServerUnavailable;
+                ? parsed : DeviceDeleteOutcome.Failed;
             return new(outcome, JsJson.Str(reply["errorCode"]),
                 (int?)JsJson.Num(reply["attemptsLeft"]),
                 (int?)JsJson.Num(reply["retryAfterSeconds"]));

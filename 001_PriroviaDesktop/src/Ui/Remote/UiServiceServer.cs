@@ -167,7 +167,7 @@ namespace Prirovia.Desktop.Ui.Remote {
           Feedback.ProductFeedbackDesktopView view = action switch {
             "get" => await services.App.FeedbackAsync(action, "", null),
             "update" or "submit" => Feedback.ProductFeedbackDesktop.ParseDraftRequest(request) is { } draftRequest
-              ? await services.App.FeedbackAsync(action, draftRequest.ScopeId, draftRequest.Draft) : throw SurfaceBrokerProtocol.Invalid(),
+              ? await services.App.FeedbackAsync(action, draftRequest.Scope, draftRequest.Draft) : throw SurfaceBrokerProtocol.Invalid(),
             "new" or "retry" or "leave" or "refresh" => Feedback.ProductFeedbackDesktop.ParseScopeRequest(request) is { } scopeId
               ? await services.App.FeedbackAsync(action, scopeId, null) : throw SurfaceBrokerProtocol.Invalid(), _ => throw SurfaceBrokerProtocol.Invalid()
           }; return new() { ["view"] = view?.ToJson() };
@@ -185,10 +185,10 @@ namespace Prirovia.Desktop.Ui.Remote {
             Session.ControllerMediaPreferences.FromMessage(message)));
         case "ui.feedback-mail": {
           var draft = Feedback.ProductFeedbackDesktop.ParseDraftRequest(message["request"]) ?? throw SurfaceBrokerProtocol.Invalid();
-          return new() { ["result"] = (await services.App.FeedbackMailAsync(draft.ScopeId, draft.Draft)).ToJson() }; }
+          return new() { ["result"] = (await services.App.FeedbackMailAsync(draft.Scope, draft.Draft)).ToJson() }; }
         case "ui.feedback-copy": {
           var copy = Feedback.ProductFeedbackDesktop.ParseCopyRequest(message["request"]) ?? throw SurfaceBrokerProtocol.Invalid();
-          return new() { ["result"] = (await services.App.FeedbackCopyAsync(copy.ScopeId, copy.Draft, copy.DiagnosticsText)).ToJson() }; }
+          return new() { ["result"] = (await services.App.FeedbackCopyAsync(copy.Scope, copy.Target!, copy.Draft)).ToJson() }; }
         case "ui.diagnostics-export": {
           string path = SurfaceBrokerProtocol.RequiredText(message, "path", 1024);
           return new() { ["exported"] = await services.App.ExportDiagnosticsAsync(path) }; }

@@ -200,7 +200,7 @@ public static class ControllerMediaV2
         var fit = fitScreen
             ? MediaPolicy.ControllerScreenBox(display.Width, display.Height)
             : null;
-        var screen = fit is { } fitBox ? ((int Width, int Height)?)(fitBox.Width, fitBox.Height) : null;
+        var screen = fit is { } fitBox ? ((int Width, int Height)?)(fitBox.Item1, fitBox.Item2) : null;
         if (whole is not { } w)
         {
             return screen;

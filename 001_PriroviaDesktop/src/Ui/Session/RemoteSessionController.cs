@@ -476,10 +476,10 @@ public sealed class RemoteSessionController<TFrame> where TFrame : class, IKerne
                 var reply = await broker.RequestAsync(SessionKernelPrivacyScreen.Request(session.Source, value),
                     session.Source, new KernelCommandRequestOptions { TimeoutMs = 5000 });
                 body = reply.Ok == true ? SessionKernelPrivacyScreen.Parse(reply.Result) : null;
-                // A refused reply, a reply that does not parse, and a timeout are reported to the
-                // lane as separate outcomes; any other exception counts as not sent.
-                outcome = reply.Ok != true ? PrivacyScreenLane.Outcome.Refused
-                    : body is null ? PrivacyScreenLane.Outcome.Malformed : PrivacyScreenLane.Outcome.Answered;
+                // A refused reply or one that does not parse is reported to the lane as invalid, a
+                // timeout as no answer; any other exception counts as not sent.
+                outcome = reply.Ok != true ? PrivacyScreenLane.Outcome.Invalid
+                    : body is null ? PrivacyScreenLane.Outcome.Invalid : PrivacyScreenLane.Outcome.Answer;
             }
             catch (KernelCommandException error) when (error.Code == "timeout")
             { outcome = PrivacyScreenLane.Outcome.NoAnswer; }
@@ -682,7 +682,7 @@ public sealed class RemoteSessionController<TFrame> where TFrame : class, IKerne
         try
         {
             var session = attempt.Session;
-            if (session is null || !attempt.Quality.Ready) return;
+            if (session is null) return;
             var record = ControllerSessionQuality.EndReason(reason, session.EndedBy, session.StartupFailure);
             // The report uses the current Profile, which may have been changed during the session.
             var carrier = attempt.Quality.Report(now(), RemoteMediaTier.MediaTier(Profile.Quality), Profile.MaxFps, record);

@@ -36,9 +36,9 @@ public static class AccountDeletion
     public static FormOptions TypedConfirmation => new(
         UiL10n.Text("account.security.confirm_deletion"),
         [UiL10n.Text("account.security.deletion_delay"), UiL10n.Text("account.security.deletion_renewal")],
-        [new("", "", UiL10n.Text("account.security.type_delete"), MaxLength: 6, Required: true)],
+        [new("", "", UiL10n.Text("account.security.type_delete"), MaxLength: 6)],
         UiL10n.Text("account.security.delete_confirm"),
-        values => values.Count == 1 && values[0] == "DELETE", Destructive: true);
+        values => values.Count == 1 && values[0] == "DELETE", Danger: true);
 
     public static async Task RunAsync(UiServices services, IUiHost host)
     {

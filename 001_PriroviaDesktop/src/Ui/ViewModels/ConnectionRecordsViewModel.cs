@@ -127,8 +127,8 @@ public sealed class ConnectionRecordsViewModel(
         MoreFailed = false;
         changed();
         var result = await CallAsync(() => source.ConnectionRecordsAsync(
-            cursor: null,
-            thisHostDeviceId: ThisComputerOnly ? ThisHostDeviceId : null));
+            before: null,
+            hostDeviceId: ThisComputerOnly ? ThisHostDeviceId : null));
         // Drops a result that a newer load superseded or that arrived after the account changed,
         // leaving Loading to the newer call.
         if (token != generation || !Current)
@@ -166,7 +166,7 @@ public sealed class ConnectionRecordsViewModel(
         changed();
         var result = await CallAsync(() => source.ConnectionRecordsAsync(
             cursor,
-            thisHostDeviceId: ThisComputerOnly ? ThisHostDeviceId : null));
+            hostDeviceId: ThisComputerOnly ? ThisHostDeviceId : null));
         // The cursor check also discards the page when another load moved NextCursor meanwhile.
         if (token != generation || !Current || cursor != NextCursor)
             return;

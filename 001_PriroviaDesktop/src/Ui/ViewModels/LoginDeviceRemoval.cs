@@ -97,9 +97,9 @@ public static class LoginDeviceRemoval
         // The dialog closes on a null message; non-null text is shown in place. Leaving after an
         // account change is fine only for self-removal, which expects that change.
         if (!await host.ConfirmAsync(new ConfirmOptions(
-                confirmation.Title,
-                confirmation.Confirmations,
-                confirmation.Ok,
+                confirmation.title,
+                confirmation.details,
+                confirmation.confirmLabel,
                 Danger: true,
                 Busy: LoginDevicesPresentation.Copy.Removing),
                 async _ =>

@@ -178,23 +178,23 @@ public sealed class MainShellViewModel : IDisposable
             var facts = services.ComputerFacts?.Invoke();
             if (facts is not null)
             {
-                rows.Add(new LocalInfoRow(UiL10n.Text("device.info_system"), facts.System, Copyable: false));
-                rows.Add(new LocalInfoRow(UiL10n.Text("device.info_architecture"), facts.Architecture, Copyable: false));
+                rows.Add(new LocalInfoRow(UiL10n.Text("device.info_system"), facts.System, Copy: false));
+                rows.Add(new LocalInfoRow(UiL10n.Text("device.info_architecture"), facts.Architecture, Copy: false));
             }
             var about = services.App.About;
-            rows.Add(new LocalInfoRow(UiL10n.Text("device.info_version"), UiPresentation.PriroviaVersion(about), Copyable: false));
+            rows.Add(new LocalInfoRow(UiL10n.Text("device.info_version"), UiPresentation.PriroviaVersion(about), Copy: false));
             if (SignedIn)
             {
                 var account = Account.Title;
                 // No row at all while the cached account has nobody to name.
                 if (account is { Length: > 0 })
-                    rows.Add(new LocalInfoRow(UiL10n.Text("device.info_account"), account, Copyable: false));
+                    rows.Add(new LocalInfoRow(UiL10n.Text("device.info_account"), account, Copy: false));
             }
             if (UiPresentation.RemoteAfterRestartStatus(services.Account.RemoteAfterRestart, remoteAfterRestartBusy)
                 is (var tone, var text))
-                rows.Add(new LocalInfoRow(UiL10n.Text("connection.after_restart"), text, tone, Copyable: false));
+                rows.Add(new LocalInfoRow(UiL10n.Text("connection.after_restart"), text, tone, Copy: false));
             if (UiPresentation.SupportCode(about.CandidateId) is { } code)
-                rows.Add(new LocalInfoRow(UiL10n.Text("device.info_support_code"), code, Copyable: true));
+                rows.Add(new LocalInfoRow(UiL10n.Text("device.info_support_code"), code, Copy: true));
             return rows;
         }
     }
@@ -367,8 +367,8 @@ public sealed class MainShellViewModel : IDisposable
                         UiPresentation.ComputerName(device.DisplayName),
                         UiPresentation.DevicePlatformLabel(device.Platform),
                         Online: online,
-                        Macos: device.Platform == "macos",
-                        ConnectState: connectState,
+                        Laptop: device.Platform == "macos",
+                        ConnectLabel: connectState,
                         ConnectEnabled: !establishing,
                         Selected: device.DeviceId == selectedDeviceId,
                         Checking: device.DeviceId == checkingDeviceId);
@@ -387,7 +387,7 @@ public sealed class MainShellViewModel : IDisposable
                 // is the sign-in link, or an unavailable label when the account is not configured.
                 return Account.Status switch
                 {
-                    AccountStatus.Loading => (UiL10n.Text("devices.empty_others"), UiL10n.Text("devices.sync_other"), UiL10n.Text("common.reading")),
+                    AccountStatus.Unsettled => (UiL10n.Text("devices.empty_others"), UiL10n.Text("devices.sync_other"), UiL10n.Text("common.reading")),
                     _ => (
                         UiL10n.Text("account.signed_out"),
                         UiL10n.Text("login.sync_hint"),
@@ -486,17 +486,17 @@ public sealed class MainShellViewModel : IDisposable
         if (!SignedIn || DeviceRemoved || AliasOf(deviceId) is not { } entry) return;
         await host.FormAsync(new FormOptions(
             Title: UiL10n.Text("device.rename"),
-            Copy: [],
+            Body: [],
             Fields:
             [
                 new FormField("", entry.DisplayName, entry.HostName, 256),
             ],
-            Primary: UiL10n.Text("common.save"),
-            IsValid: values => DeviceAliasContract.TryNormalize(values[0], out _),
-            Status: values => AliasCounter(values[0]),
+            Confirm: UiL10n.Text("common.save"),
+            Accepts: values => DeviceAliasContract.TryNormalize(values[0], out _),
+            Counter: values => AliasCounter(values[0]),
             Submit: async values =>
             {
-                // Checked again here because the submitted value may differ from the one IsValid
+                // Checked again here because the submitted value may differ from the one Accepts
                 // last saw.
                 if (!DeviceAliasContract.TryNormalize(values[0], out var value))
                     return UiL10n.Text("device.rename_failed");
@@ -601,7 +601,7 @@ public sealed class MainShellViewModel : IDisposable
         }
         // Inside a settings sub-page, Back closes that sub-page first and keeps the settings page
         // open.
-        if (Page == ShellPage.Settings && settings?.Child is { } child && child != SettingsChild.Root)
+        if (Page == ShellPage.Settings && settings?.Child is { } child && child != SettingsChild.None)
         {
             settings.CloseChild();
             Raise();
@@ -876,7 +876,7 @@ public sealed class MainShellViewModel : IDisposable
         if (!offline()) return Task.CompletedTask;
         return LoginDeviceRemoval.RunAsync(
             services, host, device.DisplayName, "desktop",
-            isOffline: offline,
+            eligible: offline,
             remove: () => services.Devices.DeleteAsync(device.DeviceId));
     }
     public async Task PowerAsync(AccountDevice device, bool shutdown)
@@ -887,9 +887,9 @@ public sealed class MainShellViewModel : IDisposable
         var action = shutdown ? "shutdown" : "restart";
         var copy = DevicePowerRun.Copy(action, device.DisplayName);
         var confirm = new ConfirmOptions(
-            copy.Title,
+            copy.dialog,
             [UiL10n.Text("power.unsaved"), shutdown ? UiL10n.Text("power.shutdown_hint") : UiL10n.Text("power.disconnect_hint")],
-            copy.Primary, Danger: true);
+            copy.confirm, Danger: true);
         using var dismiss = new CancellationTokenSource();
         void accountChanged(object? sender, EventArgs e)
         {
@@ -935,7 +935,7 @@ public sealed class MainShellViewModel : IDisposable
                 legacy ??= await services.Launcher.RequestPowerAsync(device.DeviceId, shutdown);
                 var legacyOutcome = legacy.Outcome switch
                 {
-                    PowerOutcome.Done => new DevicePowerOutcome("accepted", copy.Accepted),
+                    PowerOutcome.Done => new DevicePowerOutcome("accepted", copy.success),
                     PowerOutcome.Uncertain => new DevicePowerOutcome("unknown", UiL10n.Text("power.pending")),
                     _ => new DevicePowerOutcome("not-executed", legacy.Message ?? UiL10n.Text("power.not_executed")),
                 };
@@ -1001,7 +1001,7 @@ public sealed class MainShellViewModel : IDisposable
     public async Task DisconnectHostedControlAsync()
     {
         // Acts only when the presentation offers a disconnect for the current hosted control.
-        if (HostedControl is not { } hosted || !UiPresentation.HostedControl(hosted).Disconnect) return;
+        if (HostedControl is not { } hosted || !UiPresentation.HostedControl(hosted).Enabled) return;
         await services.Notifications.DisconnectHostedControlAsync(hosted.Token);
     }
     private void OnToastRequested(object? sender, string text) => host.Toast(text);

@@ -233,7 +233,7 @@ public sealed class PortMappingViewModel : IDisposable
         // The close callback captures the local "created", which is assigned after Create returns;
         // the callback is posted, so it reads the session rather than null when it runs on the UI
         // context.
-        created = sessions.Create(new DataSessionOptions(hostDeviceId, "preview",
+        created = sessions.Create(new DataSessionOptions(hostDeviceId, "preview", false,
             OnClosed: (reason, _) => Post(() => SessionClosed(generation, created!, reason))));
         session = created;
         _ = Begin(generation, created!);
@@ -650,14 +650,14 @@ public sealed class PortMappingViewModel : IDisposable
         var form = await host.FormAsync(new(AddLabel, Array.Empty<string>(),
             new FormField[]
             {
-                new(UiL10n.Text("port_mapping.remote_port"), "", UiL10n.Text("port_mapping.port_example")),
-                new(UiL10n.Text("port_mapping.local_port"), "", UiL10n.Text("port_mapping.same_port")),
+                new(UiL10n.Text("port_mapping.remote_port"), "", UiL10n.Text("port_mapping.port_example"), 5),
+                new(UiL10n.Text("port_mapping.local_port"), "", UiL10n.Text("port_mapping.same_port"), 5),
             },
-            UiL10n.Text("port_mapping.add_confirm"), Validate: value => ParsePort(value[0], false) is not null,
+            UiL10n.Text("port_mapping.add_confirm"), Accepts: value => ParsePort(value[0], false) is not null,
             Note: UiL10n.Format("port_mapping.add_note", HostName)));
         if (form is null || disposed) return;
         var local = ParsePort(form[1], true);
-        // The form's Validate already rejects a bad remote port, so the fallback 0 is then refused
+        // The form's Accepts already rejects a bad remote port, so the fallback 0 is then refused
         // by ValidPort in AddPort.
         AddPort(ParsePort(form[0], false) ?? 0, local == 0 ? null : local);
     }
@@ -688,8 +688,8 @@ public sealed class PortMappingViewModel : IDisposable
     {
         var current = mappings.TryGetValue(port, out var active) ? active.Forwarder.LocalPort : LocalPortFor(port);
         var form = await host.FormAsync(new(UiL10n.Text("port_mapping.change_local"), Array.Empty<string>(),
-            new[] { new FormField(UiL10n.Text("port_mapping.local_port"), current == port ? "" : current.ToString(System.Globalization.CultureInfo.InvariantCulture), UiL10n.Text("port_mapping.same_port")) },
-            UiL10n.Text("common.save"), Validate: value => ParsePort(value[0], true) is not null));
+            new[] { new FormField(UiL10n.Text("port_mapping.local_port"), current == port ? "" : current.ToString(System.Globalization.CultureInfo.InvariantCulture), UiL10n.Text("port_mapping.same_port"), 5) },
+            UiL10n.Text("common.save"), Accepts: value => ParsePort(value[0], true) is not null));
         if (form is null || disposed) return;
         // An empty field, which parses to 0, keeps the remote port as the local port.
         var newPort = ParsePort(form[0], true) is not 0 and { } value ? value : port;

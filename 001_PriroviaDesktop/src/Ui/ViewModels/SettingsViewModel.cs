@@ -186,7 +186,7 @@ public sealed class SettingsViewModel : IDisposable
         CloseFeedback();
         // The referral block exists only on the personal-settings section for a signed-in account;
         // elsewhere it is null.
-        referral = section == SettingsSection.PersonalSettings && Account.SignedIn ? new ReferralViewModel(services.Account, shell.Raise) : null;
+        referral = section == SettingsSection.Account && Account.SignedIn ? new ReferralViewModel(services.Account, shell.Raise) : null;
         // Not awaited; the load raises the shell through the changed callback when it finishes.
         referral?.LoadAsync(); // the account page's on-page referral read
         var startup = services.Settings.ReadStartup();

@@ -7,16 +7,6 @@ using Prirovia.Desktop.Ui.Contracts;
 
 namespace Prirovia.Desktop.Ui.ViewModels;
 
-public sealed record TerminalPanelHost(string DeviceId, string DisplayName);
-
-public interface ITerminalPanelSurface
-{
-    Task<string> ShowAsync();
-    Task HideAsync();
-    FxemTerminalViewport Viewport();
-    void FocusInput();
-}
-
 /// <summary>
 /// View-model for one remote terminal panel. At most one host and one data session are live at a
 /// time; every async callback captures the generation it was started under and drops its work once
