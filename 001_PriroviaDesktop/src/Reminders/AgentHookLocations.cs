@@ -395,7 +395,7 @@ public sealed class ClaudeCodeHookInstaller(
 
     public static JsonObject Handler(string executable)
     {
-        AgentHookExecutable.Validate(executable, allowDevelopmentCommand: false);
+        AgentHookExecutable.Validate(executable, cmd: false);
         return new JsonObject
         {
             ["type"] = "command",

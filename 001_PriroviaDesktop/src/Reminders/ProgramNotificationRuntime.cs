@@ -29,7 +29,7 @@ public sealed class ProgramNotificationSourceException(string code)
 
 public sealed record ProgramNotificationRuntimeStatus(
     string State,
-    ProgramNotificationSourceStatus Source);
+    ProgramNotificationSourceStatus? Source = null);
 
 public sealed record ProgramNotificationRuntimeOptions
 {

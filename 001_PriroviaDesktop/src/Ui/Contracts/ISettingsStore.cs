@@ -46,7 +46,7 @@ public interface ISettingsStore
 
     void WriteWindowState(WindowBounds bounds);
 
-    string ReadRendererValue(string key);
+    string? ReadRendererValue(string key);
 
     void WriteRendererValue(string key, string value);
 

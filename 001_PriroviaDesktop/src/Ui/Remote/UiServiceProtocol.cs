@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System;
 using Prirovia.Desktop.Account;
-using Prirovia.Desktop.Application;
 using Prirovia.Desktop.Processes;
 using Prirovia.Desktop.Protocol;
 using Prirovia.Desktop.Ui.Contracts;

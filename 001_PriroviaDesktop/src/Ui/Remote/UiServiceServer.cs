@@ -248,12 +248,12 @@ namespace Prirovia.Desktop.Ui.Remote {
       if (services.QrLogin is not { } client) return new() { ["failure"] = "unavailable" };
       try {
         switch (type) {
-          case "ui.qr-create": { QrLoginTicket ticket = await client.CreateAsync(); return new() { ["ticket"] = UiServiceProtocol.QrTicket(ticket) }; }
+          case "ui.qr-create": { QrLoginTicket ticket = await client.CreateAsync(CancellationToken.None); return new() { ["ticket"] = UiServiceProtocol.QrTicket(ticket) }; }
           case "ui.qr-poll": {
-            QrLoginPoll poll = await client.PollAsync(UiServiceProtocol.QrTicket(message["ticket"]));
+            QrLoginPoll poll = await client.PollAsync(UiServiceProtocol.QrTicket(message["ticket"]), CancellationToken.None);
             return new() { ["status"] = poll.Status.ToString(), ["expiresAt"] = poll.ExpiresAt?.ToUnixTimeMilliseconds() };
           }
-          case "ui.qr-complete": return new() { ["error"] = await client.CompleteAsync(UiServiceProtocol.QrTicket(message["ticket"])), ["state"] = Snapshot() };
+          case "ui.qr-complete": return new() { ["error"] = await client.CompleteAsync(UiServiceProtocol.QrTicket(message["ticket"]), CancellationToken.None), ["state"] = Snapshot() };
           // Only "ui.qr-cancel" reaches this branch, because Request routes just the four QR types
           // here.
           default: await client.CancelAsync(UiServiceProtocol.QrTicket(message["ticket"])); return new();

@@ -1,4 +1,3 @@
-using Prirovia.Desktop.Ui.Characters;
 using Prirovia.Desktop.Ui.Contracts;
 using Prirovia.Desktop.Ui.QrLogin;
 
