@@ -1166,7 +1166,7 @@ public sealed class ResidentServices
             try
             {
                 var result = await service.RequestPhoneCode(phone);
-                return new(result.Step == "code", result.MaskedPhone, DateTimeOffset.FromUnixTimeMilliseconds((long)result.ResendAt));
+                return new(result.Step == "code", result.MaskedPhone, DateTimeOffset.FromUnixTimeMilliseconds((long)result.ResendAt), null);
             }
             catch (Exception error)
             {

@@ -534,7 +534,7 @@ namespace Prirovia.Desktop.Ui.Remote
                 .Where(p => JsJson.Str(p["displayName"]) is { Length: > 0 } &&
                             (JsJson.Str(p["productId"]) is null
                                 or { Length: > 0 and <= 200 }) &&
-                            JsJson.Str(p["billing"]) is { } b && DesktopPayment.BillingKinds.Contains(b) &&
+                            JsJson.Str(p["billing"]) is { } b && AccountPlans.BillingKinds.Contains(b) &&
                             JsJson.Num(p["amountMinor"]) is { } amount &&
                             JsJson.IsSafeInteger(amount) && amount >= 1 &&
                             p["channels"] is JsonArray)
