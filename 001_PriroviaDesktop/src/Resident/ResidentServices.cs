@@ -298,7 +298,7 @@ public sealed class ResidentServices
     public void RaiseLocalHost() => Account.Raise();
     public ResidentServices(DesktopAccountService? account, AccountSessionLifecycleCoordinator? lifecycle,
         ISettingsStore settings, Func<DesktopKernelSessionService?> sessions, HttpClient http, string? accountBase,
-        AboutIdentity about, Action quit)
+        AboutIdentity about, Action requestQuit)
     {
         this.account = account;
         this.lifecycle = lifecycle;
@@ -311,7 +311,7 @@ public sealed class ResidentServices
         Devices = new DeviceDirectory(this);
         Launcher = new PowerLauncher();
         Notifications = new NotificationCenter();
-        App = new AppServices(this, quit);
+        App = new AppServices(this, requestQuit);
         LoginDevices = new LoginDeviceList(this);
         Plans = new PlanSource(this);
         AgentReminders = new AgentReminderService(this);
