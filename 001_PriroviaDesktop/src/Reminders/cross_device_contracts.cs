@@ -178,6 +178,8 @@ public static partial class ProgramNotificationContract
     public static bool IsProgramId(JsonNode? value) =>
         JsJson.Str(value) is "codex" or "claude-code";
 
+    private static bool Iso(JsonNode? value) => AccountRules.IsIso(value);
+
     public static string Channel(string programId, string revision)
     {
         if (programId is not ("codex" or "claude-code") || !Uuid().IsMatch(revision))
