@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using Prirovia.Desktop.Cloud;
 using Prirovia.Desktop.Protocol;
 
 namespace Prirovia.Desktop.Account;

@@ -32,6 +32,13 @@ public static partial class AccountRules
     public static bool Test(Regex regex, JsonNode? node) => JsJson.Str(node) is { } s && regex.IsMatch(s);
     public static double ParseTime(JsonNode? node) => JsDate.Parse(JsJson.Str(node));
     /// <summary>
+    /// A string that parses to a time and reads back identically in ISO form, as
+    /// new Date(value).toISOString() === value; e.g. 2000-01-01T00:00:00.000Z passes and
+    /// 2000-01-01T00:00:00Z does not.
+    /// </summary>
+    public static bool IsIso(JsonNode? node) =>
+        JsJson.Str(node) is { } s && JsDate.Parse(s) is var time && !double.IsNaN(time) && JsDate.ToIsoString(time) == s;
+    /// <summary>
     /// Null, non-string, empty, longer than maximum, or holding any control character all give
     /// false.
     /// </summary>

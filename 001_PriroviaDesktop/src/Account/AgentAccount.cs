@@ -369,7 +369,7 @@ public sealed class HttpAccountDeviceProvider {
           new Dictionary<string, string> {
             ["Accept"] = "application/json",
             ["Authorization"] = "Bearer " + token
-          }, timeoutMs: timeoutMs).ConfigureAwait(false);
+          }, null, null, timeoutMs).ConfigureAwait(false);
       // The 4 MiB cap is checked twice: first against a declared Content-Length, then against the
       // bytes actually received, so a response that misstates its length is still rejected. Both
       // checks run before any JSON parsing.

@@ -37,6 +37,9 @@ public static partial class CommerceRead
     [GeneratedRegex("^\\d{4}-\\d{2}-\\d{2}T\\d{2}:\\d{2}:\\d{2}\\.\\d{3}Z\\z")]
     private static partial Regex CanonicalTimeText();
 
+    private static bool CanonicalTime(JsonNode? value)
+        => JsJson.Str(value) is { } text && CanonicalTimeText().IsMatch(text) && AccountRules.IsIso(value);
+
     private static CommerceReadContractException Fail(string code, string message) => new(code, message);
 
     /// <summary>

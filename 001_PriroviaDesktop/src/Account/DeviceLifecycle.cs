@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace Prirovia.Desktop.Account;
 
-public sealed class LoginDeviceRequestException:AccountDeviceContractException{public LoginDeviceFailure? Failure{get;}}
+public sealed class LoginDeviceRequestException(LoginDeviceFailure failure,string message):AccountDeviceContractException(failure.Code,message){public LoginDeviceFailure? Failure{get;}=failure;}
 /// <summary>
 /// Removal, AttemptsLeft and RetryAfterSeconds are null when the server does not send them.
 /// </summary>

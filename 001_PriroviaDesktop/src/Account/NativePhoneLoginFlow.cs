@@ -39,31 +39,30 @@ public sealed class NativePhoneLoginFlow
 
     public async Task<NativePhoneLoginView> RequestCode(string input)
     {
-        var number = PhoneLogin.NormalizeCn(input);
-        if (number == null) throw PhoneLogin.Failure("phone-login-invalid");
+        var number = PhoneLogin.NormalizePhone(input);
         var local = generation;
         if (prirovia != null) {
-            // The resend timer is set before the await, so a failed request still starts the
-            // 60-second cooldown. Check after the await drops a reply that arrives after Cancel.
-            try { resendAt = now() + 60; var challenge = await prirovia.RequestCode(number).ConfigureAwait(false); Check(local);
+            // Times are Unix milliseconds. The resend timer is set before the await, so a failed
+            // request still starts the 60-second cooldown. Check after the await drops a reply that
+            // arrives after Cancel.
+            try { resendAt = now() + 60_000; var challenge = await prirovia.SendCode(number).ConfigureAwait(false); Check(local);
                 priroviaRequestId = challenge.RequestId; phone = number;
                 // The server lifetime is clamped to 60..600 seconds, with 600 used when it is
-                // missing or non-positive. For example, ExpiresIn 30 gives 60 and ExpiresIn 900
-                // gives 600.
-                expiresAt = now() + Math.Clamp(challenge.ExpiresIn > 0 ? challenge.ExpiresIn : 600, 60, 600); }
+                // non-positive. For example, a code expiring in 30 s gives 60 s and one expiring in
+                // 900 s gives 600 s.
+                var lifetime = challenge.ExpiresAtMs - now();
+                expiresAt = now() + Math.Clamp(lifetime > 0 ? lifetime : 600_000, 60_000, 600_000); }
             catch (PriroviaLoginException e) when (e.Code is "not_enrolled" or "coming_soon") {
-                // An unenrolled or not-yet-open number resets the flow and also cancels the other
-                // login service before the failure is raised.
-                Cancel(); if (client != null) await client.Cancel().ConfigureAwait(false);
+                // An unenrolled or not-yet-open number resets the flow before the failure is raised.
+                Cancel();
                 var prefix = e.Code == "coming_soon" ? "prirovia-registration-coming-soon" : "prirovia-not-enrolled";
                 throw PhoneLogin.Failure(e.HasCopy ? $"{prefix}:{e.Headline}\n{e.Detail}" : prefix); }
             return View();
         }
-        await client!.RequestCode(number).ConfigureAwait(false);
-        // If the flow was cancelled while the code was being sent, the service-side request is
-        // cancelled too, so no session is left half open.
-        if (local != generation) { await client.Cancel().ConfigureAwait(false); throw PhoneLogin.Failure("phone-login-cancelled"); }
-        phone = number; resendAt = now() + 60; expiresAt = now() + 600;
+        await client!.SendCode(number).ConfigureAwait(false);
+        // If the flow was cancelled while the code was being sent, the sent code is not taken up.
+        if (local != generation) throw PhoneLogin.Failure("phone-login-cancelled");
+        phone = number; resendAt = now() + 60_000; expiresAt = now() + 600_000;
         return View();
     }
 

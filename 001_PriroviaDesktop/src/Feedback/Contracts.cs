@@ -43,5 +43,7 @@ public sealed record ProductFeedbackPrepared(ProductFeedbackSubmission Submissio
 
 public sealed class ProductFeedbackConfigurationException : Exception
 {
+    public ProductFeedbackConfigurationException(string code) : base(code) { Code = code; }
+
     public string Code { get; }
 }

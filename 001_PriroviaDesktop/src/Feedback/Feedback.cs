@@ -54,11 +54,11 @@ public static partial class ProductFeedback
     /// </summary>
     public static bool IsValidRecipient(string value) =>
         value is not null &&
-        FeedbackText.IsValidAddress(value, allowObsoleteQuotedLocalPart: true, maxLength: 254, maxLocalLength: 64, maxDomainLength: 253);
+        FeedbackText.IsValidAddress(value, strict: false, maxLength: 254, localMax: 64, domainMax: 253);
 
     public static bool IsValidReplyEmail(string value) =>
         value is not null &&
-        FeedbackText.IsValidAddress(value, allowObsoleteQuotedLocalPart: false, maxLength: 254, maxLocalLength: 64, maxDomainLength: 253);
+        FeedbackText.IsValidAddress(value, strict: true, maxLength: 254, localMax: 64, domainMax: 253);
 
     /// <summary>
     /// Builds the fixed identity line stored in the configuration; unlike DisplayIdentity it is not

@@ -191,7 +191,7 @@ internal static class FeedbackText
             || (!strict && tld.Length >= 5 && tld[..4].ToLowerInvariant() == "xn--");
     }
 
-    public static string? PublicIdentityText(string? raw, int maxCodePoints, int? rawMaxLength)
+    public static string? PublicIdentityText(string? raw, int maxCodePoints, int? rawMaxLength = null)
     {
         if (raw is null || rawMaxLength is { } maxLength && raw.Length > maxLength)
         {

@@ -321,7 +321,7 @@ public sealed partial class ProductFeedbackDesktop
         var fallback = FallbackDraft(requested!);
         var composed = ProductFeedback.Compose(fallback, options.Configuration);
         if (!composed.Ok)
-            return new ProductFeedbackMailResult("invalid", BodyIncluded: false, ClipboardCopied: false, Errors: composed.Errors);
+            return new ProductFeedbackMailResult("invalid", BodyIncluded: false, Copied: false, Errors: composed.Errors);
 
         var message = composed.Message!;
         var link = ProductFeedback.BuildMailto(message, options.MaxMailtoLength ?? 2000);
@@ -338,7 +338,7 @@ public sealed partial class ProductFeedbackDesktop
             }
             catch (Exception)
             {
-                return new ProductFeedbackMailResult("not-opened", BodyIncluded: false, ClipboardCopied: false, null);
+                return new ProductFeedbackMailResult("not-opened", BodyIncluded: false, Copied: false, null);
             }
         }
 
@@ -514,7 +514,7 @@ public sealed partial class ProductFeedbackDesktop
     }
 
     private static ProductFeedbackClientOutcome UnknownOutcome(string requestId) =>
-        new(requestId, "unknown", true, "product-feedback-network-failed");
+        new(requestId, "unknown", true, "product-feedback-network-failed", null);
 
     private async Task<ProductFeedbackClientOutcome> Call(
         Ticket current,

@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
-using Prirovia.Desktop.State;
 
 namespace Prirovia.Desktop.Release;
 
