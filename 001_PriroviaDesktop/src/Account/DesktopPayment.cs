@@ -184,6 +184,28 @@ public static partial class DesktopPayment
   }
 
   /// <summary>
+  /// What this account may buy here: nothing unless purchase is open, the account is signed in,
+  /// a commerce base is set and the server's eligibility allows a purchase to start. Each
+  /// catalog product of a channel the payment service offers lists that channel; a product sold
+  /// through both channels lists both, in Channels order.
+  /// </summary>
+  public static IReadOnlyList<DesktopPurchaseProduct>? Offered(bool purchaseOpen, bool signedIn, string? baseUrl,
+    IReadOnlyList<string> providers, JsonObject eligibility, JsonObject catalog)
+  {
+    if (!purchaseOpen || !signedIn || string.IsNullOrEmpty(baseUrl)
+        || JsJson.Bool(eligibility["eligibility"]?["canStartPurchase"]) != true) return null;
+    var offered = new List<DesktopPurchaseProduct>();
+    foreach (var channel in Channels.Where(providers.Contains))
+      foreach (var product in Products(catalog, ProductProviderOf(channel)))
+      {
+        var known = offered.FindIndex(p => p with { Channels = null } == product);
+        if (known < 0) offered.Add(product with { Channels = [channel] });
+        else offered[known] = offered[known] with { Channels = [.. offered[known].PayChannels, channel] };
+      }
+    return offered.OrderBy(p => p.Billing == "annual" ? 0 : p.Billing == "monthly-auto" ? 1 : 2).ToList();
+  }
+
+  /// <summary>
   /// Flagship items are dropped by a planId prefix or by a "flagship" dot-separated segment in the
   /// product ID. Single-month items are dropped after classification. The result is sorted annual,
   /// then monthly-auto, then unclassified items last.
