@@ -72,4 +72,16 @@ public class PhoneLoginTests
         Assert.Equal((new string('y', 32), "138****5678"), (result.Tokens.RefreshToken, result.PriroviaMaskedPhone));
         Assert.Equal(new[] { "openid", "phone" }, result.Tokens.Scope);
     }
+
+    [Fact]
+    public async Task StaleQrSignInRevokesTheUnusedToken()
+    {
+        using var server = new AccountLoopback((_, _, _) => (200, "{}"));
+        var view = await Service(server.Url).SignInWithQrTokens(new string('a', 32), new string('r', 32), 3600, "openid",
+            () => throw new OperationCanceledException());
+        Assert.Equal("qr-login-cancelled", view.ErrorCode);
+        for (var i = 0; i < 50 && server.Requests.Count == 0; i++) await Task.Delay(100);
+        Assert.Equal(("/v1/account/qr-login/revoke", "token=" + new string('r', 32) + "&token_type_hint=refresh_token"),
+            (server.Requests[0].Path, server.Requests[0].Body));
+    }
 }
