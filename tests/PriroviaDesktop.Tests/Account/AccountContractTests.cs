@@ -22,21 +22,4 @@ public class AccountContractTests
         var error = await Assert.ThrowsAnyAsync<AccountDeviceContractException>(provider.FetchSnapshot);
         if (code is not null) Assert.Equal(code, error.Code);
     }
-
-    [Theory]
-    [InlineData(200, """{"schemaVersion":3,"plan":{"tier":"pro"},"purchaseOpen":true,"highFpsTrial":false}""", "contract")]
-    [InlineData(200, "too-big", "desktop-account-plan-unavailable")]
-    [InlineData(401, "{}", DesktopAccountPlan.AuthRefusedCode)]
-    [InlineData(401, """{"error":{"code":"account-session-stale"}}""", "account-session-stale")]
-    public async Task PlanAnswerRefusals(int status, string body, string code)
-    {
-        using var server = new AccountLoopback((_, _, _) => (status, body == "too-big" ? new string(' ', DesktopAccountPlan.MaxBytes + 1) : body));
-        var error = await Assert.ThrowsAnyAsync<Exception>(() => DesktopAccountPlan.FetchPlan(server.Url, Token, new HttpClient()));
-        Assert.Equal(code, error switch
-        {
-            AccountPlanContractException => "contract",
-            AccountDeviceContractException contract => contract.Code,
-            _ => error.Message,
-        });
-    }
 }

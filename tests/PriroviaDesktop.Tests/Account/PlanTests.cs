@@ -42,4 +42,21 @@ public class PlanTests
     public void CatalogRefusesInconsistentOffers(string offers) =>
         Assert.Throws<AccountPlanContractException>(() => AccountPlans.ValidateCatalog(
             JsonNode.Parse($$"""{"schemaVersion":3,"currency":"CNY","plans":[{"tier":"pro","offers":[{{offers}}]}]}""")));
+
+    [Theory]
+    [InlineData(200, """{"schemaVersion":3,"plan":{"tier":"pro"},"purchaseOpen":true,"highFpsTrial":false}""", "contract")]
+    [InlineData(200, "too-big", "desktop-account-plan-unavailable")]
+    [InlineData(401, "{}", DesktopAccountPlan.AuthRefusedCode)]
+    [InlineData(401, """{"error":{"code":"account-session-stale"}}""", "account-session-stale")]
+    public async Task PlanAnswerRefusals(int status, string body, string code)
+    {
+        using var server = new AccountLoopback((_, _, _) => (status, body == "too-big" ? new string(' ', DesktopAccountPlan.MaxBytes + 1) : body));
+        var error = await Assert.ThrowsAnyAsync<Exception>(() => DesktopAccountPlan.FetchPlan(server.Url, new string('t', 32), new HttpClient()));
+        Assert.Equal(code, error switch
+        {
+            AccountPlanContractException => "contract",
+            AccountDeviceContractException contract => contract.Code,
+            _ => error.Message,
+        });
+    }
 }
