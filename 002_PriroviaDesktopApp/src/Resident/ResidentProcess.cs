@@ -101,16 +101,16 @@ sealed class ResidentProcess
         ControllerMaintenance.Command maintenance = ControllerMaintenance.Read(args);
         // Exit code 64 marks an unreadable or conflicting command line; at most one of the
         // maintenance, Claude Code and Codex commands may be present.
-        if (maintenance == ControllerMaintenance.Command.ProtocolError) { return 64; }
+        if (maintenance == ControllerMaintenance.Command.Invalid) { return 64; }
         ClaudeCodeHook.Command hook = ClaudeCodeHook.Read(args);
         if (hook != ClaudeCodeHook.Command.None && maintenance != ControllerMaintenance.Command.None) { return 64; }
         // This hook command needs no product state.
-        if (hook == ClaudeCodeHook.Command.Enabled) { return 0; }
+        if (hook == ClaudeCodeHook.Command.Invalid) { return 0; }
         CodexHook.Command codexHook = CodexHook.Read(args, out string codexPayload);
         if (codexHook != CodexHook.Command.None
             && (maintenance != ControllerMaintenance.Command.None || hook != ClaudeCodeHook.Command.None))
         { return 64; }
-        if (codexHook == CodexHook.Command.Ready) { return 0; }
+        if (codexHook == CodexHook.Command.Invalid) { return 0; }
         // The removal argument is honoured only as the sole argument, and it runs before the data
         // root is resolved, so it works even when that root is refused.
         if (args.Length == 1 && args[0] == AgentHooksRemoveArgument)
@@ -126,7 +126,7 @@ sealed class ResidentProcess
         catch (DesktopDataLocation.RefusedException error)
         {
             // Hooks fail silently; only an interactive launch reports the refusal.
-            if (hook == ClaudeCodeHook.Command.Notification) { return 0; }
+            if (hook == ClaudeCodeHook.Command.Hook) { return 0; }
             // Codex hooks still print their empty JSON object on refusal, so the caller always
             // gets a parseable answer.
             if (codexHook != CodexHook.Command.None) { return CodexSilentExit(codexHook); }
@@ -135,7 +135,7 @@ sealed class ResidentProcess
         }
         string channel = InstanceChannel.Name(location.ControllerRoot);
         // File the hook as a hand-off to the already-running controller. Failure is silent and the exit code stays zero.
-        if (hook == ClaudeCodeHook.Command.Notification) { return SendHook(channel, executable); }
+        if (hook == ClaudeCodeHook.Command.Hook) { return SendHook(channel, executable); }
         if (codexHook != CodexHook.Command.None)
         {
             return SendCodexHook(channel, executable, codexHook, codexPayload);
@@ -156,18 +156,18 @@ sealed class ResidentProcess
         }
         // A null server means another resident already owns the channel for this data root.
         InstanceServer instance = InstanceChannel.TryListen(channel, executable);
-        if (maintenance == ControllerMaintenance.Command.Status)
+        if (maintenance == ControllerMaintenance.Command.Quit)
         {
             if (instance != null)
             {
                 instance.Dispose();
-                Console.Out.Write(ControllerMaintenance.StatusLine(occupied: true));
+                Console.Out.Write(ControllerMaintenance.StatusLine(notRunning: true));
                 return 0;
             }
             // Status with a running resident still sends the maintenance hand-off, which may start
             // a quit there, and then reports the channel as occupied-false from this side.
             Send(channel, ControllerMaintenance.Handoff(), executable);
-            Console.Out.Write(ControllerMaintenance.StatusLine(occupied: false));
+            Console.Out.Write(ControllerMaintenance.StatusLine(notRunning: false));
             return 0;
         }
         if (instance == null)
@@ -442,7 +442,7 @@ sealed class ResidentProcess
             location.Release ? UiPresentation.PackagedCandidateId(Path.Combine(Path.GetDirectoryName(executable), "resources")) : null,
             "Windows");
         services = new ResidentServices(account, lifecycle, settingsStore, () => sessions, http, runtime?.Account.AccountBaseUrl, about,
-                                        requestQuit: () => loop.Post(Quit))
+                                        quit: () => loop.Post(Quit))
         {
             Environment = new ResidentEnvironment
             {
@@ -678,10 +678,10 @@ sealed class ResidentProcess
                     view.Phase switch
                     {
                         "preparing" => HostedControlPhase.Preparing,
-                        "connected" => HostedControlPhase.Started,
+                        "connected" => HostedControlPhase.Connected,
                         "stopping" => HostedControlPhase.Stopping,
                         "failed" => HostedControlPhase.Failed,
-                        _ => HostedControlPhase.Absent,
+                        _ => HostedControlPhase.Unavailable,
                     },
                     view.Controlling,
                     view.ConnectedAt is double connectedAt ? DateTimeOffset.FromUnixTimeMilliseconds((long)connectedAt) : null);

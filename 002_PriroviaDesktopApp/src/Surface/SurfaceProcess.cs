@@ -160,7 +160,7 @@ internal static class SurfaceProcess
         settings.ReadRendererValue,
         settings.WriteRendererValue,
         (about.Version, UiPresentation.CandidateBuild(about.CandidateId), "win32"),
-        (settings.ReadDiagnostic(DiagnosticSwitch.Hud).Enabled, settings.ReadDiagnostic(DiagnosticSwitch.SubDetail).Enabled),
+        (settings.ReadDiagnostic(DiagnosticSwitch.ConnectionStatsOverlay).Enabled, settings.ReadDiagnostic(DiagnosticSwitch.ConnectionDiagnostics).Enabled),
         onPlans: () => { if (!exiting) { OpenMain(settings: false); main?.OpenPlans(); } });
       idleTrim.Cancel();
       Track(window);
@@ -190,7 +190,7 @@ internal static class SurfaceProcess
           // This runs for both a new and an existing main window, so a repeated request restores
           // and focuses it rather than opening a second one.
           if (main.WindowState == WindowState.Minimized) main.WindowState = WindowState.Normal; main.Show(); main.Activate();
-          if (settings) main.Model.OpenSettings(SettingsSection.Settings);
+          if (settings) main.Model.OpenSettings(SettingsSection.General);
       }
 
       private void OpenPortMapping(string hostDeviceId, int? port = null)
@@ -238,7 +238,7 @@ internal static class SurfaceProcess
       AccountSnapshot snapshot = client.Account.Account;
       bool signedOut = snapshot.Status == AccountStatus.SignedOut;
       // A status other than SignedOut or Valid leaves the windows open.
-      bool changed = snapshot.Status == AccountStatus.Valid && snapshot.AccountId != portMappingAccount;
+      bool changed = snapshot.Status == AccountStatus.SignedIn && snapshot.AccountId != portMappingAccount;
       if (!signedOut && !changed) return;
       foreach (PortMappingWindow window in portMappings.Values.ToArray()) window.Close();
       }

@@ -10,7 +10,6 @@ using System.Windows.Threading;
 using Prirovia.Desktop.App.Remote;
 using Prirovia.Desktop.Kernel;
 using Prirovia.Desktop.Media;
-using Prirovia.Desktop.Media.Audio;
 using Prirovia.Desktop.Session;
 using Prirovia.Desktop.Ui.Session;
 

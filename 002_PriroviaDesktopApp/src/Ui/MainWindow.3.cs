@@ -70,7 +70,7 @@ public sealed partial class MainWindow:Window,IUiHost,ITerminalPanelSurface{
   return scroll;
  }
  Border PageHead(string title,UIElement trailing=null){
-  var back=UiKit.IconButton(UiKit.Icon("m15 6-6 6 6 6",20,UiKit.B("Text"),1.6),UiL10n.Text("common.back_escape"),model.Back,TitlebarHeight,"Raised","Muted");
+  var back=UiKit.IconButton(UiKit.Icon("m15 6-6 6 6 6",20,"Text",1.6),UiL10n.Text("common.back_escape"),model.Back,TitlebarHeight,"Raised","Muted");
   var label=UiKit.Text(title,16,"Text",1.3);label.Margin=new Thickness(6,0,0,0);
   var row=trailing==null?UiKit.Columns([UiKit.Auto,UiKit.Star],back,label):UiKit.Columns([UiKit.Auto,UiKit.Star,UiKit.Auto],back,label,trailing);
   return new Border{Height=48,Padding=new Thickness(6,0,12,0),BorderBrush=UiKit.B("Border"),BorderThickness=new Thickness(0,0,0,1),Child=row};
@@ -125,7 +125,7 @@ public sealed partial class MainWindow:Window,IUiHost,ITerminalPanelSurface{
   template.Triggers.Add(hover);template.Seal();
   return rowTemplate=template;
  }
- static Brush ToneBrush(UiTone tone)=>tone switch{UiTone.Accent=>UiKit.B("Accent"),UiTone.Warning=>UiKit.B("Warning"),UiTone.Danger=>UiKit.B("Danger"),_=>UiKit.B("Muted")};
+ static Brush ToneBrush(UiTone tone)=>tone switch{UiTone.Ready=>UiKit.B("Accent"),UiTone.Attention=>UiKit.B("Warning"),UiTone.Blocked=>UiKit.B("Danger"),_=>UiKit.B("Muted")};
  UIElement BuildDevicesPage(){
   if(model.Welcome)return BuildWelcomePage();
   var header=UiKit.Text(UiL10n.Text("navigation.devices"),20,"Text",1.3);
@@ -162,7 +162,7 @@ public sealed partial class MainWindow:Window,IUiHost,ITerminalPanelSurface{
   var linkLabel=UiKit.Text("phoneapp.example/download",12,"Accent",1.4);linkLabel.Margin=new Thickness(0,6,0,0);
   var text=new StackPanel{VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(14,0,4,0)};
   text.Children.Add(title);text.Children.Add(body);text.Children.Add(linkLabel);
-  var close=UiKit.IconButton(UiKit.Icon("M18 6L6 18M6 6l12 12",14,UiKit.B("Subtle"),1.8),UiL10n.Text("common.close"),model.DismissPhoneAppCard,28,"Selected","Subtle");
+  var close=UiKit.IconButton(UiKit.Icon("M18 6L6 18M6 6l12 12",14,"Subtle",1.8),UiL10n.Text("common.close"),model.DismissPhoneAppCard,28,"Selected","Subtle");
   AutomationProperties.SetName(close,UiL10n.Text("common.close"));close.VerticalAlignment=VerticalAlignment.Top;close.Margin=new Thickness(0,-4,-4,0);
   var inner=UiKit.Columns([UiKit.Auto,UiKit.Star,UiKit.Auto],tile,text,close);
   var card=UiKit.Card(inner,14,"Surface","BorderStrong",new Thickness(14));card.Margin=new Thickness(0,12,0,8);

@@ -14,21 +14,9 @@ using System.Windows.Shapes;
 using Prirovia.Desktop.App;
 using System.Windows.Threading;
 using Prirovia.Desktop.Ui.Contracts;
-using Prirovia.Desktop.Ui.Browser;
-using Prirovia.Desktop.Ui.Controls;
 using Prirovia.Desktop.Ui.ViewModels;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
-using Prirovia.Desktop.Core.Approval;
-using Prirovia.Desktop.Core.Attachments;
-using Prirovia.Desktop.Core.Client;
-using Prirovia.Desktop.Core.Clipboard;
-using Prirovia.Desktop.Core.Commerce;
-using Prirovia.Desktop.Core.Debug;
-using Prirovia.Desktop.Core.Diagnostics;
-using Prirovia.Desktop.Core.Pairing;
-using Prirovia.Desktop.Core.Protocol;
-using Prirovia.Desktop.Core.Security;
 using Prirovia.Desktop.Session;
 using Prirovia.Desktop.Ui;
 
@@ -96,7 +84,7 @@ namespace Prirovia.Desktop.App.Ui
         }
 
         // A child page's header, optionally with an action at the trailing edge (e.g. refresh).
-        private void ChildHeader(string title, SettingsViewModel settings, UIElement trailing = null)
+        private void ChildHeader(string title, SettingsViewModel settings = null, UIElement trailing = null)
         {
             // The header is stored in childHead rather than added to a body, so it is shown by
             // whatever places that field.
@@ -183,18 +171,18 @@ namespace Prirovia.Desktop.App.Ui
             // Tone maps "ready", "warning" and "danger" to their brushes; any other value,
             // including null, falls back to Muted.
             var updLabel = UiKit.Text(u.StateLabel, 13, u.Tone == "ready" ? "Accent" : u.Tone == "warning" ? "Warning" : u.Tone == "danger" ? "Danger" : "Muted");
-            var updCheck = UiKit.Button(u.Checking ? UiL10n.Text("about.checking") : UiL10n.Text("about.check_updates"), "MiniButton", () => _ = settings.CheckForUpdatesAsync());
+            var updCheck = UiKit.Button(u.Checking ? UiL10n.Text("about.checking") : UiL10n.Text("about.check_updates"), "MiniButton", () => _ = settings.CheckUpdateAsync());
             updCheck.IsEnabled = u.CheckEnabled;
             var updHead = new List<UIElement> { updLabel, updCheck };
             // The action button exists only when ActionLabel is non-null, and it is appended after
             // the check button.
             if (u.ActionLabel is { } action)
             {
-                var act = UiKit.Button(action, "MiniButton", () => _ = settings.PerformUpdateActionAsync());
+                var act = UiKit.Button(action, "MiniButton", () => _ = settings.InstallUpdateAsync());
                 act.IsEnabled = u.ActionEnabled;
                 updHead.Add(act);
             }
-            var exportBtn = UiKit.Button(UiL10n.Text("common.export"), "MiniButton", settings.ExportDiagnostics);
+            var exportBtn = UiKit.Button(UiL10n.Text("common.export"), "MiniButton", () => _ = settings.ExportDiagnosticsAsync());
             // Export is disabled while an export is busy, so a second click cannot start a
             // parallel one.
             exportBtn.IsEnabled = !settings.ExportBusy;
@@ -206,14 +194,14 @@ namespace Prirovia.Desktop.App.Ui
             // the two diagnostic switches, then export.
             body.Children.Add(List(about,
                 Row(UiL10n.Text("about.updates"), u.Copy, updHead.ToArray()),
-                NavRow(UiL10n.Text("legal.privacy"), null, () => Nav(ShellPage.Privacy)),
-                NavRow(UiL10n.Text("legal.terms"), null, () => Nav(ShellPage.Terms)),
-                NavRow(UiL10n.Text("account.delete"), null, () => _ = settings.OpenAccountDeletionAsync()),
-                NavRow(UiL10n.Text("legal.licenses"), null, () => Nav(ShellPage.Licenses)),
+                NavRow(UiL10n.Text("legal.privacy"), null, () => settings.OpenLink("privacy")),
+                NavRow(UiL10n.Text("legal.terms"), null, () => settings.OpenLink("terms")),
+                NavRow(UiL10n.Text("account.delete"), null, () => _ = settings.RunAccountDeletionAsync()),
+                NavRow(UiL10n.Text("legal.licenses"), null, () => settings.OpenChild(SettingsChild.Licenses)),
                 icp,
-                NavRow(UiL10n.Text("feedback.title"), null, () => Nav(ShellPage.Feedback)),
-                Switch(UiL10n.Text("diagnostics.record"), DiagnosticSwitch.Record, settings.ConnectionDiagnostics, "connection-diagnostics"),
-                Switch(UiL10n.Text("diagnostics.show_stats"), DiagnosticSwitch.Stats, settings.StatsOverlay, "stats-overlay"),
+                NavRow(UiL10n.Text("feedback.title"), null, () => settings.OpenChild(SettingsChild.Feedback)),
+                Switch(UiL10n.Text("diagnostics.record"), DiagnosticSwitch.ConnectionDiagnostics, settings.ConnectionDiagnostics, "connection-diagnostics"),
+                Switch(UiL10n.Text("diagnostics.show_stats"), DiagnosticSwitch.ConnectionStatsOverlay, settings.StatsOverlay, "stats-overlay"),
                 exportRow));
             var foot = UiKit.Text(SettingsViewModel.FootNote, 11, "Subtle");
             foot.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;

@@ -437,12 +437,12 @@ public sealed partial class MainWindow : Window, IUiHost, ITerminalPanelSurface
 
     private void SelectSmsTab()
     {
-        model.SelectLoginTab(LoginTab.Sms);
+        model.SelectLoginTab(LoginTab.Code);
     }
 
     private void SelectQrTab()
     {
-        model.SelectLoginTab(LoginTab.QrCode);
+        model.SelectLoginTab(LoginTab.Qr);
     }
 
     private void OpenTerms()

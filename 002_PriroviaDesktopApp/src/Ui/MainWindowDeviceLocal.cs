@@ -20,12 +20,12 @@ public sealed partial class MainWindow
         var tone = ToneBrush(local.Tone);
         var name = UiKit.Text(this.model.LocalHostNamed ? UiL10n.Format("devices.this_named", this.model.LocalHostName) : this.model.LocalHostName, 15, "Text", 1.35);
         var state = new StackPanel { Orientation = Orientation.Horizontal };
-        var dot = UiKit.Dot(7, ((Func<Brush>)(() => { return local.Tone == UiTone.Accent ? UiKit.B("Accent") : local.Tone == UiTone.Warning ? UiKit.B("Warning") : local.Tone == UiTone.Danger ? UiKit.B("Danger") : UiKit.B("Offline"); }))());
+        var dot = UiKit.Dot(7, ((Func<Brush>)(() => { return local.Tone == UiTone.Ready ? UiKit.B("Accent") : local.Tone == UiTone.Attention ? UiKit.B("Warning") : local.Tone == UiTone.Blocked ? UiKit.B("Danger") : UiKit.B("Offline"); }))());
         dot.Margin = new Thickness(0, 0, 6, 0);
         state.Children.Add(dot);
         var stateText = UiKit.Text(local.State, 12, "Text", 1.4);
         // Neutral and offline states use muted text; other tones take the tone colour.
-        stateText.Foreground = local.Tone is UiTone.Neutral or UiTone.Offline ? UiKit.B("Muted") : tone;
+        stateText.Foreground = local.Tone is UiTone.Progress or UiTone.Idle ? UiKit.B("Muted") : tone;
         state.Children.Add(stateText);
         if (this.model.LocalHostPlatform.Length > 0)
         {
@@ -239,7 +239,7 @@ public sealed partial class MainWindow
             var action = UiKit.Button(actionLabel, "MiniPrimaryButton", this.model.OpenLogin);
             // Login is offered only when signed out and an account is configured; otherwise the
             // button shows but is disabled.
-            action.IsEnabled = this.model.Account.Status == AccountStatus.LoggedOut && this.model.Account.Configured;
+            action.IsEnabled = this.model.Account.Status == AccountStatus.SignedOut && this.model.Account.Configured;
             action.HorizontalAlignment = HorizontalAlignment.Center;
             action.Margin = new Thickness(0, 14, 0, 0);
             block.Children.Add(action);
@@ -258,7 +258,7 @@ public sealed partial class MainWindow
         }
         var stateText = UiKit.Text(local.State, 13);
         // Only the accent, warning and danger tones take their colour; all others are muted.
-        stateText.Foreground = local.Tone is UiTone.Accent or UiTone.Warning or UiTone.Danger ? ToneBrush(local.Tone) : UiKit.B("Muted");
+        stateText.Foreground = local.Tone is UiTone.Ready or UiTone.Attention or UiTone.Blocked ? ToneBrush(local.Tone) : UiKit.B("Muted");
         var header = UiKit.Columns([UiKit.Auto, UiKit.Star, UiKit.Auto], UiKit.IconTile("M5 4h14a2 2 0 0 1 2 2v9a2 2 0 0 1-2 2H5a2 2 0 0 1-2-2V6a2 2 0 0 1 2-2z M8 21h8m-4-4v4", Prirovia.Desktop.App.Ui.MainWindow.TitlebarHeight), center, stateText);
         header.Margin = new Thickness(14, 8, 12, 8);
         header.MinHeight = 34;
@@ -269,7 +269,7 @@ public sealed partial class MainWindow
         {
             var (title, detail) = notice.Value;
             var clockTitle = UiKit.Text(title, 14, "Text", 1.4);
-            clockTitle.Foreground = ToneBrush(UiTone.Warning);
+            clockTitle.Foreground = ToneBrush(UiTone.Attention);
             var clockDetail = UiKit.Text(detail, 12, "Muted", 1.4);
             clockDetail.TextWrapping = TextWrapping.Wrap;
             clockDetail.TextTrimming = TextTrimming.None;
@@ -293,7 +293,7 @@ public sealed partial class MainWindow
         {
             stack.Children.Add(WakeRows());
         }
-        return Page(PageHead(UiL10n.Text("device.this_computer")), Scroll(stack, scrollable: true));
+        return Page(PageHead(UiL10n.Text("device.this_computer")), Scroll(stack, settings: true));
     }
 
     private void RefreshWakeReport()

@@ -314,9 +314,9 @@ public sealed class SessionChrome : Window
         foreach (var entry in SessionPresentation.Menu(probe.Captured, probe.Selected, probe.Partial, MenuDisplays?.Invoke()))
         {
             if (entry == null) { menuItems.Children.Add(new Border { Height = 1, Background = SessionTokens.Border, Margin = new Thickness(8, 5, 8, 5) }); continue; }
-            var label = SessionTokens.Text(entry.Value.Label, 14, entry.Value.Action == SessionPresentation.MenuAction.Disconnect ? SessionTokens.Danger : SessionTokens.Ink);
+            var label = SessionTokens.Text(entry.Value.Label, 14, entry.Value.Action == SessionPresentation.MenuAction.End ? SessionTokens.Danger : SessionTokens.Ink);
             var row = new DockPanel();
-            if (entry.Value.Keys is { } keys)
+            if (entry.Value.Value is { } keys)
             {
                 var hint = SessionTokens.Text(keys, 14, SessionTokens.Muted);
                 DockPanel.SetDock(hint, Dock.Right);
@@ -332,7 +332,7 @@ public sealed class SessionChrome : Window
             });
             // The automation name includes the shortcut keys, so screen readers hear the same text
             // shown in the row.
-            AutomationProperties.SetName(button, entry.Value.Keys == null ? entry.Value.Label : entry.Value.Label + " " + entry.Value.Keys);
+            AutomationProperties.SetName(button, entry.Value.Value == null ? entry.Value.Label : entry.Value.Label + " " + entry.Value.Value);
             button.HorizontalContentAlignment = HorizontalAlignment.Stretch;
             menuItems.Children.Add(button);
         }

@@ -13,7 +13,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using Prirovia.Desktop.Terminal;
 using Prirovia.Desktop.Ui;
-using Prirovia.Desktop.Ui.Shell;
 using Prirovia.Desktop.Ui.ViewModels;
 
 namespace Prirovia.Desktop.App.Ui;
@@ -365,7 +364,7 @@ public sealed class TerminalPanelView : Border
 
     private void Render(TerminalPanelChange change)
     {
-        if (change.HasFlag(TerminalPanelChange.Text))
+        if (change.HasFlag(TerminalPanelChange.Head))
         {
             refreshTitle();
             commands.Content = UiL10n.Text("terminal.commands");
@@ -381,8 +380,8 @@ public sealed class TerminalPanelView : Border
 
         // The hint depends on connection state, tabs, language and local address data, so any of
         // these redraws it.
-        if ((change & (TerminalPanelChange.State | TerminalPanelChange.Tabs | TerminalPanelChange.Text |
-                       TerminalPanelChange.Local)) != 0) RenderHint();
+        if ((change & (TerminalPanelChange.State | TerminalPanelChange.Tabs | TerminalPanelChange.Head |
+                       TerminalPanelChange.Hint)) != 0) RenderHint();
         if (change.HasFlag(TerminalPanelChange.State)) RenderState();
         if (change.HasFlag(TerminalPanelChange.Tabs)) RenderTabs();
         if (change.HasFlag(TerminalPanelChange.Menu)) RenderMenu();
