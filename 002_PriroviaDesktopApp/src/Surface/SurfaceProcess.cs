@@ -297,5 +297,56 @@ internal static class SurfaceProcess
         link.Close();
         return 0;
     }
+
+    /// <summary>
+    /// Opens the link on the loop, hands the resident's requests and state changes to the shell,
+    /// and runs the application until the shell exits; the link is closed on the way out.
+    /// </summary>
+    public int RunShell()
+    {
+        loop.Invoke(Run).Wait();
+        client.ShowRequested += OpenMain;
+        client.QuitRequested += Exit;
+        client.ConnectedNoticeChanged += NotifyConnectionsChanged;
+        client.Notifications.HostedControlChanged += NotifyHostedControlChanged;
+        client.Account.Changed += CloseRetiredPortMappings;
+        connectedNotice = new ConnectedNoticePresenter(client, Track);
+        application.Startup += (_, _) => _ = StartAsync();
+        int exit = application.Run();
+        loop.Invoke(CloseLink).Wait(TimeSpan.FromSeconds(2));
+        return exit;
+    }
     };
+
+    /// <summary>
+    /// The surface child's entry: takes the one-time secret from stdin, opens the pipe the resident
+    /// named on the command line and runs the WPF shell over it.
+    /// </summary>
+    public static int Run(SurfaceArguments.Parsed arguments)
+    {
+        byte[] secret;
+        try { secret = Convert.FromBase64String(Console.In.ReadLine() ?? ""); }
+        catch (FormatException) { Log("surface: admission secret unreadable"); return 1; }
+        SurfaceChannel channel;
+        try
+        {
+            channel = SurfacePipe.ConnectAsync(arguments.PipeName, arguments.ParentProcessId, secret, TimeSpan.FromSeconds(30)).GetAwaiter().GetResult();
+        }
+        catch (Exception ex) { Log("surface: resident link unavailable " + ex.Message); return 1; }
+        finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(secret); }
+        var application = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        var ui = new DispatcherSynchronizationContext(application.Dispatcher);
+        SynchronizationContext.SetSynchronizationContext(ui);
+        var loop = new MediaLoop("prirovia-surface");
+        var runner = new SurfaceRunner
+        {
+            application = application, ui = ui, loop = loop, link = new SurfaceLink(channel, loop),
+            idleTrim = new IdleMemoryTrim(SurfaceIdleTrimMs, aggressive: true), portMappings = new(),
+        };
+        Log("surface: link open to resident pid " + arguments.ParentProcessId);
+        return runner.RunShell();
+    }
+
+    /// <summary>Quiet time with no session or port-mapping window before the shell compacts its memory.</summary>
+    private const double SurfaceIdleTrimMs = 30000;
   }
