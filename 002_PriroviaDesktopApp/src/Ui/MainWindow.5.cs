@@ -64,7 +64,7 @@ public sealed partial class MainWindow : Window, IUiHost, ITerminalPanelSurface
                 AutomationProperties.SetName(chip, label);
                 // Each pass declares its own kind, so every handler captures its own value and not
                 // the last one in the loop.
-                chip.Click += (_, _) => model.SetFeedbackKind(kind);
+                chip.Click += (_, _) => feedback.Kind = kind;
                 choices.Children.Add(chip);
             }
             inputs.Children.Add(choices);
@@ -109,10 +109,10 @@ public sealed partial class MainWindow : Window, IUiHost, ITerminalPanelSurface
             // Errors runs once now so the first render shows the current validation state, and
             // again on every FieldsChanged so messages update without rebuilding the form.
             Errors();
-            details.TextChanged += (_, _) => feedback.SetDetails(details.Text);
-            email.TextChanged += (_, _) => feedback.SetReplyEmail(email.Text);
-            details.GotKeyboardFocus += (_, _) => feedback.Focus(FeedbackField.Details);
-            email.GotKeyboardFocus += (_, _) => feedback.Focus(FeedbackField.ReplyEmail);
+            details.TextChanged += (_, _) => feedback.Details = details.Text;
+            email.TextChanged += (_, _) => feedback.ReplyEmail = email.Text;
+            details.GotKeyboardFocus += (_, _) => feedback.FocusedField = FeedbackField.Details;
+            email.GotKeyboardFocus += (_, _) => feedback.FocusedField = FeedbackField.ReplyEmail;
             // A named local function is needed so the same delegate can be removed again on
             // unload; an inline lambda could not be unsubscribed.
             void OnFieldsChanged(object? _, EventArgs e) => Errors();
@@ -144,13 +144,13 @@ public sealed partial class MainWindow : Window, IUiHost, ITerminalPanelSurface
         content.Children.Add(status);
 
         var actions = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
-        var primary = UiKit.Button(state.PrimaryLabel, "MiniPrimaryButton", model.SubmitOrSettle);
+        var primary = UiKit.Button(state.PrimaryLabel, "MiniPrimaryButton", () => _ = feedback.PrimaryAsync());
         primary.MinWidth = 96;
         primary.IsEnabled = state.PrimaryEnabled;
         actions.Children.Add(primary);
         if (state.StartOverVisible)
         {
-            var startOver = UiKit.Button(state.StartOverLabel, "MiniButton", model.StartOverFeedback);
+            var startOver = UiKit.Button(state.StartOverLabel, "MiniButton", () => _ = feedback.StartOverAsync());
             startOver.Margin = new Thickness(8, 0, 0, 0);
             actions.Children.Add(startOver);
         }
@@ -163,9 +163,9 @@ public sealed partial class MainWindow : Window, IUiHost, ITerminalPanelSurface
             var mail = new StackPanel { Margin = new Thickness(0, 12, 0, 0) };
             mail.Children.Add(new Border { Height = 1, Background = UiKit.B("Border"), Margin = new Thickness(0, 0, 0, 12) });
             var mailActions = new WrapPanel();
-            var send = UiKit.Button(UiL10n.Text("feedback.send_email"), "MiniButton", () => model.Feedback.LaunchMail(model.OpenShellUrl));
-            var copyEmail = UiKit.Button(UiL10n.Text("feedback.copy_email"), "MiniTextButton", () => model.CopyToClipboard(model.Feedback.RecipientCopy, UiL10n.Text("feedback.email_copied"), UiL10n.Text("feedback.email_copy_failed")));
-            var copyContent = UiKit.Button(UiL10n.Text("feedback.copy_content"), "MiniTextButton", () => model.CopyToClipboard(model.Feedback.ContentCopy, UiL10n.Text("feedback.content_copied"), UiL10n.Text("feedback.content_copy_failed")));
+            var send = UiKit.Button(UiL10n.Text("feedback.send_email"), "MiniButton", () => _ = feedback.MailAsync());
+            var copyEmail = UiKit.Button(UiL10n.Text("feedback.copy_email"), "MiniTextButton", () => _ = feedback.CopyAsync("recipient"));
+            var copyContent = UiKit.Button(UiL10n.Text("feedback.copy_content"), "MiniTextButton", () => _ = feedback.CopyAsync("content"));
             foreach (var button in new[] { send, copyEmail, copyContent })
             {
                 button.Margin = new Thickness(0, 0, 8, 6);
@@ -302,15 +302,15 @@ public sealed partial class MainWindow : Window, IUiHost, ITerminalPanelSurface
             titleStack.Children.Add(replyText);
             // Up is disabled on the first row and down on the last, so Move is only ever called
             // with a neighbour that exists.
-            var up = QuickReplyAction("↑", () => page.Move(position, -1), position > 0);
+            var up = MiniButton("↑", () => page.Move(position, -1), position > 0);
             up.ToolTip = UiL10n.Text("common.move_up");
-            var down = QuickReplyAction("↓", () => page.Move(position, 1), position < page.Replies.Count - 1);
+            var down = MiniButton("↓", () => page.Move(position, 1), position < page.Replies.Count - 1);
             down.ToolTip = UiL10n.Text("common.move_down");
             var actions = UiKit.Stack(Orientation.Horizontal,
                 up,
                 down,
-                QuickReplyAction(UiL10n.Text("common.edit"), () => page.EditAsync(reply.Id)),
-                QuickReplyAction(UiL10n.Text("common.remove"), () => page.DeleteAsync(reply.Id), page.Replies.Count > 1, true));
+                MiniButton(UiL10n.Text("common.edit"), () => page.EditAsync(reply.Id)),
+                MiniButton(UiL10n.Text("common.remove"), () => page.DeleteAsync(reply.Id), page.Replies.Count > 1, true));
             actions.VerticalAlignment = VerticalAlignment.Center;
             actions.Margin = new Thickness(12, 0, 0, 0);
             var row = UiKit.Card(UiKit.Columns(

@@ -65,9 +65,9 @@ public sealed partial class MainWindow : Window, IUiHost, ITerminalPanelSurface
             }
         });
         var action = InFieldAction("", () => { });
-        // In the code step the in-field action clears the code; before it, it triggers the primary
+        // In the code step the in-field action resends the code; before it, it triggers the primary
         // step. Clicks while busy are ignored here because the button itself is not disabled.
-        action.Click += (_, _) => { if (!login.Busy) { if (codeStep) { login.ClearCode(); } else { login.Primary(); } } };
+        action.Click += (_, _) => { if (!login.Busy) { _ = login.ContinueAsync(resend: codeStep); } };
         form.Children.Add(Field(null, code, action, login.Failed & codeStep, code));
         if (login.Failed && login.Status.Length > 0)
         {
@@ -108,15 +108,15 @@ public sealed partial class MainWindow : Window, IUiHost, ITerminalPanelSurface
         {
             // Before the code step, the checkbox state is passed in so the model can refuse
             // sign-in without accepted terms.
-            if (codeStep) { login.Primary(); } else { login.SubmitCredentialsChecked(agree.IsChecked == true); }
+            if (!codeStep) { login.AgreementChecked = agree.IsChecked == true; } _ = login.ContinueAsync();
         };
         form.Children.Add(primary);
         if (phone is not null)
         {
-            phone.TextChanged += (_, _) => login.SetPhone(phone.Text);
+            phone.TextChanged += (_, _) => login.Phone = phone.Text;
             phone.KeyDown += (_, args) => Submit(args.Key, login);
         }
-        agree.Click += (_, _) => login.SetChecked(agree.IsChecked == true);
+        agree.Click += (_, _) => login.AgreementChecked = agree.IsChecked == true;
         code.TextChanged += (_, _) =>
         {
             // Typed input is filtered in PreviewTextInput, but pasted text is only checked after
@@ -126,11 +126,12 @@ public sealed partial class MainWindow : Window, IUiHost, ITerminalPanelSurface
             // Setting Text re-raises TextChanged, so the cleaned value reaches SetCode on the
             // second pass; returning here avoids reporting the unfiltered text.
             if (code.Text != digits) { code.Text = digits; return; }
-            login.SetCode(digits);
+            login.Code = digits;
         };
         code.KeyDown += (_, args) => Submit(args.Key, login);
         // Renders the status once now, then on each timer tick through loginTick, so the resend
         // countdown is current before the first tick.
+        void RenderLoginStatus() => RenderLoginAction(action, login, codeStep);
         RenderLoginStatus();
         loginTick = RenderLoginStatus;
         Control? target = codeStep ? code : phone;
