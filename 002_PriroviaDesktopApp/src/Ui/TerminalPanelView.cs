@@ -69,6 +69,136 @@ public sealed class TerminalPanelView : Border
     public string Mode { get; private set; } = "collapsed";
     public bool InputFocused => input.IsKeyboardFocused;
 
+    /// <param name="collapse">What the collapse button does: the owner hides the panel.</param>
+    public TerminalPanelView(TerminalPanelViewModel model, Action collapse)
+    {
+        this.model = model;
+        Background = new SolidColorBrush(TerminalScreenView.Background);
+        BorderBrush = UiKit.B("Border");
+        RenderTransform = slide;
+        ClipToBounds = true;
+
+        // Head: state dot, device name, commands, end and collapse.
+        dot = UiKit.Dot(8, UiKit.B("Warning"));
+        dot.Margin = new Thickness(0, 0, 8, 0);
+        var title = UiKit.Text(TerminalPanelViewModel.Title, 13, "Text");
+        title.FontWeight = FontWeights.SemiBold;
+        device = UiKit.Text("", 12, "Muted");
+        device.Margin = new Thickness(8, 0, 8, 0);
+        refreshTitle = () => title.Text = TerminalPanelViewModel.Title;
+        commands = MenuButton(UiL10n.Text("terminal.commands"), 12, "Muted", model.ToggleMenu, null, 28, new Thickness(10, 0, 10, 0));
+        end = MenuButton(UiL10n.Text("terminal.end"), 12, "Danger", () => _ = model.EndAsync(), null, 28, new Thickness(10, 0, 10, 0));
+        close = new Button
+        {
+            Content = UiKit.Icon(UiKit.CollapsePath, 18), Foreground = UiKit.B("Muted"), Background = Brushes.Transparent,
+            Template = FlatTemplate(8), Cursor = Cursors.Hand, Focusable = false
+        };
+        Hover(close, "Hover", "Text", () => true);
+        close.Click += (_, _) => collapse();
+        head = new Border
+        {
+            BorderBrush = UiKit.B("Border"), BorderThickness = new Thickness(0, 0, 0, 1),
+            Child = UiKit.Columns([UiKit.Auto, UiKit.Auto, UiKit.Star, UiKit.Auto, UiKit.Auto, UiKit.Auto], dot, title, device, commands, end, close)
+        };
+
+        // Tabs with the add button after them.
+        tabsPanel = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        add = new Button
+        {
+            Content = "+", Width = 26, Height = 26, FontSize = 15, Background = Brushes.Transparent, Template = FlatTemplate(7),
+            Cursor = Cursors.Hand, Focusable = false
+        };
+        Hover(add, "Hover", "Text", () => add.IsEnabled);
+        add.Click += (_, _) => model.NewTerminal();
+        tabsScroller = new ScrollViewer
+        {
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
+            Content = tabsPanel, Focusable = false
+        };
+        tabsBand = new Border
+        {
+            Padding = new Thickness(8, 5, 8, 5), BorderBrush = UiKit.B("Border"), BorderThickness = new Thickness(0, 0, 0, 1),
+            Child = UiKit.Columns([UiKit.Star, UiKit.Auto], tabsScroller, add)
+        };
+
+        // The screen, with a hidden text box in front of it that takes the keyboard.
+        screen = new TerminalScreenView(() => model.Screen);
+        screenScroller = new ScrollViewer
+        {
+            Content = screen, Padding = new Thickness(10, 8, 10, 8), VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, Focusable = false
+        };
+        screenScroller.SizeChanged += (_, _) => model.ViewportChanged();
+        input = new TextBox
+        {
+            Width = 1, Height = 1, Opacity = 0, BorderThickness = new Thickness(0), AcceptsReturn = false, AcceptsTab = false,
+            HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, IsTabStop = true
+        };
+        AutomationProperties.SetName(input, TerminalPanelViewModel.Title);
+        input.PreviewKeyDown += OnInputKey;
+        input.TextChanged += (_, _) => ScheduleFlush();
+        TextCompositionManager.AddPreviewTextInputStartHandler(input, (_, e) => composing = e.TextComposition.CompositionText.Length > 0);
+        TextCompositionManager.AddPreviewTextInputHandler(input, (_, _) => { composing = false; ScheduleFlush(); });
+        var screenArea = new Grid();
+        screenArea.Children.Add(screenScroller);
+        screenArea.Children.Add(input);
+        screenArea.MouseLeftButtonUp += (_, _) => { if (screen.IsKeyboardFocused && !screen.IsMouseCaptured) return; FocusInput(); };
+        focusRing = new Border { BorderThickness = new Thickness(1), BorderBrush = Brushes.Transparent, Child = screenArea };
+
+        // The local address hint, and the status line with its retry and the screen size.
+        hintOpen = MenuButton("", 12, "Accent", model.OpenLocalUrl, null, 26, new Thickness(8, 0, 8, 0), stretch: true);
+        hintDismiss = MenuButton("×", 14, "Subtle", model.DismissLocalUrl, 26, 26);
+        hint = new Border
+        {
+            Margin = new Thickness(10, 6, 10, 0), Padding = new Thickness(4, 2, 4, 2), CornerRadius = new CornerRadius(8),
+            Background = UiKit.B("Raised"), BorderBrush = UiKit.B("BorderStrong"), BorderThickness = new Thickness(1),
+            Visibility = Visibility.Collapsed, Child = UiKit.Columns([UiKit.Star, UiKit.Auto], hintOpen, hintDismiss)
+        };
+        status = UiKit.Text("", 12, "Subtle");
+        status.MouseLeftButtonUp += (_, _) => { if (model.StatusOpensPlans) model.OpenPlans(); };
+        retry = MenuButton("", 12, "Accent", model.Retry, null, 24, new Thickness(8, 0, 8, 0));
+        size = UiKit.Text("", 11, "Subtle");
+        size.FontFamily = UiKit.F("MonoFont");
+        var foot = UiKit.Columns([UiKit.Star, UiKit.Auto, UiKit.Auto], status, retry, size);
+        foot.Margin = new Thickness(12, 4, 12, 6);
+
+        layout = new Grid();
+        foreach (var height in new[] { GridLength.Auto, GridLength.Auto, GridLength.Auto, new GridLength(1, GridUnitType.Star), GridLength.Auto })
+            layout.RowDefinitions.Add(new RowDefinition { Height = height });
+        Grid.SetRow(tabsBand, 1);
+        Grid.SetRow(hint, 2);
+        Grid.SetRow(focusRing, 3);
+        Grid.SetRow(foot, 4);
+        layout.Children.Add(head);
+        layout.Children.Add(tabsBand);
+        layout.Children.Add(hint);
+        layout.Children.Add(focusRing);
+        layout.Children.Add(foot);
+
+        // The command menu floats over the screen, under the head.
+        menu = new Border
+        {
+            Background = UiKit.B("Raised"), BorderBrush = UiKit.B("BorderStrong"), BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(10), Padding = new Thickness(4), VerticalAlignment = VerticalAlignment.Top,
+            HorizontalAlignment = HorizontalAlignment.Right, Width = 320, Visibility = Visibility.Collapsed
+        };
+        Grid.SetRowSpan(menu, 5);
+        layout.Children.Add(menu);
+        Child = layout;
+
+        IsKeyboardFocusWithinChanged += (_, _) => UpdateFocus();
+        screen.IsKeyboardFocusWithinChanged += (_, _) => UpdateFocus();
+        model.Changed += OnModelChanged;
+        Loaded += (_, _) => { if (Window.GetWindow(this) is { } window) window.PreviewMouseDown += OnWindowMouseDown; };
+        Unloaded += (_, _) =>
+        {
+            if (Window.GetWindow(this) is { } window) window.PreviewMouseDown -= OnWindowMouseDown;
+            model.Changed -= OnModelChanged;
+        };
+        SetMode(Mode);
+        Render(TerminalPanelChange.State | TerminalPanelChange.Tabs | TerminalPanelChange.Menu | TerminalPanelChange.Screen | TerminalPanelChange.Head | TerminalPanelChange.Hint);
+    }
+
     private static ControlTemplate FlatTemplate(double radius)
     {
         var factory = new FrameworkElementFactory(typeof(Border), "Chrome");
