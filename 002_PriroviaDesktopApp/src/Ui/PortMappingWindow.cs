@@ -161,7 +161,8 @@ public sealed class PortMappingWindow : Window, IPortMappingHost
 
     public void OpenExternal(string url)
     {
-        if (!UiPresentation.ExternalUrlAllowed(url)) throw new InvalidOperationException("external-url-refused");
+        // Only the local end of a mapping is opened from here.
+        if (!url.StartsWith("http://localhost:", StringComparison.Ordinal)) throw new InvalidOperationException("external-url-refused");
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
     }
 
