@@ -95,7 +95,7 @@ public sealed class PlansWindow : Window
         Closed += (_, _) =>
         {
             tick.Stop();
-            if (Page.Purchase?.Panel?.Phase is DesktopPurchasePhase.Paid or DesktopPurchasePhase.Unverified or DesktopPurchasePhase.Failed)
+            if (Page.Purchase?.Panel?.Phase is DesktopPurchasePhase.Completed or DesktopPurchasePhase.Expired or DesktopPurchasePhase.Failed)
             {
                 Act(PurchaseAction.Cancel);
             }
@@ -168,7 +168,7 @@ public sealed class PlansWindow : Window
         }
         else
         {
-            Act(PurchaseAction.Create, option.ProductId, option.PayChoices.FirstOrDefault()?.Channel);
+            Act(PurchaseAction.Start, option.ProductId, option.PayChoices.FirstOrDefault()?.Channel);
         }
     }
 
@@ -178,7 +178,7 @@ public sealed class PlansWindow : Window
     {
         choosing = false;
         Render();
-        Act(PurchaseAction.Create, productId, channel);
+        Act(PurchaseAction.Start, productId, channel);
     }
 
     /// <summary>
@@ -193,8 +193,8 @@ public sealed class PlansWindow : Window
         }
 
         // page_pay happens in the user's default browser, which must be allowed to take the foreground.
-        if (action is PurchaseAction.Refresh or PurchaseAction.Retry or PurchaseAction.Reopen ||
-            (action == PurchaseAction.Create && channel == "alipay-page-pay"))
+        if (action is PurchaseAction.Regenerate or PurchaseAction.Retry or PurchaseAction.ReopenPage ||
+            (action == PurchaseAction.Start && channel == "alipay-page-pay"))
         {
             NativeWindow.LetBrowserForeground();
         }
@@ -280,7 +280,7 @@ public sealed class PlansWindow : Window
         Content = root;
         // The countdown runs only in the Waiting phase with a known expiry. Every other phase
         // stops the timer, so it never ticks idly.
-        expiresAt = Page.Purchase?.Panel is { Phase: DesktopPurchasePhase.Waiting, ExpiresAt: { } expiry } ? expiry : null;
+        expiresAt = Page.Purchase?.Panel is { Phase: DesktopPurchasePhase.Showing, ExpiresAt: { } expiry } ? expiry : null;
         countdownPagePay = Page.Purchase?.Panel?.PagePay == true;
         // The text is shown once right away, so the first second is not blank until the first
         // tick.
@@ -958,8 +958,8 @@ public sealed class PlansWindow : Window
 
         // A code or a browser tile shows only while Creating, Waiting or Unverified. Paid shows
         // the tick instead. Other phases show neither.
-        bool showsCode = panel.Phase is DesktopPurchasePhase.Creating or DesktopPurchasePhase.Waiting or DesktopPurchasePhase.Unverified;
-        if (panel.Phase == DesktopPurchasePhase.Paid)
+        bool showsCode = panel.Phase is DesktopPurchasePhase.Creating or DesktopPurchasePhase.Showing or DesktopPurchasePhase.Expired;
+        if (panel.Phase == DesktopPurchasePhase.Completed)
         {
             FrameworkElement done = UiKit.Icon("M21 12a9 9 0 1 1-18 0a9 9 0 1 1 18 0z M8 12.4l2.8 2.8L16.2 9.8", 56, "Accent", 1.8);
             done.HorizontalAlignment = HorizontalAlignment.Center;
@@ -968,7 +968,7 @@ public sealed class PlansWindow : Window
         }
         else if (panel.PagePay && showsCode)
         {
-            FrameworkElement browser = UiKit.Icon(BrowserPath, 34, panel.Phase == DesktopPurchasePhase.Unverified ? "Muted" : "Accent", 1.7);
+            FrameworkElement browser = UiKit.Icon(BrowserPath, 34, panel.Phase == DesktopPurchasePhase.Expired ? "Muted" : "Accent", 1.7);
             browser.HorizontalAlignment = HorizontalAlignment.Center;
             browser.VerticalAlignment = VerticalAlignment.Center;
             Border tile = new()
@@ -1044,7 +1044,7 @@ public sealed class PlansWindow : Window
             body.Children.Add(instruction);
         }
 
-        if (panel.Phase == DesktopPurchasePhase.Waiting && panel.ExpiresAt.HasValue)
+        if (panel.Phase == DesktopPurchasePhase.Showing && panel.ExpiresAt.HasValue)
         {
             countdown = Line("", 12, Weak);
             countdown.TextAlignment = TextAlignment.Center;
@@ -1067,12 +1067,12 @@ public sealed class PlansWindow : Window
             // refreshes, Failed retries, and any other phase cancels.
             PurchaseAction action = panel.Phase switch
             {
-                DesktopPurchasePhase.Waiting => PurchaseAction.Confirm,
-                DesktopPurchasePhase.Unverified => PurchaseAction.Refresh,
+                DesktopPurchasePhase.Showing => PurchaseAction.ConfirmPaid,
+                DesktopPurchasePhase.Expired => PurchaseAction.Regenerate,
                 DesktopPurchasePhase.Failed => PurchaseAction.Retry,
                 _ => PurchaseAction.Cancel,
             };
-            Button primaryButton = UiKit.Button(primary, panel.Phase == DesktopPurchasePhase.Waiting ? "PlanOutlineButton" : "PlanPrimaryButton", () => Act(action));
+            Button primaryButton = UiKit.Button(primary, panel.Phase == DesktopPurchasePhase.Showing ? "PlanOutlineButton" : "PlanPrimaryButton", () => Act(action));
             primaryButton.Height = 46;
             primaryButton.FontSize = 15;
             // The button is disabled while a check is running, so repeated presses can't start
@@ -1086,7 +1086,7 @@ public sealed class PlansWindow : Window
 
         if (panel.Reopen is { } reopen)
         {
-            Button reopenButton = UiKit.Button(reopen, "MiniTextButton", () => Act(PurchaseAction.Reopen), 32, 13, new Thickness(12, 0, 12, 0));
+            Button reopenButton = UiKit.Button(reopen, "MiniTextButton", () => Act(PurchaseAction.ReopenPage), 32, 13, new Thickness(12, 0, 12, 0));
             reopenButton.HorizontalAlignment = HorizontalAlignment.Center;
             reopenButton.Margin = new Thickness(0, 8, 0, 0);
             body.Children.Add(reopenButton);
