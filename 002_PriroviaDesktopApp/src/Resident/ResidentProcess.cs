@@ -442,7 +442,7 @@ sealed class ResidentProcess
             location.Release ? UiPresentation.PackagedCandidateId(Path.Combine(Path.GetDirectoryName(executable), "resources")) : null,
             "Windows");
         services = new ResidentServices(account, lifecycle, settingsStore, () => sessions, http, runtime?.Account.AccountBaseUrl, about,
-                                        quit: () => loop.Post(Quit))
+                                        requestQuit: () => loop.Post(Quit))
         {
             Environment = new ResidentEnvironment
             {

@@ -447,7 +447,7 @@ public sealed class PlansWindow : Window
             right.Children.Add(BuildOffers(page));
         }
 
-        if (page.LegalLinks)
+        if (page.PurchaseOpen)
         {
             right.Children.Add(LegalRow());
         }
