@@ -76,7 +76,7 @@ internal static partial class InstanceChannel
     }
 
     /// <summary>Whether the process runs the given executable; a process that cannot be read is not it.</summary>
-    internal static bool SameExecutable(uint processId, string executable)
+    internal static unsafe bool SameExecutable(uint processId, string executable)
     {
         const uint QueryLimitedInformation = 0x1000;
         var process = OpenProcess(QueryLimitedInformation, false, processId);
@@ -85,8 +85,9 @@ internal static partial class InstanceChannel
         {
             var path = new char[32768];
             var length = (uint)path.Length;
-            return QueryFullProcessImageNameW(process, 0, path, ref length)
-                && string.Equals(new string(path, 0, (int)length), Path.GetFullPath(executable), StringComparison.OrdinalIgnoreCase);
+            fixed (char* buffer = path)
+                return QueryFullProcessImageNameW(process, 0, buffer, ref length)
+                    && string.Equals(new string(path, 0, (int)length), Path.GetFullPath(executable), StringComparison.OrdinalIgnoreCase);
         }
         finally { CloseHandle(process); }
     }
@@ -104,7 +105,7 @@ internal static partial class InstanceChannel
 
     [LibraryImport("kernel32.dll", EntryPoint = "QueryFullProcessImageNameW", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
-    private static partial bool QueryFullProcessImageNameW(nint process, uint flags, [Out] char[] path, ref uint length);
+    private static unsafe partial bool QueryFullProcessImageNameW(nint process, uint flags, char* path, ref uint length);
 
     [LibraryImport("kernel32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
