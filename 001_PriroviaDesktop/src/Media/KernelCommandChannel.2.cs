@@ -492,6 +492,105 @@ public sealed partial class KernelCommandChannel : IKernelCommandRequester
         return left == right;
     }
 
+    /// <summary>
+    /// The command grammar, checked before a command is bound to the session: each type and
+    /// command has its exact key set, and every field that names a source names the requesting
+    /// source.
+    /// </summary>
+    private static bool ValidCommand(JsonObject raw, KernelCommandSource source)
+    {
+        switch (JsJson.Str(raw["type"]))
+        {
+            case "Input":
+                // Input names its source inside the operation body; no text may hold a lone
+                // surrogate, which UTF-8 cannot carry.
+                return Exact(raw, "type", "operation") && raw["operation"] is JsonObject operation
+                    && Exact(operation, "kind", "body") && InputKinds.Contains(JsJson.Str(operation["kind"]) ?? "")
+                    && operation["body"] is JsonObject body && SameSource(body, source)
+                    && body.All(pair => JsJson.Str(pair.Value) is not { } text || !LoneSurrogate(text));
+            case "ServiceCommand":
+                return Exact(raw, "type", "lane", "payload") && raw["payload"] is JsonObject payload
+                    && JsJson.Str(raw["lane"]) switch
+                    {
+                        "composition" => Exact(payload, "sourceId", "compositionId", "revision", "text", "final")
+                            && JsJson.Str(payload["sourceId"]) == source.SourceId
+                            && CompositionId().IsMatch(JsJson.Str(payload["compositionId"]) ?? "")
+                            && Positive(payload["revision"]) && JsJson.Bool(payload["final"]) is not null
+                            && JsJson.Str(payload["text"]) is { } text && !LoneSurrogate(text),
+                        "clipboard" => ClipboardFrame(payload, source),
+                        "power" => RemotePowerContract.ParseRequest(payload) is not null
+                            || RemotePowerContract.ParseAvailabilityRequest(payload) is not null,
+                        _ => false
+                    };
+            case "ViewCommand":
+                var command = JsJson.Str(raw["command"]);
+                return command switch
+                {
+                    "host-timing" or "network-status" or "codec-h264" or "media-state" or "displays" or "sources"
+                        => Exact(raw, "type", "command"),
+                    "capture-cursor" => Exact(raw, "type", "command", "captureCursor") && JsJson.Bool(raw["captureCursor"]) is not null,
+                    "media-feedback" => Exact(raw, "type", "command", "receiver") && MediaPerf.ParseReceiver(raw["receiver"]) is not null,
+                    "media-profile" => Exact(raw, "type", "command", "profile")
+                        && (MediaPolicy.IsProfileV2Shape(raw["profile"]) ? MediaPolicy.ParseProfileV2(raw["profile"]) is not null : Profile(raw["profile"]!)),
+                    "select-display" => Exact(raw, "type", "command", "sourceId") && KernelDisplayContract.IsDisplaySourceId(JsJson.Str(raw["sourceId"])),
+                    "select-source" or "thumbnail" or "focused-input" or "magic-button-focus" or "input-context"
+                        => Exact(raw, "type", "command", "sourceId") && SourceId(raw["sourceId"]!),
+                    "applications" or "wallpaper" => Exact(raw, "type", "command", "sourceId", "sourceEpoch") && SameSource(raw, source),
+                    "frame-application" => Exact(raw, "type", "command", "sourceId", "sourceEpoch", "applicationId")
+                        && SameSource(raw, source) && ApplicationId().IsMatch(JsJson.Str(raw["applicationId"]) ?? ""),
+                    "fit-application" => Exact(raw, "type", "command", "sourceId", "sourceEpoch", "applicationId", "viewWidth", "viewHeight")
+                        && SameSource(raw, source) && ApplicationId().IsMatch(JsJson.Str(raw["applicationId"]) ?? "")
+                        && Positive(raw["viewWidth"]!) && Positive(raw["viewHeight"]!),
+                    "privacy-screen" => Exact(raw, "type", "command", "sourceId", "sourceEpoch", "enabled")
+                        && SameSource(raw, source) && JsJson.Bool(raw["enabled"]) is not null,
+                    "cursor-state" => Exact(raw, "type", "command", "sourceId", "sourceEpoch", "after")
+                        && SameSource(raw, source) && KernelCursorState.ValidId(JsJson.Str(raw["after"])!, true),
+                    _ => false
+                };
+            default:
+                return false;
+        }
+    }
+
+    /// <summary>One frame of a clipboard image transfer: begin, a base64 chunk, or commit.</summary>
+    private static bool ClipboardFrame(JsonObject payload, KernelCommandSource source)
+    {
+        string[] bound = ["type", "schemaVersion", "sourceId", "requestId", "transferId"];
+        if (JsJson.Num(payload["schemaVersion"]) != 1 || JsJson.Str(payload["sourceId"]) != source.SourceId
+            || !Positive(payload["requestId"]!) || !TransferId().IsMatch(JsJson.Str(payload["transferId"]) ?? "")) return false;
+        return JsJson.Str(payload["type"]) switch
+        {
+            "clipboard-image-begin" => Exact(payload, [.. bound, "mimeType", "totalBytes", "totalChunks", "sha256"])
+                && JsJson.Str(payload["mimeType"]) == "image/png" && Positive(payload["totalBytes"]!)
+                && Positive(payload["totalChunks"]!) && Sha256().IsMatch(JsJson.Str(payload["sha256"]) ?? ""),
+            "clipboard-image-chunk" => Exact(payload, [.. bound, "chunkIndex", "dataBase64"])
+                && JsJson.Num(payload["chunkIndex"]) is >= 0 and var index && JsJson.IsSafeInteger(index)
+                && JsJson.Str(payload["dataBase64"]) is { Length: > 0 } data && Base64().IsMatch(data),
+            "clipboard-image-commit" => Exact(payload, bound),
+            _ => false
+        };
+    }
+
+    /// <summary>
+    /// The result of a successful reply, where the grammar fixes it: the codec fallback names
+    /// H264, a cursor capture echoes the request, a selection names a source and its epoch, and a
+    /// cursor state belongs to the requesting source. Other results are read by their callers.
+    /// </summary>
+    private static bool ValidResult(Pending pending, JsonObject result)
+    {
+        var request = pending.Command;
+        if (JsJson.Str(request["type"]) != "ViewCommand") return true;
+        return JsJson.Str(request["command"]) switch
+        {
+            "codec-h264" => Exact(result, "codec") && JsJson.Str(result["codec"]) == "H264",
+            "capture-cursor" => Exact(result, "captureCursor") && StrictEqual(result, "captureCursor", request, "captureCursor"),
+            "select-source" or "select-display" => Exact(result, "sourceId", "sourceEpoch")
+                && SourceId(result["sourceId"]!) && Positive(result["sourceEpoch"]!),
+            "cursor-state" => KernelCursorState.Parse(result, pending.Source, JsJson.Str(request["after"])!) is not null,
+            _ => true
+        };
+    }
+
     private static readonly HashSet<string> InputKinds = new()
     {
         "physical-key", "keyboard-heartbeat", "release-keys", "pointer-move", "pointer-delta",
