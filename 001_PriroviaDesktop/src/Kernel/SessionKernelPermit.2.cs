@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
+using Prirovia.Desktop.Protocol;
 using static Prirovia.Desktop.Protocol.JsJson;
 
 namespace Prirovia.Desktop.Kernel;
