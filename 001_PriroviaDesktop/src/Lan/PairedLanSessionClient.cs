@@ -131,6 +131,12 @@ public sealed partial class PairedLanSessionClient
             JoinPart(payload["remotePort"]),
             JoinPart(payload["expiresAt"])
         ]));
+    /// <summary>
+    /// A session asks for what the pairing granted, leaving out input control when the host
+    /// announces neither pointer nor keyboard input.
+    /// </summary>
+    private static List<string> RequestedCapabilities(DiscoveredLanHost host, PairedDevice paired) =>
+        [.. paired.GrantedCapabilities.Where(capability => capability != "input.control" || host.PointerCapability || host.KeyboardCapability)];
     public async Task<ControllerLanSession> Connect(DiscoveredLanHost host, PairedDevice paired, double? nowMs = null, CancellationToken cancellation = default)
     {
         var connectNow = nowMs ?? now();
@@ -189,7 +195,7 @@ public sealed partial class PairedLanSessionClient
         // session key exists.
         CryptographicOperations.ZeroMemory(sharedSecret);
         var encryptedToken = (JsonObject)grant["encryptedToken"]!;
-        var iv = NodeBase64.Decode(Str(encryptedToken["ivBase64"])), tag = NodeBase64.Decode(Str(encryptedToken["authTagBase64"])), ciphertext = NodeBase64.Decode(Str(encryptedToken["ciphertextBase64"]));
+        byte[] iv = NodeBase64.Decode(Str(encryptedToken["ivBase64"])), tag = NodeBase64.Decode(Str(encryptedToken["authTagBase64"])), ciphertext = NodeBase64.Decode(Str(encryptedToken["ciphertextBase64"]));
         var decrypted = new byte[ciphertext.Length];
         // The tag size is clamped to 12–16 only so the AesGcm constructor cannot throw first. Bad
         // IV or tag lengths then fail on the next line with the same message as a failed

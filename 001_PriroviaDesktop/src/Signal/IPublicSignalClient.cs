@@ -16,4 +16,6 @@ public interface IPublicSignalClient
     Task<JsonObject> RequestTurnCredential(string sessionId, CancellationToken cancellation = default);
 
     Task AbandonSession(string sessionId, CancellationToken cancellation = default);
+
+    Task RefreshOwnHostReleaseVersion(string appVersion, CancellationToken cancellation = default);
 }

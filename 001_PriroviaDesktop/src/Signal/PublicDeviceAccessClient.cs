@@ -289,6 +289,16 @@ public sealed class PublicDeviceAccessClient : IPublicDeviceAccessAuthenticator
 public sealed partial class PublicDeviceAccessRefusedException : ContractException
 {
     private const int MaxBodyBytes = 4096;
+    /// <summary>
+    /// The service's own error code, when it sent a valid one, is kept apart from the status.
+    /// </summary>
+    public PublicDeviceAccessRefusedException(int httpStatus, string? serviceCode)
+        : base(serviceCode ?? $"public-device-access-http-{httpStatus}", "公网设备访问被服务拒绝。")
+    {
+        HttpStatus = httpStatus;
+        ServiceCode = serviceCode;
+    }
+
     public int HttpStatus { get; }
     public string? ServiceCode { get; }
 

@@ -117,17 +117,23 @@ public sealed class HostLanDiscovery
         string? bootstrapError = null, probeError = null;
         // Joins whichever listener errors are present; returns null when neither failed.
         string? Error() { var value = string.Join("; ", new[] { bootstrapError, probeError }.Where(item => !string.IsNullOrEmpty(item))); return value.Length > 0 ? value : null; }
-        LanDiscoveryBootstrapServer? bootstrapServer = new(dependencies.RemoteHostCapabilities, null);
+        // Every answer and broadcast is a fresh announcement signed with the host identity.
+        System.Text.Json.Nodes.JsonObject Announcement()
+        {
+            var pairing = dependencies.LocalPairingStatus();
+            return LanDiscovery.CreateAnnouncement(new LanDiscoveryAnnouncementOptions { Identity = trust.Identity(), Capabilities = dependencies.RemoteHostCapabilities(), PairingPort = pairing.Port, PairingAvailable = pairing.Open, SignPayload = trust.SignLanDiscoveryPayload });
+        }
+        LanDiscoveryBootstrapServer? bootstrapServer = new(Announcement, null);
         // A bootstrap failure is recorded but does not prevent the probe or broadcaster from
         // starting.
         try { await bootstrapServer.Start(dependencies.BootstrapHost, dependencies.BootstrapPort); bootstrap = bootstrapServer; }
         catch (Exception error) { bootstrapError = "signed-http-bootstrap: " + LanDiscovery.Slice(error.Message, 240); }
         // Probe errors raised after startup update the status error through this callback.
-        LanDiscoveryProbeResponder? probeResponder = new(dependencies.RemoteHostCapabilities, message => { probeError = "signed-udp-probe: " + message; SetStatus(current => current with { Error = Error() }); }, dependencies.ProbePort, resolver: null, random: null, bindAddress: dependencies.ProbeBindAddress);
+        LanDiscoveryProbeResponder? probeResponder = new(Announcement, message => { probeError = "signed-udp-probe: " + message; SetStatus(current => current with { Error = Error() }); }, dependencies.ProbePort, bindAddress: dependencies.ProbeBindAddress);
         try { await probeResponder.Start(); probe = probeResponder; }
         catch (Exception error) { probeError = "signed-udp-probe: " + LanDiscovery.Slice(error.Message, 240); }
         // Broadcaster status updates keep their own error, falling back to the listener errors.
-        var created = new LanDiscoveryBroadcaster(dependencies.RemoteHostCapabilities, next => SetStatus(_ => next with { Error = next.Error ?? Error() }), dependencies.BroadcastSocketOpener, dependencies.BroadcastTargets);
+        var created = new LanDiscoveryBroadcaster(Announcement, next => SetStatus(_ => next with { Error = next.Error ?? Error() }), dependencies.BroadcastSocketOpener, dependencies.BroadcastTargets);
         broadcaster = created;
         SetStatus(_ => created.GetStatus() with { Enabled = true, Error = Error() });
         try { await created.Start(); }

@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Prirovia.Desktop.Crypto;
 using Prirovia.Desktop.Protocol;
+using static Prirovia.Desktop.Host.Trust.TrustJs;
 
 namespace Prirovia.Desktop.Host.Lan;
 
