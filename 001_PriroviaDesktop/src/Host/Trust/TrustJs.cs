@@ -185,6 +185,12 @@ internal static partial class TrustJs
     public static bool IsBoundedText(string? text, int maximumLength = 160)
         => text is not null && text.Length > 0 && text.Length <= maximumLength && !ControlPattern().IsMatch(text);
 
+    /// <summary>
+    /// Only a string that is exactly the toISOString form of its own instant passes, so
+    /// "2024-01-01" or an offset time fails.
+    /// </summary>
+    public static bool IsIsoTimestamp(JsonNode? value) => JsDate.FixedTime(JsJson.Str(value)) is not null;
+
     public static bool IsNullableIsoTimestamp(JsonObject obj, string key)
         => obj.TryGetPropertyValue(key, out JsonNode? value) && (value is null || IsIsoTimestamp(value));
 
