@@ -19,7 +19,8 @@ public sealed class ChromiumSafeStorage : IDisposable
     private readonly byte[] key;
     private bool disposed;
 
-    internal ChromiumSafeStorage(byte[] key)
+    /// <summary>Takes ownership of an unwrapped 32-byte key.</summary>
+    public ChromiumSafeStorage(byte[] key)
     {
         this.key = key;
     }

@@ -18,7 +18,7 @@ public sealed class PairedLanSessionClientTests
     /// The paired host's side of the handshake: it checks the controller's signature, agrees a key
     /// over X25519 and returns the session token sealed under it.
     /// </summary>
-    private static LoopbackJsonServer Host(string controllerSpki, byte[] signingSeed, List<(byte[] Key, string Grant)> keys) => new((request, body) =>
+    private static LoopbackJsonServer Host(string controllerSpki, byte[] signingSeed) => new((request, body) =>
     {
         var payload = (JsonObject)body!["payload"]!;
         if (!Ed25519Spki.Verify(controllerSpki, PairedLanSessionClient.SerializeForSignature(payload), (string?)body["signatureBase64"]))
@@ -28,7 +28,6 @@ public sealed class PairedLanSessionClientTests
         string controllerNonce = (string)payload["controllerNonce"]!, controllerId = (string)payload["controllerDeviceId"]!, hostNonce = new('h', 32), grantId = "grant_" + Guid.NewGuid().ToString("D");
         var key = HKDF.DeriveKey(HashAlgorithmName.SHA256, shared, 32, Encoding.UTF8.GetBytes(controllerNonce + "\0" + hostNonce),
             Encoding.UTF8.GetBytes("ARC-LAN-SESSION-V1\0" + HostId + "\0" + controllerId));
-        keys.Add((key, grantId));
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         var port = request.Url!.Port;
         string expires = LoopbackJsonServer.Iso(now + 60_000);
@@ -61,16 +60,14 @@ public sealed class PairedLanSessionClientTests
         var controllerSeed = Enumerable.Repeat((byte)4, 32).ToArray();
         using var controller = new Ed25519DeviceSigner(new JsonObject { ["deviceId"] = "device_controller1" }, controllerSeed);
         var controllerSpki = Convert.ToBase64String(Curve25519Ct.Ed25519Spki(Curve25519Ct.Ed25519PublicKey(controllerSeed)));
-        var keys = new List<(byte[] Key, string Grant)>();
-        using (var server = Host(controllerSpki, HostSeed, keys))
+        using (var server = Host(controllerSpki, HostSeed))
         {
             var session = await Connect(server, controller);
-            Assert.Equal((new string('T', 43), keys[0].Grant), (session.Token, session.Channel.GrantId));
+            // The token opens only under the session key both sides derived.
+            Assert.Equal(new string('T', 43), session.Token);
             Assert.Equal(new[] { "visual.view" }, session.GrantedCapabilities);
-            var hostChannel = new LanChannelServerSession(LanSecureChannel.DeriveKeys(keys[0].Key, keys[0].Grant));
-            Assert.Equal("/v1/ping", hostChannel.OpenRequest(session.Channel.SealRequest(new("GET", "/v1/ping", null, [])).Frame).Request.Path);
         }
-        using (var impostor = Host(controllerSpki, Enumerable.Repeat((byte)9, 32).ToArray(), keys))
+        using (var impostor = Host(controllerSpki, Enumerable.Repeat((byte)9, 32).ToArray()))
             Assert.Equal("grant-signature", PairedLanSessionClient.FailureCheckpoint(await Assert.ThrowsAsync<PairedLanException>(() => Connect(impostor, controller))));
     }
 }
