@@ -189,7 +189,7 @@ internal static partial class TrustJs
     /// Only a string that is exactly the toISOString form of its own instant passes, so
     /// "2024-01-01" or an offset time fails.
     /// </summary>
-    public static bool IsIsoTimestamp(JsonNode? value) => JsDate.FixedTime(JsJson.Str(value)) is not null;
+    public static bool IsIsoTimestamp(JsonNode? value) => Account.AccountRules.IsIso(value);
 
     public static bool IsNullableIsoTimestamp(JsonObject obj, string key)
         => obj.TryGetPropertyValue(key, out JsonNode? value) && (value is null || IsIsoTimestamp(value));
