@@ -298,7 +298,7 @@ public sealed class ResidentServices
     public void RaiseLocalHost() => Account.Raise();
     public ResidentServices(DesktopAccountService? account, AccountSessionLifecycleCoordinator? lifecycle,
         ISettingsStore settings, Func<DesktopKernelSessionService?> sessions, HttpClient http, string? accountBase,
-        AboutIdentity about, Action quit)
+        AboutIdentity about, Action requestQuit)
     {
         this.account = account;
         this.lifecycle = lifecycle;
@@ -311,7 +311,7 @@ public sealed class ResidentServices
         Devices = new DeviceDirectory(this);
         Launcher = new PowerLauncher();
         Notifications = new NotificationCenter();
-        App = new AppServices(this, quit);
+        App = new AppServices(this, requestQuit);
         LoginDevices = new LoginDeviceList(this);
         Plans = new PlanSource(this);
         AgentReminders = new AgentReminderService(this);
@@ -916,7 +916,7 @@ public sealed class ResidentServices
             // because the call itself can end the session.
             return result with { DeviceRemoved = after.DeviceRemoved.Item1, SignedIn = after.Status == "signed-in" };
         }
-        public Task<AccountSecurityResult> ConnectionRecordsAsync(string? before, string hostDeviceId)
+        public Task<AccountSecurityResult> ConnectionRecordsAsync(string? before, string? hostDeviceId)
             => Call("records", service => service.ConnectionRecords(before, hostDeviceId));
     }
     /// <summary>One two-option choice; unavailable when setup is unavailable.</summary>
@@ -1166,7 +1166,7 @@ public sealed class ResidentServices
             try
             {
                 var result = await service.RequestPhoneCode(phone);
-                return new(result.Step == "code", result.MaskedPhone, DateTimeOffset.FromUnixTimeMilliseconds((long)result.ResendAt));
+                return new(result.Step == "code", result.MaskedPhone, DateTimeOffset.FromUnixTimeMilliseconds((long)result.ResendAt), null);
             }
             catch (Exception error)
             {
@@ -1177,7 +1177,7 @@ public sealed class ResidentServices
                     ErrorCode(error), null, PhoneLogin.RetryAfterSeconds(error));
             }
         }
-        public async Task<(string? Code, int? RetryAfterSeconds)> SignInAsync(string code, CancellationToken cancellation = default)
+        public async Task<(string? ErrorCode, int? ErrorLimit)> SignInAsync(string code, CancellationToken cancellation = default)
         {
             var service = owner.account;
             if (service == null) return ("account-provider-not-configured", null);
@@ -1291,9 +1291,9 @@ public sealed class ResidentServices
                 !JsJson.IsNullProperty(device, "revokedAt"), false, null, false)).ToList();
         }
         public bool RefreshFailed => owner.view is { Status: "signed-in", ErrorCode: not null };
-        /// <summary>(limit, current-count) when the signed-in account's newest read was at capacity;
+        /// <summary>(code, limit) when the signed-in account's newest read was at capacity;
         /// null otherwise.</summary>
-        public (string Limit, int? ActiveLoginDevices)? RefreshLimit
+        public (string Code, int? Limit)? RefreshLimit
             => owner.view is { Status: "signed-in" } signed ? signed.ClaimLimit : null;
         public async Task RefreshAsync()
         {
