@@ -1,10 +1,5 @@
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
-using Prirovia.Desktop.Host.Audio;
-using Prirovia.Desktop.Host.Clipboard;
-using Prirovia.Desktop.Host.Devices;
-using Prirovia.Desktop.Host.FileTransfer;
-using Prirovia.Desktop.Host.Sessions;
 using Prirovia.Desktop.Kernel;
 using Prirovia.Desktop.Protocol;
 
