@@ -6,40 +6,41 @@ using Xunit;
 
 namespace Prirovia.Desktop.Tests.Terminal;
 
+internal sealed class FakePty : IRemoteTerminalPty, IDisposable
+{
+    public Action<string> Data = _ => { };
+    public Action<double> Exit = _ => { };
+    public readonly StringBuilder Written = new();
+    public (int Cols, int Rows) Size;
+    public bool Killed;
+    public IDisposable OnData(Action<string> listener) { Data = listener; return this; }
+    public IDisposable OnExit(Action<double> listener) { Exit = listener; return this; }
+    public void Write(string data) => Written.Append(data);
+    public void Resize(int cols, int rows) => Size = (cols, rows);
+    public void Pause() { }
+    public void Resume() { }
+    public Task<bool> Kill() => Task.FromResult(Killed = true);
+    public void Dispose() { }
+}
+
+internal sealed class FakePtyFactory : IRemoteTerminalPtyFactory
+{
+    public readonly List<FakePty> Spawned = [];
+    public Task<string> Probe() => Task.FromResult("ready");
+    public IRemoteTerminalPty Spawn(RemoteTerminalSize size)
+    {
+        var pty = new FakePty { Size = (size.Cols, size.Rows) };
+        Spawned.Add(pty);
+        return pty;
+    }
+}
+
 public class RemoteTerminalServiceTests
 {
-    private sealed class Pty : IRemoteTerminalPty, IDisposable
-    {
-        public Action<string> Data = _ => { };
-        public readonly StringBuilder Written = new();
-        public (int Cols, int Rows) Size;
-        public bool Killed;
-        public IDisposable OnData(Action<string> listener) { Data = listener; return this; }
-        public IDisposable OnExit(Action<double> listener) => this;
-        public void Write(string data) => Written.Append(data);
-        public void Resize(int cols, int rows) => Size = (cols, rows);
-        public void Pause() { }
-        public void Resume() { }
-        public Task<bool> Kill() => Task.FromResult(Killed = true);
-        public void Dispose() { }
-    }
-
-    private sealed class Factory : IRemoteTerminalPtyFactory
-    {
-        public readonly List<Pty> Spawned = [];
-        public Task<string> Probe() => Task.FromResult("ready");
-        public IRemoteTerminalPty Spawn(RemoteTerminalSize size)
-        {
-            var pty = new Pty { Size = (size.Cols, size.Rows) };
-            Spawned.Add(pty);
-            return pty;
-        }
-    }
-
-    private static RemoteTerminalOwner Owner(string session, int? limit = null) =>
+    internal static RemoteTerminalOwner Owner(string session, int? limit = null) =>
         new(session, "account", "device", "fingerprint", "Laptop", limit);
 
-    private static RemoteTerminalService Service(Factory factory) => new(new RemoteTerminalServiceOptions
+    internal static RemoteTerminalService Service(FakePtyFactory factory) => new(new RemoteTerminalServiceOptions
     {
         Factory = factory,
         Authority = new RemoteTerminalAuthority(_ => RemoteTerminalRelationshipStanding.Control, _ => true),
@@ -66,7 +67,7 @@ public class RemoteTerminalServiceTests
     [Fact]
     public async Task TerminalRunsOpenFramesInputResizeAndClose()
     {
-        var factory = new Factory();
+        var factory = new FakePtyFactory();
         var service = Service(factory);
         var owner = Owner("s1:1:n");
         var opened = await Open(service, owner);
@@ -100,7 +101,7 @@ public class RemoteTerminalServiceTests
     [Fact]
     public async Task DetachKeepsTheShellAndAnotherAttachSupersedes()
     {
-        var factory = new Factory();
+        var factory = new FakePtyFactory();
         var service = Service(factory);
         var first = Owner("s1:1:n");
         var second = Owner("s2:1:n");
@@ -122,7 +123,7 @@ public class RemoteTerminalServiceTests
     [Fact]
     public async Task OpeningPastThePlanLimitIsBlocked()
     {
-        var factory = new Factory();
+        var factory = new FakePtyFactory();
         var service = Service(factory);
         var owner = Owner("s1:1:n", 2);
         await Open(service, owner);
@@ -137,7 +138,7 @@ public class RemoteTerminalServiceTests
     [Fact]
     public async Task ControllersWithoutControlAreRefusedAndRetireEndsShells()
     {
-        var factory = new Factory();
+        var factory = new FakePtyFactory();
         var standing = RemoteTerminalRelationshipStanding.Control;
         var service = new RemoteTerminalService(new RemoteTerminalServiceOptions
         {

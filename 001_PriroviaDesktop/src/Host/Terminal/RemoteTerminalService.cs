@@ -78,6 +78,7 @@ public sealed class RemoteTerminalServiceOptions
 public sealed class RemoteTerminalService
 {
     private const int SweepMs = 5_000;
+    private const int HoldMs = 1_000;
     private const int MaxEnded = 64;
 
     private sealed class Session
@@ -103,6 +104,7 @@ public sealed class RemoteTerminalService
         public bool Exited;
         public double? ExitCode;
         public double ExitedAt;
+        public TaskCompletionSource? Changed;
     }
 
     private readonly RemoteTerminalServiceOptions options;
@@ -140,6 +142,7 @@ public sealed class RemoteTerminalService
             throw new InvalidOperationException("terminal-not-authorized");
         }
         if (parsed.Type == "terminal.open") return await Open(parsed, owner, stillAllowed);
+        Task hold;
         lock (gate)
         {
             if (parsed.Type == "terminal.list") return List();
@@ -172,8 +175,20 @@ public sealed class RemoteTerminalService
                     session.SeenAt = Now();
                     if (parsed.Resize is { } size) Resize(session, size);
                     if (!session.Exited && parsed.Input is { Count: > 0 } input) Write(session, input);
-                    return Frame(session, parsed.Ack!);
+                    if (session.Exited || !Unchanged(session, parsed.Ack!)) return Frame(session, parsed.Ack!);
+                    session.Changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
+                    hold = session.Changed.Task;
+                    break;
             }
+        }
+        // The controller syncs again as soon as a frame arrives, so a sync that finds nothing new
+        // waits a while for output before it is answered.
+        await Task.WhenAny(hold, Task.Delay(HoldMs));
+        lock (gate)
+        {
+            var id = parsed.TerminalId!;
+            if (!sessions.TryGetValue(id, out var session)) return Closed(id, ended.GetValueOrDefault(id, "closed"));
+            return session.AttachedTo == owner.SessionKey ? Frame(session, parsed.Ack!) : Closed(id, "superseded");
         }
     }
 
@@ -226,7 +241,13 @@ public sealed class RemoteTerminalService
                 SeenAt = now,
             };
             var session = created;
-            session.Subscriptions.Add(pty.OnData(data => { lock (gate) session.Screen.Write(data); }));
+            session.Subscriptions.Add(pty.OnData(data =>
+            {
+                lock (gate)
+                {
+                    if (session.Screen.Write(data)) session.Changed?.TrySetResult();
+                }
+            }));
             session.Subscriptions.Add(pty.OnExit(code =>
             {
                 lock (gate)
@@ -234,6 +255,7 @@ public sealed class RemoteTerminalService
                     session.Exited = true;
                     session.ExitCode = code;
                     session.ExitedAt = Now();
+                    session.Changed?.TrySetResult();
                 }
             }));
             sessions[session.Id] = session;
@@ -358,6 +380,16 @@ public sealed class RemoteTerminalService
             "delete" => "\u001b[3~",
             _ => "\u001b[2~",
         };
+    }
+
+    /// <summary>
+    /// True when the ack names the last frame sent and the screen and its history have not moved
+    /// since.
+    /// </summary>
+    private static bool Unchanged(Session session, string ack)
+    {
+        var screen = session.Screen;
+        return ack == string.Join('.', session.Attach, screen.Epoch, screen.Revision, screen.HistorySeq, screen.HistoryEpoch % 1000, session.Frames);
     }
 
     /// <summary>
