@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -134,7 +135,7 @@ public class SessionKernelHostClientTests
             IsCurrent = () => true,
             RequestTurnCredential = _ => Task.FromException<JsonObject>(new InvalidOperationException()),
             PrefetchTurnCredential = false,
-            Media = new SessionKernelProcessMedia(),
+            Media = DispatchProxy.Create<ISessionKernelNativeMedia, NoMedia>(),
             ServiceProtocol = new Prirovia.Desktop.Host.HostServiceProtocol(),
             ApplyInput = (_, _) => Task.FromResult(false),
             Access = new Grants(),
@@ -211,6 +212,12 @@ public class SessionKernelHostClientTests
     private static Task On(MediaLoop loop, Func<Task> work) => On(loop, async () => { await work(); return true; });
 
     private static Task<T> On<T>(MediaLoop loop, Func<T> read) => On(loop, () => Task.FromResult(read()));
+
+    /// <summary>No media runs before a session is ready, so every media call is refused.</summary>
+    public class NoMedia : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => throw new NotSupportedException();
+    }
 
     private sealed class Grants : IHostDeviceAccess
     {
