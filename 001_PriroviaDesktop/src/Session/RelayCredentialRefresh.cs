@@ -41,8 +41,16 @@ public static class RelayCredentialRefresh
     /// <summary>Credential is the applied one, set only for Applied.</summary>
     public sealed record Result(RelayCredentialRefreshOutcome Outcome, RelayCredential? Credential);
 
+    /// <summary>A thread-pool timer whose action runs back on the scheduling context, if any.</summary>
     public static readonly Func<Action, long, ITimer> SystemTimer = (action, delayMs) =>
-        new SystemTimerHandle(new Timer(_ => action(), null, Math.Clamp(delayMs, 0, int.MaxValue), Timeout.Infinite));
+    {
+        var context = SynchronizationContext.Current;
+        return new SystemTimerHandle(new Timer(_ =>
+        {
+            if (context is null) action();
+            else context.Post(_ => action(), null);
+        }, null, Math.Clamp(delayMs, 0, int.MaxValue), Timeout.Infinite));
+    };
 
     /// <summary>Epoch milliseconds of an expiry timestamp; NaN when it does not parse.</summary>
     public static double ParseExpiryMs(string? expiresAt) => JsDate.Parse(expiresAt);
