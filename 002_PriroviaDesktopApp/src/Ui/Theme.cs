@@ -21,4 +21,9 @@ public partial class Theme : ResourceDictionary
 	/// </summary>
 	public static Theme Shared => shared ??= new();
 	public Theme() => InitializeComponent();
+	/// <summary>
+	/// Theme.xaml compiles as a plain resource page; its palette, fonts and styles are merged in here.
+	/// </summary>
+	void InitializeComponent() => MergedDictionaries.Add((ResourceDictionary)Application.LoadComponent(
+		new Uri("/Prirovia Remote;component/src/ui/theme.xaml", UriKind.Relative)));
 }
