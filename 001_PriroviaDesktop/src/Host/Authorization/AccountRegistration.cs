@@ -3,7 +3,6 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Prirovia.Desktop.Local.App;
 
 namespace Prirovia.Desktop.Host.Authorization {
     /// <summary>Revoked-account response.</summary>

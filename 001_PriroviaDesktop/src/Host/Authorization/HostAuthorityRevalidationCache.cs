@@ -2,7 +2,7 @@ namespace Prirovia.Desktop.Host.Authorization;
 
 public interface IHostDirectoryViewAccountService
 {
-    (string directoryFingerprint, System.Text.Json.Nodes.JsonObject hostState) View();
+    (string State, System.Text.Json.Nodes.JsonObject View) View();
     Task<string> CurrentAccessToken();
 }
 

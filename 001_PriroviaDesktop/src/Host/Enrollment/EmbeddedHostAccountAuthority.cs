@@ -174,7 +174,7 @@ public sealed class EmbeddedHostAccountAuthority
             output,
             activeRuntime.Handler(),
             options.Now,
-            onControllerLost: () =>
+            onClosed: () =>
             {
                 // A lost callback from a replaced channel must not clear or suspend on behalf of
                 // the newer one.

@@ -1,5 +1,4 @@
 using Prirovia.Desktop.Host.Authorization;
-using Prirovia.Desktop.Kernel.LocalPeer;
 using Prirovia.Desktop.Protocol;
 using System.IO.Pipes;
 using System.Security.Principal;

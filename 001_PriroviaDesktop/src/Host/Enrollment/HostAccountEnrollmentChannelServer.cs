@@ -61,7 +61,7 @@ public sealed class HostAccountEnrollmentChannelServer
         }
         var controller = new CancellationTokenSource();
         inFlight[id] = controller;
-        Kernel.KernelLoop.Forget(RunPerform());
+        Prirovia.Desktop.Kernel.KernelLoop.Forget(RunPerform());
 
         async Task RunPerform()
         {
