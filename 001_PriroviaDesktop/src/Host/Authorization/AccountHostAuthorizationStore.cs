@@ -20,7 +20,7 @@ public sealed record EffectiveAccountController(JsonObject Controller, string So
 /// </summary>
 public sealed class AccountHostAuthorizationStore
 {
-    public const string FileName = "account-host-authorizations-v1.json";
+    private const string FileName = "account-host-authorizations-v1.json";
     private readonly string file;
     private readonly string? hostDeviceId;
     private readonly Func<double> now;
