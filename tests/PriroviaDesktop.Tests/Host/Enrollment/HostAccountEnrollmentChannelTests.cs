@@ -1,0 +1,79 @@
+using System.Text;
+using System.Text.Json.Nodes;
+using Prirovia.Desktop.Host.Authorization;
+using Prirovia.Desktop.Host.Enrollment;
+using Prirovia.Desktop.Media;
+using Prirovia.Desktop.Protocol;
+using Xunit;
+using static Prirovia.Desktop.Tests.Host.HostTestData;
+
+namespace Prirovia.Desktop.Tests.Host.Enrollment;
+
+public sealed class HostAccountEnrollmentChannelTests
+{
+    private static HostAccountEnrollmentChannelClient Connect(MediaLoop loop, HostAccountEnrollmentChannelHandler handler)
+    {
+        var (toHost, hostIn, toController, controllerIn) = Pipes();
+        _ = new HostAccountEnrollmentChannelServer(hostIn, toController, handler, owner: loop);
+        return new HostAccountEnrollmentChannelClient(controllerIn, toHost, owner: loop);
+    }
+
+    [Fact]
+    public async Task ControllerReadsSignsAndActivatesThroughTheHostRuntime()
+    {
+        using var loop = new MediaLoop("enrollment-test");
+        var activated = new List<HostAccountEnrollmentAuthority>();
+        var runtime = new HostAccountEnrollmentRuntime(new HostAccountEnrollmentStore(), new HostAccountEnrollmentRuntimePorts
+        {
+            Identity = () => HostIdentity,
+            Sign = text => Convert.ToBase64String(Curve25519Ct.Ed25519Sign(HostSeed, Encoding.UTF8.GetBytes(text))),
+            Verify = (_, _) => Task.FromResult("active"),
+            ActivateRuntime = (authority, _) => { activated.Add(authority); return Task.CompletedTask; },
+            SuspendRuntime = _ => Task.CompletedTask,
+        });
+        var client = Connect(loop, runtime.Handler());
+
+        var read = await loop.On(client.Read);
+        Assert.Equal(HostDeviceId, JsJson.Str(read.Identity["deviceId"]));
+        Assert.Equal("inactive", read.State.Phase);
+
+        var signature = await loop.On(() => client.SignProof(AccountId, Challenge(AccountId)));
+        var proof = HostAccountEnrollmentContract.SerializeHostProof(Challenge(AccountId), HostIdentity);
+        Assert.True(HostAccountEnrollmentContract.VerifySignature(JsJson.Str(HostIdentity["publicKeySpkiBase64"])!, proof, signature));
+
+        var state = await loop.On(() => client.Activate(AccountId, Receipt(AccountId)));
+        Assert.Equal(new HostAccountEnrollmentLocalState("active", AccountId, null), state);
+        Assert.Equal("hostenroll_" + new string('e', 43), Assert.Single(activated).EnrollmentId);
+
+        // Another account may not take over the active binding.
+        var refused = await Assert.ThrowsAsync<HostAccountEnrollmentChannelException>(
+            () => loop.On(() => client.SignProof("account_other0001", Challenge("account_other0001"))));
+        Assert.Equal("host-account-other-account-active", refused.Code);
+    }
+
+    [Fact]
+    public async Task ChannelRefusesProofsBeyondTheRateAndCallsBeyondFourInFlight()
+    {
+        using var loop = new MediaLoop("enrollment-test");
+        var never = new TaskCompletionSource<HostAccountEnrollmentRead>();
+        var client = Connect(loop, new HostAccountEnrollmentChannelHandler
+        {
+            Read = _ => never.Task,
+            SignProof = (_, _, _) => Task.FromResult(Convert.ToBase64String(new byte[64])),
+            Activate = (_, _, _) => throw new InvalidOperationException(),
+            Suspend = (_, _) => throw new InvalidOperationException(),
+            RetireAccount = (_, _) => throw new InvalidOperationException(),
+        });
+
+        for (var proof = 0; proof < 12; proof++)
+            await loop.On(() => client.SignProof(AccountId, Challenge(AccountId)));
+        var limited = await Assert.ThrowsAsync<HostAccountEnrollmentChannelException>(
+            () => loop.On(() => client.SignProof(AccountId, Challenge(AccountId))));
+        Assert.Equal("host-account-proof-rate-limited", limited.Code);
+
+        var reads = Enumerable.Range(0, 4).Select(_ => loop.On(client.Read)).ToList();
+        var busy = await Assert.ThrowsAsync<HostAccountEnrollmentChannelException>(() => loop.On(client.Read));
+        Assert.Equal("host-account-channel-busy", busy.Code);
+        Assert.All(reads, read => Assert.False(read.IsCompleted));
+    }
+}
