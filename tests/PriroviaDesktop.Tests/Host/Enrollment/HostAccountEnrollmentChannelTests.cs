@@ -5,6 +5,7 @@ using Prirovia.Desktop.Host.Enrollment;
 using Prirovia.Desktop.Media;
 using Prirovia.Desktop.Protocol;
 using Xunit;
+using Prirovia.Desktop.Crypto;
 using static Prirovia.Desktop.Tests.Host.HostTestData;
 
 namespace Prirovia.Desktop.Tests.Host.Enrollment;
