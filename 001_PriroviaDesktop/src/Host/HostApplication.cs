@@ -526,7 +526,7 @@ public sealed class HostApplication
                         store.Identity,
                         request),
                 OnHostBindingInvalidated = _ => ScopeCurrent(epoch, store)
-                    ? port.RemoteBindingInvalidated()
+                    ? port.RuntimeRevoked()
                     : Task.CompletedTask,
             });
         accountAuthorizations = coordinator;

@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using Prirovia.Desktop.Host.Authorization;
 using Prirovia.Desktop.Host.Kernel;
-using Prirovia.Desktop.Host.Network;
 using Prirovia.Desktop.Host.Service;
 using Prirovia.Desktop.Media;
 using Prirovia.Desktop.Protocol;

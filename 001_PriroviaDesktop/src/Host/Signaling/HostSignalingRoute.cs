@@ -375,7 +375,7 @@ public sealed class HostSignalingRoute
                 var assigned = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
                 inner = HostKernelSocket.Create(
                     input, async _ => { await assigned.Task.ConfigureAwait(false); return socket; },
-                    upgradeTimeout, onClose: connection.Close);
+                    upgradeTimeout, onRetired: connection.Close);
                 assigned.SetResult();
             });
         }

@@ -9,6 +9,7 @@ namespace Prirovia.Desktop.Host.Signaling;
 
 public static class PhysicalSignalAddress
 {
+    public const string Host = PhysicalSignalOrigin.Host;
     /// <summary>
     /// Each entry is a base and prefix length; an address in any of them counts as not globally
     /// routable.
@@ -65,13 +66,13 @@ public static class PhysicalSignalAddress
     }
 }
 
-public sealed class PhysicalSignalException(string code) : Exception(code)
+public sealed class PhysicalSignalException(string code, bool unsent = false) : Exception(code)
 {
     public string Code { get; } = code;
     /// <summary>
-    /// Unsent is never set here, so it always reads false.
+    /// True when nothing of the request reached the wire, so it may be sent again another way.
     /// </summary>
-    public bool Unsent { get; }
+    public bool Unsent { get; } = unsent;
 }
 
 public sealed record PhysicalSignalReady(

@@ -5,7 +5,7 @@ public interface IHostServiceNetworkClient
 {
     Task Start();
     Task Stop();
-    (string owner, long generation, string sessionId)? CurrentSession();
+    (string SessionId, long Generation, string ControllerDeviceId)? CurrentSession();
     Task<bool> DesktopChanged();
 }
 

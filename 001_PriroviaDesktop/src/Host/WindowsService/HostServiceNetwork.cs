@@ -128,7 +128,7 @@ public static class HostServiceNetwork
         /// <summary>
         /// The tuple is null when no session is active.
         /// </summary>
-        public (string InstanceId, long Revision, string State)? CurrentSession() =>
+        public (string SessionId, long Generation, string ControllerDeviceId)? CurrentSession() =>
             client.CurrentSession();
 
         public Task<bool> DesktopChanged() => client.DesktopChanged();

@@ -7,7 +7,7 @@ using System.Threading.Channels;
 using Prirovia.Desktop.Account;
 using Prirovia.Desktop.Protocol;
 using Prirovia.Desktop.Signal;
-using static Prirovia.Desktop.Host.WindowsService.HostJs;
+using static Prirovia.Desktop.Host.HostJs;
 
 namespace Prirovia.Desktop.Host.WindowsService;
 
