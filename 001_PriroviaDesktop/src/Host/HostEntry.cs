@@ -78,7 +78,7 @@ public static class HostEntry
         var procedural = DevelopmentLoopbackHandler.Create(new(flavor, hostLocation.Root), null);
         // Proxy, redirects and cookies are off so requests reach only the configured origins;
         // pooled connections are renewed every two minutes.
-        HttpMessageHandler fetchBase = procedural ?? new SocketsHttpHandler
+        HttpMessageHandler fetchBase = (HttpMessageHandler?)procedural ?? new SocketsHttpHandler
         {
             UseProxy = false,
             PooledConnectionLifetime = TimeSpan.FromMinutes(2),

@@ -11,7 +11,7 @@ public sealed class SignalDnsException(string code) : Exception(code) { public s
 public static class SignalDns
 {
     public const int MaxDnsBytes = 4096;
-    public static byte[] EncodeQuery(int id, string host = PhysicalSignalAddress.Host)
+    public static byte[] EncodeQuery(int id, string host = PhysicalSignalOrigin.Host)
     {
         // Header with id big-endian, recursion desired, and one question.
         var query = new List<byte> { (byte)(id >> 8 & 255), (byte)(id & 255), 1, 0, 0, 1, 0, 0, 0, 0, 0, 0 };
@@ -49,7 +49,7 @@ public static class SignalDns
         }
         throw new SignalDnsException("dns-invalid-response");
     }
-    public static (string[] Addresses, long MinimumTtl) ParseAnswer(byte[] message, int id, string host = PhysicalSignalAddress.Host)
+    public static (string[] Addresses, long MinimumTtl) ParseAnswer(byte[] message, int id, string host = PhysicalSignalOrigin.Host)
     {
         if (message.Length < 12 || message.Length > MaxDnsBytes || U16(message, 0) != id) throw new SignalDnsException("dns-invalid-response");
         int flags = U16(message, 2);
@@ -176,7 +176,7 @@ public sealed class PhysicalSignalAddressResolver : IPhysicalSignalAddressResolv
         await Task.Yield();
         try
         {
-            string? address = (await WithTimeout(token => dependencies.SystemLookup(PhysicalSignalAddress.Host, token), SystemTimeoutMs).ConfigureAwait(false)).FirstOrDefault(PhysicalSignalAddress.IsGlobalUnicastIpv4);
+            string? address = (await WithTimeout(token => dependencies.SystemLookup(PhysicalSignalOrigin.Host, token), SystemTimeoutMs).ConfigureAwait(false)).FirstOrDefault(PhysicalSignalAddress.IsGlobalUnicastIpv4);
             if (address is not null) return Store(address, "system", SystemCacheMs);
         }
         catch

@@ -9,7 +9,6 @@ namespace Prirovia.Desktop.Host.Signaling;
 
 public static class PhysicalSignalAddress
 {
-    public const string Host = PhysicalSignalOrigin.Host;
     /// <summary>
     /// Each entry is a base and prefix length; an address in any of them counts as not globally
     /// routable.

@@ -21,7 +21,7 @@ public sealed class PhysicalHttpHead
         var lines = Encoding.Latin1.GetString(head).Split("\r\n");
         var status = lines[0];
         if (!(status.StartsWith("HTTP/1.1 ", StringComparison.Ordinal) || status.StartsWith("HTTP/1.0 ", StringComparison.Ordinal))
-            || status.Length < 12 || !status.AsSpan(9, 3).ContainsOnly("0123456789") || status.Length > 12 && status[12] != ' ')
+            || status.Length < 12 || status.AsSpan(9, 3).ContainsAnyExceptInRange('0', '9') || status.Length > 12 && status[12] != ' ')
             throw new PhysicalSignalException("http-invalid-response", false);
         var headers = new List<(string, string)>();
         foreach (var line in lines.Skip(1))

@@ -11,7 +11,7 @@ namespace Prirovia.Desktop.Host.WindowsService;
 /// <summary>Maps one service state to the view shown to the user.</summary>
 public static class RemoteAfterRestartViews
 {
-    public static readonly RemoteAfterRestartView Hidden = new("hidden");
+    public static readonly RemoteAfterRestartView Hidden = new("hidden", null);
 
     public static RemoteAfterRestartView View(
         string state,
@@ -22,13 +22,13 @@ public static class RemoteAfterRestartViews
         // Unsupported and signed-out take priority even over busy, so nothing shows while there is
         // no scope.
         if (state is "unsupported" or "signed-out") return Hidden;
-        if (busy || state == "loading") return new RemoteAfterRestartView("preparing");
+        if (busy || state == "loading") return new RemoteAfterRestartView("preparing", null);
         switch (state)
         {
             case "enabled":
                 return renewing && attempted
                     ? new RemoteAfterRestartView("expiring", "authorize")
-                    : new RemoteAfterRestartView("ready");
+                    : new RemoteAfterRestartView("ready", null);
             case "recovery-required":
                 return new RemoteAfterRestartView("recovery", "repair");
             case "disabled":
@@ -36,14 +36,14 @@ public static class RemoteAfterRestartViews
                 // before that an automatic enable is still pending.
                 return attempted
                     ? new RemoteAfterRestartView("needs-admin", "authorize")
-                    : new RemoteAfterRestartView("preparing");
+                    : new RemoteAfterRestartView("preparing", null);
             default:
                 // Any other state, such as unavailable, asks for authorization only when a renewal
                 // was already attempted; otherwise it offers a retry.
                 return renewing && attempted
                     ? new RemoteAfterRestartView("needs-admin", "authorize")
                     : renewing
-                        ? new RemoteAfterRestartView("preparing")
+                        ? new RemoteAfterRestartView("preparing", null)
                         : new RemoteAfterRestartView("unavailable", "retry");
         }
     }
