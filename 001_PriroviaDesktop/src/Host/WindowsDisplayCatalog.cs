@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using Prirovia.Desktop.Session;
@@ -11,12 +12,12 @@ namespace Prirovia.Desktop.Host;
 /// </summary>
 public sealed class WindowsDisplayCatalog(Func<string?> sessionKey)
 {
-    public sealed class Choice(string id, nint monitor, (int Left, int Top, int Width, int Height) bounds, string? session, Func<string?> sessionKey)
+    public sealed class Choice(string id, nint monitor, Rectangle bounds, string? session, Func<string?> sessionKey)
     {
         public string Id { get; } = id;
         /// <summary>The monitor handle in lowercase hex, as the kernel's monitor command takes it.</summary>
         public string Handle { get; } = ((ulong)monitor).ToString("x", CultureInfo.InvariantCulture);
-        public (int Left, int Top, int Width, int Height) Bounds { get; } = bounds;
+        public Rectangle Bounds { get; } = bounds;
 
         public bool Current() => session is not null && sessionKey() == session && Read(monitor) is { } now && now.Bounds == Bounds;
     }
@@ -29,9 +30,9 @@ public sealed class WindowsDisplayCatalog(Func<string?> sessionKey)
             ? new Choice(found.Id, found.Monitor, found.Bounds, sessionKey(), sessionKey)
             : null;
 
-    private static List<(string Id, nint Monitor, bool Primary, (int Left, int Top, int Width, int Height) Bounds)> Monitors()
+    private static List<(string Id, nint Monitor, bool Primary, Rectangle Bounds)> Monitors()
     {
-        var found = new List<(nint Monitor, bool Primary, (int Left, int Top, int Width, int Height) Bounds)>();
+        var found = new List<(nint Monitor, bool Primary, Rectangle Bounds)>();
         try
         {
             EnumDisplayMonitors(0, 0, (monitor, _, _, _) =>
@@ -50,7 +51,7 @@ public sealed class WindowsDisplayCatalog(Func<string?> sessionKey)
             entry.Monitor, entry.Primary, entry.Bounds)).ToList();
     }
 
-    private static (bool Primary, (int Left, int Top, int Width, int Height) Bounds)? Read(nint monitor)
+    private static (bool Primary, Rectangle Bounds)? Read(nint monitor)
     {
         var info = new MonitorInfo { Size = Marshal.SizeOf<MonitorInfo>() };
         try
@@ -61,7 +62,7 @@ public sealed class WindowsDisplayCatalog(Func<string?> sessionKey)
         {
             return null;
         }
-        return ((info.Flags & 1) != 0, (info.Left, info.Top, info.Right - info.Left, info.Bottom - info.Top));
+        return ((info.Flags & 1) != 0, Rectangle.FromLTRB(info.Left, info.Top, info.Right, info.Bottom));
     }
 
     private delegate bool MonitorEnum(nint monitor, nint dc, nint rect, nint data);

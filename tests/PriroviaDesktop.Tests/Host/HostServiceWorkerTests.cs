@@ -43,7 +43,7 @@ public class HostServiceWorkerTests
         public async Task<JsonObject?> Next()
         {
             var head = new byte[4];
-            if (await fromWorker.ReadAtLeastAsync(head, 4, false).WaitAsync(TimeSpan.FromSeconds(10)) < 4) return null;
+            if (await fromWorker.ReadAtLeastAsync(head, 4, false).AsTask().WaitAsync(TimeSpan.FromSeconds(10)) < 4) return null;
             var body = new byte[BitConverter.ToUInt32(head)];
             await fromWorker.ReadExactlyAsync(body);
             return (JsonObject)JsJson.Parse(Encoding.UTF8.GetString(body))!;

@@ -156,12 +156,12 @@ public static partial class HostServiceWorker
             if (profile.V2 is { } host)
             {
                 var adaptive = host.Quality == "adaptive"
-                    ? AdaptiveMediaQuality.Start(
+                    ? (AdaptiveMediaLevel?)AdaptiveMediaQuality.Start(
                         profile.AdaptiveMaxHeight,
                         MediaPolicy.ResolveMediaFps(host.MaxFps, profile.PlanMaxFps, false, null, policy).Fps)
                     : null;
                 var request = HostMediaRequest.Resolve(
-                    profile, adaptive, false, null, null, policy, rollback: false);
+                    profile, adaptive, false, null, null, policy);
                 await pipe.Call("media-profile", new JsonObject
                 {
                     ["generation"] = assertGeneration(generation),
