@@ -19,6 +19,7 @@ using Prirovia.Desktop.Kernel;
 using Prirovia.Desktop.Media;
 using Prirovia.Desktop.Protocol;
 using Prirovia.Desktop.Session;
+using Prirovia.Desktop.Signal;
 
 public sealed class HostRuntime : IAsyncDisposable
 {
