@@ -160,7 +160,7 @@ internal static class SurfaceProcess
         settings.ReadRendererValue,
         settings.WriteRendererValue,
         (about.Version, UiPresentation.CandidateBuild(about.CandidateId), "win32"),
-        (settings.ReadDiagnostic(DiagnosticSwitch.Hud).Enabled, settings.ReadDiagnostic(DiagnosticSwitch.SubDetail).Enabled),
+        (settings.ReadDiagnostic(DiagnosticSwitch.ConnectionStatsOverlay).Enabled, settings.ReadDiagnostic(DiagnosticSwitch.ConnectionDiagnostics).Enabled),
         onPlans: () => { if (!exiting) { OpenMain(settings: false); main?.OpenPlans(); } });
       idleTrim.Cancel();
       Track(window);
@@ -190,7 +190,7 @@ internal static class SurfaceProcess
           // This runs for both a new and an existing main window, so a repeated request restores
           // and focuses it rather than opening a second one.
           if (main.WindowState == WindowState.Minimized) main.WindowState = WindowState.Normal; main.Show(); main.Activate();
-          if (settings) main.Model.OpenSettings(SettingsSection.Settings);
+          if (settings) main.Model.OpenSettings(SettingsSection.General);
       }
 
       private void OpenPortMapping(string hostDeviceId, int? port = null)
@@ -238,7 +238,7 @@ internal static class SurfaceProcess
       AccountSnapshot snapshot = client.Account.Account;
       bool signedOut = snapshot.Status == AccountStatus.SignedOut;
       // A status other than SignedOut or Valid leaves the windows open.
-      bool changed = snapshot.Status == AccountStatus.Valid && snapshot.AccountId != portMappingAccount;
+      bool changed = snapshot.Status == AccountStatus.SignedIn && snapshot.AccountId != portMappingAccount;
       if (!signedOut && !changed) return;
       foreach (PortMappingWindow window in portMappings.Values.ToArray()) window.Close();
       }
@@ -297,5 +297,56 @@ internal static class SurfaceProcess
         link.Close();
         return 0;
     }
+
+    /// <summary>
+    /// Opens the link on the loop, hands the resident's requests and state changes to the shell,
+    /// and runs the application until the shell exits; the link is closed on the way out.
+    /// </summary>
+    public int RunShell()
+    {
+        loop.Invoke(Run).Wait();
+        client.ShowRequested += OpenMain;
+        client.QuitRequested += Exit;
+        client.ConnectedNoticeChanged += NotifyConnectionsChanged;
+        client.Notifications.HostedControlChanged += NotifyHostedControlChanged;
+        client.Account.Changed += CloseRetiredPortMappings;
+        connectedNotice = new ConnectedNoticePresenter(client, Track);
+        application.Startup += (_, _) => _ = StartAsync();
+        int exit = application.Run();
+        loop.Invoke(CloseLink).Wait(TimeSpan.FromSeconds(2));
+        return exit;
+    }
     };
+
+    /// <summary>
+    /// The surface child's entry: takes the one-time secret from stdin, opens the pipe the resident
+    /// named on the command line and runs the WPF shell over it.
+    /// </summary>
+    public static int Run(SurfaceArguments.Parsed arguments)
+    {
+        byte[] secret;
+        try { secret = Convert.FromBase64String(Console.In.ReadLine() ?? ""); }
+        catch (FormatException) { Log("surface: admission secret unreadable"); return 1; }
+        SurfaceChannel channel;
+        try
+        {
+            channel = SurfacePipe.ConnectAsync(arguments.PipeName, arguments.ParentProcessId, secret, TimeSpan.FromSeconds(30)).GetAwaiter().GetResult();
+        }
+        catch (Exception ex) { Log("surface: resident link unavailable " + ex.Message); return 1; }
+        finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(secret); }
+        var application = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        var ui = new DispatcherSynchronizationContext(application.Dispatcher);
+        SynchronizationContext.SetSynchronizationContext(ui);
+        var loop = new MediaLoop("prirovia-surface");
+        var runner = new SurfaceRunner
+        {
+            application = application, ui = ui, loop = loop, link = new SurfaceLink(channel, loop),
+            idleTrim = new IdleMemoryTrim(SurfaceIdleTrimMs, aggressive: true), portMappings = new(),
+        };
+        Log("surface: link open to resident pid " + arguments.ParentProcessId);
+        return runner.RunShell();
+    }
+
+    /// <summary>Quiet time with no session or port-mapping window before the shell compacts its memory.</summary>
+    private const double SurfaceIdleTrimMs = 30000;
   }
