@@ -52,8 +52,13 @@ public sealed class QrLoginViewModelTests
                 var bytes = Encoding.UTF8.GetBytes(body.ToJsonString());
                 context.Response.StatusCode = status;
                 context.Response.ContentType = "application/json";
-                await context.Response.OutputStream.WriteAsync(bytes);
-                context.Response.Close();
+                // A poll the view model gave up on may be gone already; the next request is still served.
+                try
+                {
+                    await context.Response.OutputStream.WriteAsync(bytes);
+                    context.Response.Close();
+                }
+                catch (Exception) { }
             }
         }
 
