@@ -70,6 +70,7 @@ public sealed class HostRuntime : IAsyncDisposable
 		{
 			HelperPath = () => options.HelperPath,
 			Log = options.Log,
+			PrivilegedInput = options.LoginScreen,
 			Privileged = options.LoginScreen != null
 		});
 		privacy = new HostPrivacyScreen(

@@ -1,3 +1,6 @@
+using System.Drawing;
+using System.Text.Json.Nodes;
+using Prirovia.Desktop.Host.Input;
 using Prirovia.Desktop.Host.LoginScreen;
 using Xunit;
 
@@ -41,5 +44,40 @@ public class LoginScreenInputTests
         Assert.Equal("login-input-secure-desktop-denied", denied.Message);
         Assert.Equal(1, closed);
         Assert.Equal(["login-input-ready", "login-input-applied", "login-input-queue-expired", "login-input-secure-desktop-denied"], diagnostics);
+    }
+
+    private sealed class LockedScreen : IWindowsPrivilegedInput
+    {
+        public readonly List<string> Calls = [];
+        public bool LoginScreenLocked => true;
+        public Task<JsonNode> SubmitLoginScreen(string owner, IReadOnlyList<string> command, Func<bool> allowed) => Submit("login", owner, command);
+        public Task<JsonNode> SubmitAdminPointer(string owner, IReadOnlyList<string> command, Func<bool> allowed) => Submit("pointer", owner, command);
+        public void Revoke(string owner) => Calls.Add("revoke " + owner);
+
+        private Task<JsonNode> Submit(string path, string owner, IReadOnlyList<string> command)
+        {
+            Calls.Add($"{path} {owner} {string.Join(' ', command)}");
+            return Task.FromResult<JsonNode>(new JsonObject { ["type"] = "input.result", ["payload"] = new JsonObject { ["ok"] = true } });
+        }
+    }
+
+    [Fact]
+    public async Task OnTheLockedLoginScreenKeysAndPointerTakeThePrivilegedPathsUnderTheOwnersName()
+    {
+        var screen = new LockedScreen();
+        var host = new WindowsHostInput(new WindowsHostInputOptions { HelperPath = () => "helper", PrivilegedInput = screen, Privileged = true });
+        host.ObserveDesktopLocked(true);
+        var input = new WindowsKernelInput(host, id => new InputSource(id, "Screen", null, new Rectangle(0, 0, 1001, 501)));
+        Task<bool> Apply(string kind, JsonObject body) => input.Apply(kind, body, "kernel:s:1", "controller", () => true);
+
+        Assert.True(await Apply("physical-key", new() { ["code"] = "KeyA", ["action"] = "down" }));
+        Assert.True(await Apply("pointer-button", new() { ["sourceId"] = "screen:2", ["button"] = "left", ["action"] = "down", ["normalizedX"] = 0.5, ["normalizedY"] = 1 }));
+        Assert.True(await Apply("wheel", new() { ["sourceId"] = "screen:2", ["delta"] = -120, ["normalizedX"] = 0, ["normalizedY"] = 0 }));
+        Assert.True(await Apply("release-keys", new()));
+        Assert.Equal([
+            "login kernel:s:1 foreground-key KeyA down", "pointer kernel:s:1 pointer-button left down 500 500",
+            "pointer kernel:s:1 pointer-move 0 0", "pointer kernel:s:1 wheel 0 0 -120",
+            "login kernel:s:1 foreground-key KeyA up", "revoke kernel:s:1",
+        ], screen.Calls);
     }
 }

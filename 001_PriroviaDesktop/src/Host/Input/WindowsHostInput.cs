@@ -16,6 +16,11 @@ public sealed class WindowsHostInputOptions
     /// desktop offered as a secure input context.
     /// </summary>
     public bool Privileged { get; init; }
+    /// <summary>
+    /// The login screen's privileged input: while the login screen is locked, keys and the pointer
+    /// go through it instead of the helper.
+    /// </summary>
+    public IWindowsPrivilegedInput? PrivilegedInput { get; init; }
 }
 
 /// <summary>
@@ -70,6 +75,23 @@ public sealed class WindowsHostInput
     public KernelPointerButtonDiagnostics PointerButtonDiagnostics { get; }
 
     public bool LocalDesktopLocked() => Volatile.Read(ref locked);
+
+    private IWindowsPrivilegedInput? Secure() => options.PrivilegedInput is { LoginScreenLocked: true } secure ? secure : null;
+
+    /// <summary>
+    /// Sends one command through the helper, or while the login screen is locked through its
+    /// privileged paths under the owner's name: keys, shortcuts and text to the login-screen
+    /// input, the pointer to the admin pointer. A command they do not take is not applied.
+    /// </summary>
+    private async Task<JsonObject> Run(string owner, string[] command, Func<bool>? allowed)
+    {
+        if (Secure() is not { } secure) return await Helper.Run(command, allowed);
+        allowed ??= static () => true;
+        var result = command[0].StartsWith("foreground-", StringComparison.Ordinal)
+            ? await secure.SubmitLoginScreen(owner, command, allowed)
+            : await secure.SubmitAdminPointer(owner, command, allowed);
+        return result as JsonObject ?? new JsonObject();
+    }
 
     /// <summary>
     /// A lock or unlock moves the desktop boundary and tells every attached composition whether it
@@ -141,13 +163,15 @@ public sealed class WindowsHostInput
         var ok = true;
         foreach (var code in held.Reverse())
             ok &= (await Key(owner, code, "up", null)).Ok;
+        // The login screen's modifiers and sessions held for the owner go with its keys.
+        options.PrivilegedInput?.Revoke(owner);
         return new RemoteActionResponse(ok);
     });
 
     private async Task<RemoteActionResponse> Key(string owner, string code, string action, Func<bool>? allowed)
     {
         RemoteActionResponse response;
-        try { response = Response(await Helper.Run(["foreground-key", code, action], allowed)); }
+        try { response = Response(await Run(owner, ["foreground-key", code, action], allowed)); }
         catch when (action == "up") { response = new RemoteActionResponse(false); }
         lock (gate)
         {
@@ -182,7 +206,8 @@ public sealed class WindowsHostInput
 
     /// <summary>
     /// One owner's input for one request. Nothing is dispatched when the handlers are not wired
-    /// for dispatch, when authority has lapsed, or while the desktop is locked.
+    /// for dispatch, when authority has lapsed, or while the desktop is locked and the login
+    /// screen takes no privileged input.
     /// </summary>
     public sealed class InputHandlers
     {
@@ -205,9 +230,9 @@ public sealed class WindowsHostInput
             this.step = step;
         }
 
-        private bool Ready() => wired && allowed() && !host.LocalDesktopLocked();
+        private bool Ready() => wired && allowed() && (!host.LocalDesktopLocked() || host.Secure() is not null);
 
-        private async Task<RemoteActionResponse> Send(params string[] command) => Response(await host.Helper.Run(command, allowed));
+        private async Task<RemoteActionResponse> Send(params string[] command) => Response(await host.Run(owner, command, allowed));
 
         private static string Number(double value) => value.ToString(CultureInfo.InvariantCulture);
 
@@ -287,7 +312,8 @@ public sealed class WindowsHostInput
                 step?.Invoke("invalid", null);
                 return Refused;
             }
-            if (action == "up")
+            // On the login screen a button goes up and down with its point, outside the lease.
+            if (action == "up" && host.Secure() is null)
                 return new(await host.pointer.Button(owner, sourceId, pressedButton, "up", allowed, () => Task.FromResult(false)));
             if (!Ready())
             {
@@ -300,6 +326,12 @@ public sealed class WindowsHostInput
                 return Refused;
             }
             var name = RemotePointerButtons.Name(pressedButton);
+            if (host.Secure() is not null)
+            {
+                var sent = await Stage("press-failed", "press-rejected", "pointer-button", name, action, x, y);
+                if (sent.Ok) step?.Invoke("submitted", null);
+                return sent;
+            }
             return new(await host.pointer.Button(owner, source, pressedButton, "down", allowed, async () =>
             {
                 // The cursor is moved onto the point first, so the press lands where it was aimed.
@@ -347,7 +379,8 @@ public sealed class WindowsHostInput
             if (!Ready() || JsJson.Num(body["delta"]) is not { } delta || !JsJson.IsSafeInteger(delta) || Math.Abs(delta) > 1200 ||
                 await Point(body) is not var (source, x, y)) return Refused;
             return new(await host.pointer.Move(owner, source, allowed, async () =>
-                (await Send("pointer-move", x, y)).Ok && (await Send("wheel", Number(delta))).Ok));
+                (await Send("pointer-move", x, y)).Ok &&
+                (await Send(host.Secure() is null ? ["wheel", Number(delta)] : ["wheel", x, y, Number(delta)])).Ok));
         }
 
         public async Task<RemoteActionResponse> Shortcut(JsonObject body)
