@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using Prirovia.Desktop.Host.Kernel;
+using Prirovia.Desktop.Media;
 using Prirovia.Desktop.Protocol;
 using Xunit;
 
@@ -30,8 +31,10 @@ public class SessionKernelInputGateTests
         // A sequence already seen is acknowledged but never applied again.
         Assert.False(JsJson.Bool((await gate.Receive(Frame(1, "text", new JsonObject { ["text"] = "hi" })))!["applied"]));
 
-        var replaced = gate.Receive(Frame(2, "pointer-move", Move(0.1)));
-        var latest = gate.Receive(Frame(3, "pointer-move", Move(0.9)));
+        // On the loop, as in the host, a pose received in the same turn replaces the one queued.
+        using var loop = new MediaLoop();
+        var (replaced, latest) = await loop.On(() => Task.FromResult(
+            (gate.Receive(Frame(2, "pointer-move", Move(0.1))), gate.Receive(Frame(3, "pointer-move", Move(0.9))))));
         Assert.Equal((2.0, false), (JsJson.Num((await replaced)!["sequence"]), JsJson.Bool((await replaced)!["applied"])));
         Assert.True(JsJson.Bool((await latest)!["applied"]));
         Assert.Equal([("text", (double?)null), ("pointer-move", 0.9)], applied.Select(operation => (operation.Kind, JsJson.Num(operation.Body["normalizedX"]))));
