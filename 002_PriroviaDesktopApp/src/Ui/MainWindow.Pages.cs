@@ -369,16 +369,21 @@ public sealed partial class MainWindow
         var confirm = UiKit.Button(ReferralViewModel.ConfirmLabel, "MiniPrimaryButton", () => _ = referral.SubmitAsync());
         confirm.IsEnabled = referral.ConfirmEnabled;
         confirm.Margin = new Thickness(8, 0, 0, 0);
-        code.TextChanged += (_, _) =>
-        {
-            referral.SetCode(code.Text);
-            confirm.IsEnabled = referral.ConfirmEnabled;
-        };
         body.Children.Add(UiKit.Columns([UiKit.Star, UiKit.Auto], code, confirm));
         var note = UiKit.Para(referral.NoteLine, 12, "Muted", 1.45);
-        note.Foreground = referral.Error is null ? UiKit.Hex(FootBrush) : UiKit.B("Danger");
         note.Margin = new Thickness(4, 10, 4, 0);
         body.Children.Add(note);
+        // A typed code clears the error: the confirm and the note follow the field without a rebuild.
+        void OnFieldChanged(object? _, EventArgs e)
+        {
+            confirm.IsEnabled = referral.ConfirmEnabled;
+            note.Text = referral.NoteLine;
+            note.Foreground = referral.Error is null ? UiKit.Hex(FootBrush) : UiKit.B("Danger");
+        }
+        OnFieldChanged(null, EventArgs.Empty);
+        code.TextChanged += (_, _) => referral.SetCode(code.Text);
+        referral.FieldChanged += OnFieldChanged;
+        code.Unloaded += (_, _) => referral.FieldChanged -= OnFieldChanged;
     }
 
     /// <summary>Keeps the code step's in-field action current: the send step before a code was
