@@ -19,6 +19,7 @@ using Prirovia.Desktop.Kernel;
 using Prirovia.Desktop.Media;
 using Prirovia.Desktop.Protocol;
 using Prirovia.Desktop.Session;
+using Prirovia.Desktop.Signal;
 
 public sealed class HostRuntime : IAsyncDisposable
 {
@@ -69,6 +70,7 @@ public sealed class HostRuntime : IAsyncDisposable
 		{
 			HelperPath = () => options.HelperPath,
 			Log = options.Log,
+			PrivilegedInput = options.LoginScreen,
 			Privileged = options.LoginScreen != null
 		});
 		privacy = new HostPrivacyScreen(
