@@ -14,9 +14,4 @@ public static class Utf8
     /// new TextDecoder("utf-8", { fatal: true }): a bad sequence throws.
     /// </summary>
     public static readonly System.Text.UTF8Encoding Strict = new(false, true);
-
-    /// <summary>
-    /// Buffer.byteLength(text, "utf8"): a lone surrogate counts as the three bytes of U+FFFD.
-    /// </summary>
-    public static int GetByteCount(string text) => Lenient.GetByteCount(text);
 }
