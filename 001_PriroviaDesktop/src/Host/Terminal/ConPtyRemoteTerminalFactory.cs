@@ -11,9 +11,7 @@ namespace Prirovia.Desktop.Host.Terminal;
 /// </summary>
 public sealed class ConPtyRemoteTerminalFactory : IRemoteTerminalPtyFactory
 {
-    private readonly RemoteTerminalPtyLimits limits;
-
-    public ConPtyRemoteTerminalFactory(RemoteTerminalPtyLimits? limits = null) => this.limits = limits ?? new();
+    private readonly RemoteTerminalPtyLimits limits = new();
 
     public Task<string> Probe()
     {
