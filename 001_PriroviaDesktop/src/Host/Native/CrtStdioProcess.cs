@@ -3,6 +3,8 @@ using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Win32.SafeHandles;
+using Prirovia.Desktop.Processes;
+using static Prirovia.Desktop.Processes.Win32;
 
 namespace Prirovia.Desktop.Host.Native;
 
@@ -28,9 +30,9 @@ public sealed class CrtStdioProcess : IDisposable
     public SafeProcessHandle Process { get; }
     public int ProcessId { get; }
     public IReadOnlyDictionary<int, Stream> Pipes { get; }
-    readonly SafeFileHandle? job;
+    readonly KillOnCloseJob? job;
 
-    CrtStdioProcess(SafeProcessHandle process, int processId, IReadOnlyDictionary<int, Stream> pipes, SafeFileHandle? job)
+    CrtStdioProcess(SafeProcessHandle process, int processId, IReadOnlyDictionary<int, Stream> pipes, KillOnCloseJob? job)
     {
         Process = process;
         ProcessId = processId;
@@ -47,7 +49,7 @@ public sealed class CrtStdioProcess : IDisposable
         var handles = new nint[slots.Count];
         var block = new byte[4 + slots.Count + slots.Count * IntPtr.Size];
         BitConverter.TryWriteBytes(block.AsSpan(0, 4), slots.Count);
-        SafeFileHandle? job = null;
+        KillOnCloseJob? job = null;
         nint attributes = 0;
         try
         {
@@ -70,8 +72,8 @@ public sealed class CrtStdioProcess : IDisposable
                 else BitConverter.TryWriteBytes(block.AsSpan(4 + slots.Count + fd * 4, 4), (int)handles[fd]);
             }
             var inherited = handles.Where(handle => handle != -1).ToArray();
-            uint flags = CREATE_UNICODE_ENVIRONMENT | CREATE_SUSPENDED | EXTENDED_STARTUPINFO_PRESENT
-                | (options.Detached ? DETACHED_PROCESS | CREATE_NEW_PROCESS_GROUP : CREATE_NO_WINDOW);
+            uint flags = CreateUnicodeEnvironment | CreateSuspended | ExtendedStartupInfoPresent
+                | (options.Detached ? DetachedProcess | CREATE_NEW_PROCESS_GROUP : CREATE_NO_WINDOW);
             // Only the pipes of this child are inherited, so a concurrent start never keeps another
             // child's pipe open.
             if (inherited.Length > 0)
@@ -85,46 +87,44 @@ public sealed class CrtStdioProcess : IDisposable
             var reserved = GCHandle.Alloc(block, GCHandleType.Pinned);
             try
             {
-                if (attributes != 0 && !UpdateProcThreadAttribute(attributes, 0, PROC_THREAD_ATTRIBUTE_HANDLE_LIST,
+                if (attributes != 0 && !UpdateProcThreadAttribute(attributes, 0, ProcThreadAttributeHandleList,
                         list.AddrOfPinnedObject(), (nint)(inherited.Length * IntPtr.Size), 0, 0))
                     throw new Win32Exception();
                 var startup = new StartupInfoEx
                 {
-                    StartupInfo = new StartupInfo
-                    {
-                        cb = Marshal.SizeOf<StartupInfoEx>(),
-                        dwFlags = STARTF_USESTDHANDLES,
-                        cbReserved2 = checked((ushort)block.Length),
-                        lpReserved2 = reserved.AddrOfPinnedObject(),
-                        hStdInput = slots.Count > 0 ? handles[0] : -1,
-                        hStdOutput = slots.Count > 1 ? handles[1] : -1,
-                        hStdError = slots.Count > 2 ? handles[2] : -1,
-                    },
-                    lpAttributeList = attributes,
+                    Cb = Marshal.SizeOf<StartupInfoEx>(),
+                    Flags = StartfUseStdHandles,
+                    Reserved2 = checked((short)block.Length),
+                    Reserved2Pointer = reserved.AddrOfPinnedObject(),
+                    StdInput = slots.Count > 0 ? handles[0] : -1,
+                    StdOutput = slots.Count > 1 ? handles[1] : -1,
+                    StdError = slots.Count > 2 ? handles[2] : -1,
+                    AttributeList = attributes,
                 };
                 var commandLine = new StringBuilder(Quote(executable));
                 foreach (var argument in arguments) commandLine.Append(' ').Append(Quote(argument));
-                if (!CreateProcessW(executable, commandLine, 0, 0, inherited.Length > 0, flags,
+                if (!CreateProcessW(executable, commandLine.Append('\0').ToString().ToCharArray(), 0, 0, inherited.Length > 0, flags,
                         EnvironmentBlock(options.Environment), options.WorkingDirectory, ref startup, out var info))
                     throw new Win32Exception();
-                using var thread = new SafeWaitHandle(info.hThread, true);
-                var process = new SafeProcessHandle(info.hProcess, true);
+                using var thread = new SafeWaitHandle(info.Thread, true);
+                var process = new SafeProcessHandle(info.Process, true);
                 if (options.KillOnClose)
                 {
-                    job = CreateJobObjectW(0, null);
-                    var limits = new JobLimits { LimitFlags = JOB_OBJECT_LIMIT_KILL_ON_JOB_CLOSE };
-                    if (job.IsInvalid
-                        || !SetInformationJobObject(job, JobObjectExtendedLimitInformation, ref limits, Marshal.SizeOf<JobLimits>())
-                        || !AssignProcessToJobObject(job, process))
+                    try
+                    {
+                        job = new KillOnCloseJob();
+                        if (!job.Assign(process)) throw new Win32Exception();
+                    }
+                    catch
                     {
                         TerminateProcess(process, 1);
                         process.Dispose();
-                        throw new Win32Exception();
+                        throw;
                     }
                 }
-                ResumeThread(thread);
+                ResumeThread(thread.DangerousGetHandle());
                 foreach (var server in servers) server.DisposeLocalCopyOfClientHandle();
-                return new CrtStdioProcess(process, info.dwProcessId, pipes, job);
+                return new CrtStdioProcess(process, info.ProcessId, pipes, job);
             }
             finally
             {
@@ -177,88 +177,17 @@ public sealed class CrtStdioProcess : IDisposable
         return quoted.Append('\\', backslashes * 2).Append('"').ToString();
     }
 
-    static string? EnvironmentBlock(IReadOnlyDictionary<string, string>? environment)
+    static char[]? EnvironmentBlock(IReadOnlyDictionary<string, string>? environment)
     {
         if (environment is null) return null;
         var block = new StringBuilder();
         foreach (var (key, value) in environment.OrderBy(pair => pair.Key, StringComparer.OrdinalIgnoreCase))
             block.Append(key).Append('=').Append(value).Append('\0');
-        return block.Append('\0').ToString();
+        return block.Append('\0').ToString().ToCharArray();
     }
 
     internal const byte FOPEN = 0x01, FPIPE = 0x08;
-    const uint CREATE_SUSPENDED = 0x4, DETACHED_PROCESS = 0x8, CREATE_NEW_PROCESS_GROUP = 0x200,
-        CREATE_UNICODE_ENVIRONMENT = 0x400, EXTENDED_STARTUPINFO_PRESENT = 0x80000, CREATE_NO_WINDOW = 0x08000000,
-        STARTF_USESTDHANDLES = 0x100, JOB_OBJECT_LIMIT_KILL_ON_JOB_CLOSE = 0x2000;
-    const int JobObjectExtendedLimitInformation = 9;
-    const nint PROC_THREAD_ATTRIBUTE_HANDLE_LIST = 0x20002;
-
-    [StructLayout(LayoutKind.Sequential)]
-    internal struct StartupInfo
-    {
-        public int cb;
-        public nint lpReserved, lpDesktop, lpTitle;
-        public int dwX, dwY, dwXSize, dwYSize, dwXCountChars, dwYCountChars, dwFillAttribute;
-        public uint dwFlags;
-        public ushort wShowWindow, cbReserved2;
-        public nint lpReserved2, hStdInput, hStdOutput, hStdError;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    struct StartupInfoEx
-    {
-        public StartupInfo StartupInfo;
-        public nint lpAttributeList;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    struct ProcessInformation
-    {
-        public nint hProcess, hThread;
-        public int dwProcessId, dwThreadId;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    struct JobLimits
-    {
-        public long PerProcessUserTimeLimit, PerJobUserTimeLimit;
-        public uint LimitFlags;
-        public nuint MinimumWorkingSetSize, MaximumWorkingSetSize;
-        public uint ActiveProcessLimit;
-        public nuint Affinity;
-        public uint PriorityClass, SchedulingClass;
-        public ulong ReadOperations, WriteOperations, OtherOperations, ReadTransfers, WriteTransfers, OtherTransfers;
-        public nuint ProcessMemoryLimit, JobMemoryLimit, PeakProcessMemoryUsed, PeakJobMemoryUsed;
-    }
-
-    [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-    static extern bool CreateProcessW(string application, StringBuilder commandLine, nint processAttributes,
-        nint threadAttributes, bool inheritHandles, uint flags, string? environment, string? directory,
-        ref StartupInfoEx startup, out ProcessInformation information);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    static extern bool InitializeProcThreadAttributeList(nint list, int count, int flags, ref nint size);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    static extern bool UpdateProcThreadAttribute(nint list, uint flags, nint attribute, nint value, nint size, nint previous, nint returnSize);
-
-    [DllImport("kernel32.dll")]
-    static extern void DeleteProcThreadAttributeList(nint list);
-
-    [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-    static extern SafeFileHandle CreateJobObjectW(nint attributes, string? name);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    static extern bool SetInformationJobObject(SafeFileHandle job, int type, ref JobLimits info, int size);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    static extern bool AssignProcessToJobObject(SafeFileHandle job, SafeProcessHandle process);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    static extern bool TerminateProcess(SafeProcessHandle process, uint code);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    static extern int ResumeThread(SafeWaitHandle thread);
+    const uint CREATE_NEW_PROCESS_GROUP = 0x200, CREATE_NO_WINDOW = 0x08000000;
 }
 
 /// <summary>
@@ -278,11 +207,11 @@ public static class CrtInheritedHandles
         lock (Taken)
         {
             GetStartupInfoW(out var startup);
-            if (startup.lpReserved2 == 0 || startup.cbReserved2 < 4) return null;
-            int count = Marshal.ReadInt32(startup.lpReserved2);
-            if (fd < 0 || fd >= count || 4 + count + (fd + 1) * IntPtr.Size > startup.cbReserved2) return null;
-            byte flags = Marshal.ReadByte(startup.lpReserved2, 4 + fd);
-            nint handle = Marshal.ReadIntPtr(startup.lpReserved2, 4 + count + fd * IntPtr.Size);
+            if (startup.Reserved2Pointer == 0 || startup.Reserved2 < 4) return null;
+            int count = Marshal.ReadInt32(startup.Reserved2Pointer);
+            if (fd < 0 || fd >= count || 4 + count + (fd + 1) * IntPtr.Size > startup.Reserved2) return null;
+            byte flags = Marshal.ReadByte(startup.Reserved2Pointer, 4 + fd);
+            nint handle = Marshal.ReadIntPtr(startup.Reserved2Pointer, 4 + count + fd * IntPtr.Size);
             if ((flags & (CrtStdioProcess.FOPEN | CrtStdioProcess.FPIPE)) != (CrtStdioProcess.FOPEN | CrtStdioProcess.FPIPE)
                 || handle is 0 or -1 || !Taken.Add(fd))
                 return null;
@@ -291,5 +220,5 @@ public static class CrtInheritedHandles
     }
 
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-    static extern void GetStartupInfoW(out CrtStdioProcess.StartupInfo startup);
+    static extern void GetStartupInfoW(out StartupInfoEx startup);
 }
