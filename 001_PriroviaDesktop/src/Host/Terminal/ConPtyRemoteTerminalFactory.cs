@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
 using Microsoft.Win32.SafeHandles;
+using static Prirovia.Desktop.Processes.Win32;
 
 namespace Prirovia.Desktop.Host.Terminal;
 
@@ -40,7 +41,7 @@ public sealed class ConPtyRemoteTerminalFactory : IRemoteTerminalPtyFactory
         private readonly TaskCompletionSource exited = new(TaskCreationOptions.RunContinuationsAsynchronously);
         private readonly FileStream input;
         private readonly FileStream output;
-        private readonly nint process;
+        private readonly SafeProcessHandle process;
         private nint console;
         private Task writes = Task.CompletedTask;
         private long pendingInput;
@@ -60,13 +61,13 @@ public sealed class ConPtyRemoteTerminalFactory : IRemoteTerminalPtyFactory
                 attributes = Marshal.AllocHGlobal(attributeBytes);
                 Check(InitializeProcThreadAttributeList(attributes, 1, 0, ref attributeBytes));
                 Check(UpdateProcThreadAttribute(attributes, 0, PseudoConsoleAttribute, console, nint.Size, 0, 0));
-                var startup = new StartupInfoEx { Size = Marshal.SizeOf<StartupInfoEx>(), AttributeList = attributes };
+                var startup = new StartupInfoEx { Cb = Marshal.SizeOf<StartupInfoEx>(), AttributeList = attributes };
                 var shell = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "WindowsPowerShell", "v1.0", "powershell.exe");
-                var commandLine = new StringBuilder("\"" + shell + "\" -NoLogo");
-                Check(CreateProcessW(null, commandLine, 0, 0, false, ExtendedStartupInfoPresent | CreateUnicodeEnvironment, 0,
+                var commandLine = ("\"" + shell + "\" -NoLogo\0").ToCharArray();
+                Check(CreateProcessW(null, commandLine, 0, 0, false, ExtendedStartupInfoPresent | CreateUnicodeEnvironment, null,
                     Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ref startup, out var started));
                 CloseHandle(started.Thread);
-                process = started.Process;
+                process = new SafeProcessHandle(started.Process, true);
             }
             catch
             {
@@ -131,7 +132,7 @@ public sealed class ConPtyRemoteTerminalFactory : IRemoteTerminalPtyFactory
         /// </summary>
         private void Wait()
         {
-            WaitForSingleObject(process, uint.MaxValue);
+            WaitForSingleObject(process, Infinite);
             GetExitCodeProcess(process, out var code);
             var settled = Environment.TickCount64;
             while (Environment.TickCount64 - settled < limits.ExitSettleMaxMs &&
@@ -210,36 +211,16 @@ public sealed class ConPtyRemoteTerminalFactory : IRemoteTerminalPtyFactory
             {
                 input.Dispose();
                 output.Dispose();
-                CloseHandle(process);
+                process.Dispose();
             }
             return confirmed;
         }
     }
 
-    private const int ExtendedStartupInfoPresent = 0x00080000;
-    private const int CreateUnicodeEnvironment = 0x00000400;
     private const int PseudoConsoleAttribute = 0x00020016;
 
     [StructLayout(LayoutKind.Sequential)]
     private readonly record struct Coord(short X, short Y);
-
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct StartupInfoEx
-    {
-        public int Size;
-        public nint Reserved, Desktop, Title;
-        public int X, Y, XSize, YSize, XCountChars, YCountChars, FillAttribute, Flags;
-        public short ShowWindow, Reserved2;
-        public nint Reserved3, StdInput, StdOutput, StdError;
-        public nint AttributeList;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct ProcessInformation
-    {
-        public nint Process, Thread;
-        public int ProcessId, ThreadId;
-    }
 
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool CreatePipe(out SafeFileHandle read, out SafeFileHandle write, nint attributes, int size);
@@ -249,21 +230,4 @@ public sealed class ConPtyRemoteTerminalFactory : IRemoteTerminalPtyFactory
     private static extern int ResizePseudoConsole(nint console, Coord size);
     [DllImport("kernel32.dll")]
     private static extern void ClosePseudoConsole(nint console);
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool InitializeProcThreadAttributeList(nint list, int count, int flags, ref nint size);
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool UpdateProcThreadAttribute(nint list, uint flags, nint attribute, nint value, nint size, nint previous, nint returned);
-    [DllImport("kernel32.dll")]
-    private static extern void DeleteProcThreadAttributeList(nint list);
-    [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-    private static extern bool CreateProcessW(string? application, StringBuilder commandLine, nint processAttributes, nint threadAttributes,
-        bool inherit, int flags, nint environment, string directory, ref StartupInfoEx startup, out ProcessInformation information);
-    [DllImport("kernel32.dll")]
-    private static extern uint WaitForSingleObject(nint handle, uint milliseconds);
-    [DllImport("kernel32.dll")]
-    private static extern bool GetExitCodeProcess(nint process, out uint code);
-    [DllImport("kernel32.dll")]
-    private static extern bool TerminateProcess(nint process, uint code);
-    [DllImport("kernel32.dll")]
-    private static extern bool CloseHandle(nint handle);
 }
