@@ -8,7 +8,7 @@ internal static unsafe partial class ResidentTray
 {
     const uint IdiApplication = 32512;
 
-    struct WindowClass
+    internal struct WindowClass
     {
         public uint Size, Style;
         public delegate* unmanaged<nint, uint, nint, nint, nint> Procedure;
@@ -18,7 +18,7 @@ internal static unsafe partial class ResidentTray
         public nint SmallIcon;
     }
 
-    [DllImport("user32.dll")] static extern ushort RegisterClassExW(WindowClass* windowClass);
+    [DllImport("user32.dll")] internal static extern ushort RegisterClassExW(WindowClass* windowClass);
 
     /// <summary>
     /// Creates the tray window and icon, calls ready once the icon is up, and pumps messages on the

@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
+using Prirovia.Desktop.App.Resident;
 using Prirovia.Desktop.Media;
 
 namespace Prirovia.Desktop.App.Ui;
@@ -35,8 +36,8 @@ public sealed unsafe partial class VideoSurface : HwndHost
             {
                 // The class procedure is the system default; the host subclasses each child for its messages.
                 var defaultProcedure = (delegate* unmanaged<nint, uint, nint, nint, nint>)NativeLibrary.GetExport(NativeLibrary.Load("user32.dll"), "DefWindowProcW");
-                WindowClass definition = new() { Size = (uint)sizeof(WindowClass), Procedure = defaultProcedure, Instance = GetModuleHandleW(null), ClassName = name };
-                windowClass = RegisterClassExW(&definition);
+                ResidentTray.WindowClass definition = new() { Size = (uint)sizeof(ResidentTray.WindowClass), Procedure = defaultProcedure, Instance = GetModuleHandleW(null), ClassName = name };
+                windowClass = ResidentTray.RegisterClassExW(&definition);
             }
             var hwnd = CreateWindowExW(0, name, null, WsChild | WsVisible | WsClipChildren, 0, 0, 1, 1, parent.Handle, 0, GetModuleHandleW(null), 0);
             return new HandleRef(this, hwnd);
@@ -118,21 +119,9 @@ public sealed unsafe partial class VideoSurface : HwndHost
         catch (Exception error) when (error is NotSupportedException or FileFormatException or IOException or ArgumentException) { return 0; }
     }
 
-    struct WindowClass
-    {
-        public uint Size, Style;
-        public delegate* unmanaged<nint, uint, nint, nint, nint> Procedure;
-        public int ClassExtra, WindowExtra;
-        public nint Instance, Icon, Cursor, Background;
-        public char* MenuName, ClassName;
-        public nint SmallIcon;
-    }
-
     struct IconInfo { public int Icon; public uint HotspotX, HotspotY; public nint Mask, Color; }
     struct NativePoint { public int X, Y; }
-    struct NativeRect { public int Left, Top, Right, Bottom; }
 
-    [LibraryImport("user32.dll")] private static partial ushort RegisterClassExW(WindowClass* windowClass);
     [LibraryImport("user32.dll")] private static partial nint CreateWindowExW(uint exStyle, char* className, char* name, uint style, int x, int y, int width, int height, nint parent, nint menu, nint instance, nint param);
     [LibraryImport("user32.dll")][return: MarshalAs(UnmanagedType.Bool)] private static partial bool DestroyWindow(nint hwnd);
     [LibraryImport("kernel32.dll", StringMarshalling = StringMarshalling.Utf16)] private static partial nint GetModuleHandleW(string? name);
@@ -143,7 +132,7 @@ public sealed unsafe partial class VideoSurface : HwndHost
     [LibraryImport("user32.dll")] private static partial nint SetFocus(nint hwnd);
     [LibraryImport("user32.dll")] private static partial nint GetParent(nint hwnd);
     [LibraryImport("user32.dll")][return: MarshalAs(UnmanagedType.Bool)] private static partial bool ScreenToClient(nint hwnd, NativePoint* point);
-    [LibraryImport("user32.dll")][return: MarshalAs(UnmanagedType.Bool)] private static partial bool GetClientRect(nint hwnd, out NativeRect rect);
+    [LibraryImport("user32.dll")][return: MarshalAs(UnmanagedType.Bool)] private static partial bool GetClientRect(nint hwnd, out Monitors.Rect rect);
     [LibraryImport("user32.dll")] private static partial nint CreateIconIndirect(IconInfo* info);
     [LibraryImport("user32.dll")][return: MarshalAs(UnmanagedType.Bool)] private static partial bool DestroyIcon(nint icon);
     [LibraryImport("gdi32.dll")] private static partial nint CreateBitmap(int width, int height, uint planes, uint bitCount, void* bits);
