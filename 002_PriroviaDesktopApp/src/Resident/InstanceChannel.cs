@@ -101,7 +101,7 @@ internal static partial class InstanceChannel
     internal static partial bool GetNamedPipeClientProcessId(SafePipeHandle pipe, out uint processId);
 
     [LibraryImport("kernel32.dll", SetLastError = true)]
-    private static partial nint OpenProcess(uint access, [MarshalAs(UnmanagedType.Bool)] bool inherit, uint processId);
+    internal static partial nint OpenProcess(uint access, [MarshalAs(UnmanagedType.Bool)] bool inherit, uint processId);
 
     [LibraryImport("kernel32.dll", EntryPoint = "QueryFullProcessImageNameW", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
@@ -109,7 +109,7 @@ internal static partial class InstanceChannel
 
     [LibraryImport("kernel32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
-    private static partial bool CloseHandle(nint handle);
+    internal static partial bool CloseHandle(nint handle);
 }
 
 /// <summary>The owned channel: serves each connection of this executable with the handler given to

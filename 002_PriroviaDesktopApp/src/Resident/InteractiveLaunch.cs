@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Text;
+using static Prirovia.Desktop.App.Resident.InstanceChannel;
 
 namespace Prirovia.Desktop.App.Resident;
 
@@ -19,7 +20,7 @@ internal static unsafe partial class InteractiveLaunch
 
     public static State Current()
     {
-        var elevated = Elevated(GetCurrentProcess());
+        var elevated = Elevated(ProcessMemory.GetCurrentProcess());
         var shell = GetShellWindow();
         if (shell == 0 || GetWindowThreadProcessId(shell, out var shellId) == 0) return new State(elevated, null, false);
         var process = OpenProcess(QueryInformation, false, shellId);
@@ -114,12 +115,6 @@ internal static unsafe partial class InteractiveLaunch
 
     [LibraryImport("user32.dll")] private static partial nint GetShellWindow();
     [LibraryImport("user32.dll")] private static partial uint GetWindowThreadProcessId(nint window, out uint processId);
-    [LibraryImport("kernel32.dll")] private static partial nint GetCurrentProcess();
-    [LibraryImport("kernel32.dll", SetLastError = true)]
-    private static partial nint OpenProcess(uint access, [MarshalAs(UnmanagedType.Bool)] bool inherit, uint processId);
-    [LibraryImport("kernel32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static partial bool CloseHandle(nint handle);
     [LibraryImport("advapi32.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static partial bool OpenProcessToken(nint process, uint access, out nint token);

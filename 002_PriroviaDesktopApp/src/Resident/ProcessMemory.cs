@@ -8,7 +8,7 @@ internal static partial class ProcessMemory
     public static void TrimWorkingSet() => SetProcessWorkingSetSize(GetCurrentProcess(), -1, -1);
 
     [LibraryImport("kernel32.dll")]
-    private static partial nint GetCurrentProcess();
+    internal static partial nint GetCurrentProcess();
 
     [LibraryImport("kernel32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
