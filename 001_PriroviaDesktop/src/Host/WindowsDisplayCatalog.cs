@@ -67,15 +67,16 @@ public sealed class WindowsDisplayCatalog(Func<string?> sessionKey)
 
     private delegate bool MonitorEnum(nint monitor, nint dc, nint rect, nint data);
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MonitorInfo
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    internal struct MonitorInfo
     {
         public int Size;
         public int Left, Top, Right, Bottom;
         public int WorkLeft, WorkTop, WorkRight, WorkBottom;
         public int Flags;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string Device;
     }
 
     [DllImport("user32.dll")] private static extern bool EnumDisplayMonitors(nint dc, nint clip, MonitorEnum callback, nint data);
-    [DllImport("user32.dll")] private static extern bool GetMonitorInfoW(nint monitor, ref MonitorInfo info);
+    [DllImport("user32.dll")] internal static extern bool GetMonitorInfoW(nint monitor, ref MonitorInfo info);
 }

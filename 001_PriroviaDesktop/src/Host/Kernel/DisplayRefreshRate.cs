@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Runtime.InteropServices;
+using static Prirovia.Desktop.Host.WindowsDisplayCatalog;
 
 namespace Prirovia.Desktop.Host.Kernel;
 
@@ -16,22 +17,12 @@ internal static class DisplayRefreshRate
     {
         var window = windowHex is null ? 0 : nint.Parse(windowHex, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
         var monitor = MonitorFromWindow(window, MonitorDefaultToPrimary);
-        var info = new MonitorInfoEx { Size = Marshal.SizeOf<MonitorInfoEx>() };
+        var info = new MonitorInfo { Size = Marshal.SizeOf<MonitorInfo>() };
         if (monitor == 0 || !GetMonitorInfoW(monitor, ref info)) return null;
         var mode = new DevMode { Size = (short)Marshal.SizeOf<DevMode>() };
         if (!EnumDisplaySettingsW(info.Device, EnumCurrentSettings, ref mode)) return null;
         // 0 and 1 stand for the hardware's default rate, which names no rate.
         return mode.DisplayFrequency > 1 ? mode.DisplayFrequency : null;
-    }
-
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct MonitorInfoEx
-    {
-        public int Size;
-        public int MonitorLeft, MonitorTop, MonitorRight, MonitorBottom;
-        public int WorkLeft, WorkTop, WorkRight, WorkBottom;
-        public int Flags;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string Device;
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
@@ -50,10 +41,6 @@ internal static class DisplayRefreshRate
 
     [DllImport("user32.dll")]
     private static extern nint MonitorFromWindow(nint window, uint flags);
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool GetMonitorInfoW(nint monitor, ref MonitorInfoEx info);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     [return: MarshalAs(UnmanagedType.Bool)]
