@@ -34,8 +34,7 @@ public sealed class HostServiceAccessClient : IHostDeviceAccess, IPublicDeviceAc
         var url = JsUrl.Parse(options.BaseUrl);
         // Plain http is accepted only for loopback while test transport is allowed.
         if (url is null || url.Username != "" || url.Password != "" || url.Search != "" || url.Hash != "" ||
-            (url.Protocol != "https:" && !(options.AllowLoopbackTestTransport && url.Protocol == "http:" &&
-                url.Hostname is "127.0.0.1" or "localhost" or "[::1]")))
+            (url.Protocol != "https:" && !(options.AllowLoopbackTestTransport && url.Protocol == "http:" && url.Loopback)))
             throw new InvalidOperationException("host-service-access-origin-invalid");
         this.options = options;
         origin = url.Origin;
