@@ -108,9 +108,9 @@ public static class HostEntry
             UserData = hostLocation.Root,
             ResourcesPath = resources,
             HelperPath = packaged
-                ? Path.Combine(resources, "native", "drarano-windows-helper.exe")
-                : Environment.GetEnvironmentVariable("DRARANO_WINDOWS_HELPER_PATH")
-                    ?? Path.Combine(resources, "native", "drarano-windows-helper.exe"),
+                ? Path.Combine(resources, "native", "aicoding-windows-helper.exe")
+                : Environment.GetEnvironmentVariable("AICODING_WINDOWS_HELPER_PATH")
+                    ?? Path.Combine(resources, "native", "aicoding-windows-helper.exe"),
             Version = version,
             Packaged = packaged,
             Kernel = kernel,
@@ -147,6 +147,7 @@ public static class HostEntry
                     RequireHostNetworkOwnership = context.RequireNetworkOwnership,
                     ResourcesPath = context.ResourcesPath,
                     UserData = context.UserData,
+                    SignalOrigin = signalBase,
                 });
                 var server = new HostServiceSettingsServer(input, output, performer.Perform);
                 return new Closer(server.Close);
