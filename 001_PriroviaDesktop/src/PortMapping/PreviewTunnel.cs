@@ -75,7 +75,7 @@ public sealed class PortMappingTunnel(Action<int, string?, bool> ended) : IPortM
         private TaskCompletionSource drained = CompletedDrain();
         private bool accepted;
         private string? endCode;
-        private bool ended;
+        private bool ended, pendingOpen;
 
         public int Port => port;
         public Prirovia.Desktop.Ui.Contracts.IKernelDataSession Session => session;
@@ -84,14 +84,17 @@ public sealed class PortMappingTunnel(Action<int, string?, bool> ended) : IPortM
 
         public void Attach(Prirovia.Desktop.Kernel.IKernelPreviewChannel opened)
         {
-            bool late;
-            using (gate.EnterScope()) { late = ended; channel = opened; }
+            bool late, open;
+            using (gate.EnterScope()) { late = ended; channel = opened; open = pendingOpen; }
             if (late) opened.Close();
+            else if (open) _ = Send(opened, PortMappingContract.OpenMessage(port), false);
         }
 
+        /// <summary>An open that comes before the channel is attached is sent once it is.</summary>
         public void Opened()
         {
-            var current = channel;
+            Prirovia.Desktop.Kernel.IKernelPreviewChannel? current;
+            using (gate.EnterScope()) { current = channel; pendingOpen = current is null; }
             if (current is null) return;
             _ = Send(current, PortMappingContract.OpenMessage(port), false);
         }

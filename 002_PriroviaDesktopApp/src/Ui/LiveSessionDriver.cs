@@ -297,6 +297,8 @@ public sealed class LiveSessionDriver : ISessionWindowDriver
         Post(value => value.ToggleLagHint());
     }
 
+    public void HideLagHint() => Post(value => value.HideLagHint());
+
     volatile int privacyScreen = -1; // -1 unknown, 0 off, 1 on
     /// <summary>
     /// Reads the int written by the privacy-screen callback back into the three-state value the UI
