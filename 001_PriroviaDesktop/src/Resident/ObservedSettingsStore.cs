@@ -5,7 +5,7 @@ using Prirovia.Desktop.Ui.Contracts;
 namespace Prirovia.Desktop.Resident;
 
 /// <summary>
-/// Decorator over another settings store that calls the callback after each reminder-switch write,
+/// Decorator over another settings store that calls the callback after each reminder- or notification-switch write,
 /// so listeners can react to the change. Every other member forwards unchanged.
 /// </summary>
 internal sealed class ObservedSettingsStore(ISettingsStore inner, Action remindersWritten) : ISettingsStore
@@ -36,7 +36,11 @@ internal sealed class ObservedSettingsStore(ISettingsStore inner, Action reminde
 
     public bool ReadProgramNotifications(string accountId) => inner.ReadProgramNotifications(accountId);
 
-    public void WriteProgramNotifications(string accountId, bool codex) => inner.WriteProgramNotifications(accountId, codex);
+    public void WriteProgramNotifications(string accountId, bool codex)
+    {
+        inner.WriteProgramNotifications(accountId, codex);
+        remindersWritten();
+    }
 
     public bool ReadBypassVpn() => inner.ReadBypassVpn();
 

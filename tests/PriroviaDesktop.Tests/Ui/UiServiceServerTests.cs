@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Prirovia.Desktop.Crypto;
 using Prirovia.Desktop.Processes;
 using Prirovia.Desktop.Resident;
 using Prirovia.Desktop.Ui;
@@ -38,7 +39,7 @@ public sealed class UiServiceServerTests : IDisposable
     [InlineData("ui.device-delete", "{}", "surface-broker-invalid")]
     [InlineData("ui.sign-in", "{\"code\":\"12345678901234567\"}", "surface-broker-invalid")]
     [InlineData("ui.purchase", "{\"action\":\"99\"}", "surface-broker-invalid")]
-    [InlineData("ui.purchase", "{\"action\":\"Cancel\",\"productId\":\"p\",\"channel\":\"paypal\"}", "surface-broker-invalid")]
+    [InlineData("ui.purchase", "{\"action\":\"Start\",\"productId\":\"p\",\"channel\":\"paypal\"}", "surface-broker-invalid")]
     [InlineData("ui.update-prompt", "{\"op\":\"later\"}", "surface-broker-invalid")]
     [InlineData("ui.login-device-remove", "{\"deviceId\":\"d\",\"origin\":\"tray\"}", "surface-broker-invalid")]
     [InlineData("ui.account-security", "{\"op\":\"revoke\"}", "surface-broker-invalid")]
@@ -97,5 +98,29 @@ public sealed class UiServiceServerTests : IDisposable
         resident.Notifications.Toast("two");
         loop.Run();
         Assert.Equal((1, 2), (link.SentTypes["ui.state"], link.SentTypes["ui.toast"]));
+    }
+
+    [Fact]
+    public async Task PurchaseStartCarriesItsProductAndCancelCarriesNone()
+    {
+        Assert.NotNull((await server.Request("ui.purchase", new JsonObject { ["action"] = "Cancel" }))["state"]);
+        var error = await Assert.ThrowsAsync<SurfaceBrokerException>(() => server.Request("ui.purchase", new JsonObject { ["action"] = "Start", ["channel"] = "wechat-native-pay" }));
+        Assert.Equal("surface-broker-invalid", error.Message);
+    }
+
+    [Fact]
+    public async Task TheCodexNotificationSwitchReRunsTheReminderReconcile()
+    {
+        using var signer = new Ed25519DeviceSigner(new JsonObject { ["deviceId"] = "device_controller1" }, new byte[32]);
+        var observed = new ResidentServices(null, null, new FileSettingsStore(root), () => null, new HttpClient(), null,
+            new AboutIdentity("1.2.3", null, "Windows"), () => { })
+        {
+            Environment = new ResidentEnvironment { UserDataRoot = root, ExecutablePath = "Prirovia Remote.exe", ControllerIdentity = () => signer, SignalOrigin = "http://127.0.0.1:9" },
+        };
+        var diagnostics = new List<string>();
+        observed.OnDiagnostic = diagnostics.Add;
+        new UiServiceServer(link, observed.Contracts(), loop).Notify("ui.settings", new JsonObject { ["op"] = "notifications", ["accountId"] = "account_test0001", ["value"] = true, ["seq"] = 1 });
+        await observed.StopAsync();
+        Assert.Contains(diagnostics, row => row.StartsWith("reminders: claude-code"));
     }
 }

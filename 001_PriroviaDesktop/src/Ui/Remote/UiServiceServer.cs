@@ -131,11 +131,11 @@ namespace Prirovia.Desktop.Ui.Remote {
           // parse but name no action.
           if (!Enum.TryParse(SurfaceBrokerProtocol.RequiredText(message, "action", 20), out PurchaseAction action) ||
               !Enum.IsDefined(action)) throw SurfaceBrokerProtocol.Invalid();
-          // A product id is required only for Cancel and StartTrial. A channel is read only for
-          // Cancel and is optional even then.
-          string product = action is PurchaseAction.Cancel or PurchaseAction.StartTrial
+          // A product id is required only for Start and StartTrial. A channel is read only for
+          // Start and is optional even then.
+          string product = action is PurchaseAction.Start or PurchaseAction.StartTrial
             ? SurfaceBrokerProtocol.RequiredText(message, "productId", 192) : null;
-          string channel = action == PurchaseAction.Cancel && message["channel"] != null
+          string channel = action == PurchaseAction.Start && message["channel"] != null
             ? SurfaceBrokerProtocol.RequiredText(message, "channel", 32) : null;
           // A channel that is not a recognised payment channel is rejected before any purchase
           // call is made.
