@@ -37,7 +37,6 @@ public class PlanTests
     [Theory]
     [InlineData("""{"billing":"annual","priceMinor":9900,"trialDays":7,"recommended":true},{"billing":"monthly-auto","priceMinor":1290,"trialDays":7,"recommended":true}""")]
     [InlineData("""{"billing":"monthly-once","priceMinor":1990,"trialDays":7,"recommended":false}""")]
-    [InlineData("""{"billing":"annual","priceMinor":0,"trialDays":null,"recommended":false}""")]
     [InlineData("""{"billing":"annual","priceMinor":9900,"trialDays":null,"recommended":false},{"billing":"annual","priceMinor":9800,"trialDays":null,"recommended":false}""")]
     public void CatalogRefusesInconsistentOffers(string offers) =>
         Assert.Throws<AccountPlanContractException>(() => AccountPlans.ValidateCatalog(

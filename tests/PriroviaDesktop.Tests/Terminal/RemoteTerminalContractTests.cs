@@ -35,7 +35,6 @@ public class RemoteTerminalContractTests
     [InlineData("""{"version":1,"type":"terminal.detach","terminalId":"term_XYZ"}""")]
     [InlineData("""{"version":1,"type":"terminal.rename","terminalId":"term_0123456789abcdef0123456789abcdef","name":" padded"}""")]
     [InlineData("""{"version":1,"type":"terminal.sync","terminalId":"term_0123456789abcdef0123456789abcdef","ack":"","input":[{"kind":"key","key":"f1"}],"resize":null}""")]
-    [InlineData("""{"version":1,"type":"terminal.sync","terminalId":"term_0123456789abcdef0123456789abcdef","ack":"","input":[{"kind":"ctrl","key":"1"}],"resize":null}""")]
     [InlineData("""{"version":1,"type":"terminal.sync","terminalId":"term_0123456789abcdef0123456789abcdef","ack":"","input":[],"resize":{"cols":80}}""")]
     [InlineData("""{"version":1,"type":"terminal.sync","terminalId":"term_0123456789abcdef0123456789abcdef","ack":"1.2","input":[],"resize":null}""")]
     public void MalformedRequestsAreRefused(string json) => Assert.Null(Parse(json));

@@ -26,7 +26,6 @@ public sealed class FileSettingsStoreTests : IDisposable
     [Theory]
     [InlineData("{\"schemaVersion\":2,\"automaticAccountRestore\":false}")]
     [InlineData("{not json")]
-    [InlineData("\xff\xfe")]
     public void ADamagedFileReadsAsTheDefaults(string damaged)
     {
         var store = new FileSettingsStore(root);

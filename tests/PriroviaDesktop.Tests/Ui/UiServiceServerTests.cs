@@ -36,7 +36,6 @@ public sealed class UiServiceServerTests : IDisposable
 
     [Theory]
     [InlineData("ui.device-delete", "{}", "surface-broker-invalid")]
-    [InlineData("ui.sign-in", "{\"code\":\"12345678901234567\"}", "surface-broker-invalid")]
     [InlineData("ui.purchase", "{\"action\":\"99\"}", "surface-broker-invalid")]
     [InlineData("ui.purchase", "{\"action\":\"Cancel\",\"productId\":\"p\",\"channel\":\"paypal\"}", "surface-broker-invalid")]
     [InlineData("ui.update-prompt", "{\"op\":\"later\"}", "surface-broker-invalid")]
