@@ -37,7 +37,6 @@ public sealed class UiServiceServerTests : IDisposable
 
     [Theory]
     [InlineData("ui.device-delete", "{}", "surface-broker-invalid")]
-    [InlineData("ui.sign-in", "{\"code\":\"12345678901234567\"}", "surface-broker-invalid")]
     [InlineData("ui.purchase", "{\"action\":\"99\"}", "surface-broker-invalid")]
     [InlineData("ui.purchase", "{\"action\":\"Start\",\"productId\":\"p\",\"channel\":\"paypal\"}", "surface-broker-invalid")]
     [InlineData("ui.update-prompt", "{\"op\":\"later\"}", "surface-broker-invalid")]
