@@ -111,10 +111,10 @@ public sealed class SessionLockEvents : IDisposable
     }
 
     private static readonly nint HwndMessage = new(-3);
-    private delegate nint WndProc(nint hwnd, int message, nint wParam, nint lParam);
+    internal delegate nint WndProc(nint hwnd, int message, nint wParam, nint lParam);
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct WndClassEx
+    internal struct WndClassEx
     {
         /// <summary>
         /// Field order and types must match the native WNDCLASSEXW layout, because Size is computed
@@ -127,19 +127,19 @@ public sealed class SessionLockEvents : IDisposable
         public string? MenuName, ClassName;
         public nint SmallIcon;
     }
-    private struct Msg { public nint Window; public int Message; public nint WParam, LParam; public int Time, X, Y; }
+    internal struct Msg { public nint Window; public int Message; public nint WParam, LParam; public int Time, X, Y; }
 
-    [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)] private static extern ushort RegisterClassExW(ref WndClassEx windowClass);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern bool UnregisterClassW(string name, nint instance);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)] private static extern nint CreateWindowExW(int exStyle, string className, string name, int style, int x, int y, int width, int height, nint parent, nint menu, nint instance, nint param);
-    [DllImport("user32.dll")] private static extern bool DestroyWindow(nint window);
-    [DllImport("user32.dll")] private static extern nint DefWindowProcW(nint window, int message, nint wParam, nint lParam);
-    [DllImport("user32.dll")] private static extern int GetMessageW(out Msg message, nint window, uint min, uint max);
-    [DllImport("user32.dll")] private static extern bool TranslateMessage(ref Msg message);
-    [DllImport("user32.dll")] private static extern nint DispatchMessageW(ref Msg message);
-    [DllImport("user32.dll")] private static extern bool PostMessageW(nint window, int message, nint wParam, nint lParam);
-    [DllImport("user32.dll")] private static extern void PostQuitMessage(int code);
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] private static extern nint GetModuleHandleW(string? name);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)] internal static extern ushort RegisterClassExW(ref WndClassEx windowClass);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)] internal static extern bool UnregisterClassW(string name, nint instance);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)] internal static extern nint CreateWindowExW(int exStyle, string className, string name, int style, int x, int y, int width, int height, nint parent, nint menu, nint instance, nint param);
+    [DllImport("user32.dll")] internal static extern bool DestroyWindow(nint window);
+    [DllImport("user32.dll")] internal static extern nint DefWindowProcW(nint window, int message, nint wParam, nint lParam);
+    [DllImport("user32.dll")] internal static extern int GetMessageW(out Msg message, nint window, uint min, uint max);
+    [DllImport("user32.dll")] internal static extern bool TranslateMessage(ref Msg message);
+    [DllImport("user32.dll")] internal static extern nint DispatchMessageW(ref Msg message);
+    [DllImport("user32.dll")] internal static extern bool PostMessageW(nint window, int message, nint wParam, nint lParam);
+    [DllImport("user32.dll")] internal static extern void PostQuitMessage(int code);
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] internal static extern nint GetModuleHandleW(string? name);
     [DllImport("wtsapi32.dll")] private static extern bool WTSRegisterSessionNotification(nint window, int flags);
     [DllImport("wtsapi32.dll")] private static extern bool WTSUnRegisterSessionNotification(nint window);
 }

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using static Prirovia.Desktop.Host.Native.SessionLockEvents;
 
 namespace Prirovia.Desktop.Host.Privacy;
 
@@ -99,32 +100,7 @@ public sealed class WindowsPrivacyScreen : IPrivacyScreenSurface
         return DefWindowProcW(hwnd, message, wParam, lParam);
     }
 
-    private delegate nint WndProc(nint hwnd, int message, nint wParam, nint lParam);
-
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct WndClassEx
-    {
-        public int Size, Style;
-        public nint WndProc;
-        public int ClassExtra, WindowExtra;
-        public nint Instance, Icon, Cursor, Background;
-        public string? MenuName, ClassName;
-        public nint SmallIcon;
-    }
-    private struct Msg { public nint Window; public int Message; public nint WParam, LParam; public int Time, X, Y; }
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)] private static extern ushort RegisterClassExW(ref WndClassEx windowClass);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern bool UnregisterClassW(string name, nint instance);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)] private static extern nint CreateWindowExW(int exStyle, string className, string name, int style, int x, int y, int width, int height, nint parent, nint menu, nint instance, nint param);
-    [DllImport("user32.dll")] private static extern bool DestroyWindow(nint window);
     [DllImport("user32.dll")] private static extern bool SetWindowDisplayAffinity(nint window, uint affinity);
     [DllImport("user32.dll")] private static extern int GetSystemMetrics(int index);
-    [DllImport("user32.dll")] private static extern nint DefWindowProcW(nint window, int message, nint wParam, nint lParam);
-    [DllImport("user32.dll")] private static extern int GetMessageW(out Msg message, nint window, uint min, uint max);
-    [DllImport("user32.dll")] private static extern bool TranslateMessage(ref Msg message);
-    [DllImport("user32.dll")] private static extern nint DispatchMessageW(ref Msg message);
-    [DllImport("user32.dll")] private static extern bool PostMessageW(nint window, int message, nint wParam, nint lParam);
-    [DllImport("user32.dll")] private static extern void PostQuitMessage(int code);
     [DllImport("gdi32.dll")] private static extern nint GetStockObject(int index);
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] private static extern nint GetModuleHandleW(string? name);
 }
