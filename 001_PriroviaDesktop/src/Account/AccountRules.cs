@@ -137,7 +137,7 @@ public static class AccountFetch
             using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
             var bytes = await response.Content.ReadAsByteArrayAsync(cts.Token).ConfigureAwait(false);
             return new Response((int)response.StatusCode,
-                new HttpResponseHeaders(response.Headers.ToDictionary(h => h.Key, h => new List<string>(h.Value),
+                new HttpResponseHeaders(response.Headers.Concat(response.Content.Headers).ToDictionary(h => h.Key, h => new List<string>(h.Value),
                     StringComparer.OrdinalIgnoreCase)), bytes);
         }
         catch (OperationCanceledException) when (!cancellation.IsCancellationRequested)
