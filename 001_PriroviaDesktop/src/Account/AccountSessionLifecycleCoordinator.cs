@@ -60,17 +60,17 @@ public sealed class AccountSessionLifecycleCoordinator(AccountSessionVault vault
         await writes.WaitAsync().ConfigureAwait(false);
         try
         {
-            AccountSessionLifecycleState next;
             lock (sync)
             {
                 Check(expected);
-                next = plan();
+                plan();
             }
 
             // No lock is held here; only the semaphore keeps other writers out, while in-memory
-            // transitions such as BeginRefresh may still interleave.
+            // transitions such as BeginRefresh may still interleave, so the state is planned again
+            // from the current state before it is published.
             await persist().ConfigureAwait(false);
-            lock (sync) return commit(next);
+            lock (sync) return commit(plan());
         }
         finally
         {
