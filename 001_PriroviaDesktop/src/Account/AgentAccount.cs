@@ -240,6 +240,7 @@ public static class AccountDeviceContract {
         || !AccountRules.IsIso(payload["issuedAt"])
         || !AccountRules.IsIso(payload["expiresAt"])
         || expiresAt <= issuedAt
+        || expiresAt <= nowMs
         || expiresAt - issuedAt > ClaimTtlMs) {
       throw Fail("invalid-device-claim-payload", "账号设备认领挑战无效或已经过期。");
     }

@@ -1,4 +1,6 @@
+using System.Text.Json.Nodes;
 using Prirovia.Desktop.Account;
+using Prirovia.Desktop.Protocol;
 using Xunit;
 
 namespace Prirovia.Desktop.Tests.Account;
@@ -21,5 +23,28 @@ public class AccountContractTests
         var provider = new HttpAccountDeviceProvider(server.Url, () => Task.FromResult(Token), new HttpClient());
         var error = await Assert.ThrowsAnyAsync<AccountDeviceContractException>(provider.FetchSnapshot);
         if (code is not null) Assert.Equal(code, error.Code);
+    }
+
+    [Fact]
+    public async Task DeviceClaimRefusesAChallengeThatHasAlreadyExpired()
+    {
+        var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        var identity = Host.HostTestData.Identity(Host.HostTestData.ControllerSeed, Host.HostTestData.ControllerDeviceId, "controller");
+        var challenge = new JsonObject
+        {
+            ["schemaVersion"] = 1, ["payload"] = new JsonObject
+            {
+                ["schemaVersion"] = 1, ["service"] = "arc-account-device-claim", ["accountId"] = Host.HostTestData.AccountId,
+                ["deviceId"] = Host.HostTestData.ControllerDeviceId, ["challengeNonce"] = new string('n', 32),
+                ["issuedAt"] = JsDate.ToIsoString(now - 200_000), ["expiresAt"] = JsDate.ToIsoString(now - 100_000)
+            }
+        };
+        using var server = new AccountLoopback((_, _, _) => (200, JsJson.Stringify(challenge)));
+        var client = new AccountDeviceClaimHttpClient(server.Url, () => Task.FromResult(Token), () => Task.FromResult(identity),
+            _ => Task.FromResult(Convert.ToBase64String(new byte[64])), new HttpClient());
+
+        var error = await Assert.ThrowsAsync<AccountDeviceContractException>(client.Claim);
+        Assert.Equal("invalid-device-claim-payload", error.Code);
+        Assert.Single(server.Requests);
     }
 }
