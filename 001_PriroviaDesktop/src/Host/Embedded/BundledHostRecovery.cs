@@ -124,6 +124,8 @@ public sealed class BundledHostRecovery
         // long-lived host starts again at a 1s delay.
         if (hadStableConnection || HasStableConnection())
         {
+            hadStableConnection = false;
+            healthyAt = null;
             failures = 0;
             serviceResumes = 0;
             triedServiceInstances.Clear();

@@ -20,6 +20,43 @@ public sealed class EmbeddedHostTests
     }
 
     [Fact]
+    public void RelaunchFailuresAfterALongReadySpellSpendTheRetryBudget()
+    {
+        double now = 0;
+        var scheduled = new Queue<Action>();
+        var events = new List<HostRecoveryEvent>();
+        BundledHostRecovery? recovery = null;
+        recovery = new BundledHostRecovery(new BundledHostRecovery.Options
+        {
+            Platform = "win32",
+            Now = () => now,
+            Schedule = (callback, _) => { scheduled.Enqueue(callback); return callback; },
+            Cancel = _ => { },
+            Record = events.Add,
+            Launch = () => recovery!.LaunchFailed(),
+        });
+        var child = new ExitingChild();
+        recovery.Observe(child, () => { });
+        recovery.MarkReady(child);
+        now = 120_000;
+
+        child.Exit(1);
+        for (var launch = 0; launch < 5; launch++) scheduled.Dequeue()();
+
+        Assert.Equal([1000, 3000, 6000, 12000, 15000, BundledHostRecovery.SlowRetryMs],
+            events.Where(item => item.Event == "retry-scheduled").Select(item => item.DelayMs));
+    }
+
+    private sealed class ExitingChild : IObservedHostChild
+    {
+        private Action<int?>? closed;
+        public int? Pid => 1;
+        public void OnceError(Action callback) { }
+        public void OnceClose(Action<int?> callback) => closed = callback;
+        public void Exit(int code) => closed!(code);
+    }
+
+    [Fact]
     public async Task HostedControlShowsTheControllerAndDisconnectsIt()
     {
         using var loop = new MediaLoop("hosted-control-test");
