@@ -84,9 +84,6 @@ internal sealed class HostAccountEnrollmentLineFrames
     {
         if (Closed) return;
         buffer += chunk;
-        // An unfinished line longer than 16384 bytes closes the channel, so a peer that never
-        // sends a newline cannot grow the buffer without limit.
-        if (Encoding.UTF8.GetByteCount(buffer) > MaxPartialLineBytes) { Close(); return; }
         int index;
         while (!Closed && (index = buffer.IndexOf('\n')) >= 0)
         {
@@ -101,6 +98,9 @@ internal sealed class HostAccountEnrollmentLineFrames
             try { accept(value); }
             catch (Exception) { Close(); return; }
         }
+        // An unfinished line longer than 16384 bytes closes the channel, so a peer that never
+        // sends a newline cannot grow the buffer without limit.
+        if (!Closed && Encoding.UTF8.GetByteCount(buffer) > MaxPartialLineBytes) { Close(); return; }
     }
 
     public void Send(JsonNode value)

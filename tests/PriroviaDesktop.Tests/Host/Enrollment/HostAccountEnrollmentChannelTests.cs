@@ -77,4 +77,32 @@ public sealed class HostAccountEnrollmentChannelTests
         Assert.Equal("host-account-channel-busy", busy.Code);
         Assert.All(reads, read => Assert.False(read.IsCompleted));
     }
+
+    [Fact]
+    public async Task HostHandlesManyWholeRequestsThatArriveInOneRead()
+    {
+        using var loop = new MediaLoop("enrollment-test");
+        var (toHost, hostIn, toController, _) = Pipes();
+        var burst = string.Concat(Enumerable.Range(0, 150).Select(index => JsJson.Stringify(new JsonObject
+        {
+            ["schemaVersion"] = 1, ["service"] = "prirovia-embedded-host-account-request",
+            ["requestId"] = $"request-{index:D16}", ["operation"] = "read"
+        }) + "\n"));
+        toHost.Write(Encoding.UTF8.GetBytes(burst));
+        toHost.Dispose();
+        var outcome = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var reads = 0;
+        var never = new TaskCompletionSource<HostAccountEnrollmentRead>();
+        await loop.On(() => Task.FromResult(new HostAccountEnrollmentChannelServer(hostIn, toController, new HostAccountEnrollmentChannelHandler
+        {
+            Read = _ => { if (++reads == 4) outcome.TrySetResult("read"); return never.Task; },
+            SignProof = (_, _, _) => throw new InvalidOperationException(),
+            Activate = (_, _, _) => throw new InvalidOperationException(),
+            Suspend = (_, _) => throw new InvalidOperationException(),
+            RetireAccount = (_, _) => throw new InvalidOperationException(),
+        }, onClosed: () => outcome.TrySetResult("closed"), owner: loop)));
+
+        // The requests are handled before the end of the stream closes the channel.
+        Assert.Equal("read", await outcome.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
 }
