@@ -316,12 +316,11 @@ public sealed class HostAccountEnrollmentRuntime(
         // An explicit, or local self-initiated, logout may still need this accepted
         // transport for server-acknowledged remote cleanup. Stop the locally bounded
         // resolver only after the typed retirement promise settles.
-        await SuspendQuietly("host-account-enrollment-logout");
-        // The store is already suspended at this point. If there is no self port, the retirement
-        // fails, but the suspension stays.
-        HostAccountEnrollmentSelfPort self = ports.Self ?? throw ChannelError("host-account-self-logout-unavailable");
         try
         {
+            // The store is already suspended at this point. If there is no self port, the retirement
+            // fails, but the suspension stays.
+            HostAccountEnrollmentSelfPort self = ports.Self ?? throw ChannelError("host-account-self-logout-unavailable");
             string cleanup = await SelfLogout(self, accountId, () => activationProofFence == fence && !signal.IsCancellationRequested, signal);
             // Terminal host action trumps a delayed remote rejection. Preserve a
             // revocation complete through the retained accepted action.
@@ -333,6 +332,10 @@ public sealed class HostAccountEnrollmentRuntime(
         }
         finally
         {
+            if (Store.Current().Phase != "active")
+            {
+                await SuspendQuietly("host-account-enrollment-logout");
+            }
             // An accepted result keeps a window for late device-mapping revocations
             // and server clock-skew.
             if (activationProofFence == fence)

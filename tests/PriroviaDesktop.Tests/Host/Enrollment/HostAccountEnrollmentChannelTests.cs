@@ -105,4 +105,30 @@ public sealed class HostAccountEnrollmentChannelTests
         // The requests are handled before the end of the stream closes the channel.
         Assert.Equal("read", await outcome.Task.WaitAsync(TimeSpan.FromSeconds(10)));
     }
+
+    [Fact]
+    public async Task RetirementLogsTheHostOutBeforeItsRuntimeStops()
+    {
+        using var loop = new MediaLoop("enrollment-test");
+        var steps = new List<string>();
+        var runtime = new HostAccountEnrollmentRuntime(new HostAccountEnrollmentStore(), new HostAccountEnrollmentRuntimePorts
+        {
+            Identity = () => HostIdentity,
+            Sign = _ => throw new InvalidOperationException(),
+            Verify = (_, _) => Task.FromResult("active"),
+            ActivateRuntime = (_, _) => Task.CompletedTask,
+            SuspendRuntime = _ => { steps.Add("runtime-stopped"); return Task.CompletedTask; },
+            Self = new HostAccountEnrollmentSelfPort
+            {
+                Logout = (_, _, _) => { steps.Add("logged-out"); return Task.FromResult("deactivated"); },
+                Status = (_, _, _) => throw new InvalidOperationException(),
+            },
+        }, postLogoutReconcileDelaysMs: []);
+        var client = Connect(loop, runtime.Handler());
+
+        var retirement = await loop.On(() => client.RetireAccount(AccountId));
+
+        Assert.Equal("deactivated", retirement.Outcome);
+        Assert.Equal(["logged-out", "runtime-stopped"], steps);
+    }
 }
