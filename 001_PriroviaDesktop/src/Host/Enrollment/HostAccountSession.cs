@@ -40,9 +40,11 @@ public sealed class HostAccountSession
         // Lifecycle is set only once the vault bootstrap succeeds, so a later call after success
         // returns true without rebuilding.
         if (Lifecycle is not null) return Task.FromResult(true);
-        // Concurrent callers share the one in-flight task. InitializeCore clears it when done, so
-        // after a failure the next call retries from scratch.
-        return initialization ?? (initialization = InitializeCore());
+        // Concurrent callers share the one in-flight task. InitializeCore clears it when done, and a
+        // task that finished at once is cleared here, so after a failure the next call retries.
+        var task = initialization ?? (initialization = InitializeCore());
+        if (task.IsCompleted) initialization = null;
+        return task;
     }
 
     /// <summary>Returns the currently signed-in account identifier, or null (signed out or unavailable).</summary>
