@@ -1115,9 +1115,10 @@ public sealed class HostRuntime : IAsyncDisposable
 		this.previewClient = this.terminalClient = this.client = null;
 		this.previewMedia = this.terminalMedia = this.media = null;
 		// Each new retirement is chained with the previous one, so Start waits for every earlier
-		// teardown, not just the latest.
+		// teardown, not just the latest. An earlier teardown that failed or ran past the
+		// retirement wait no longer fails or holds up the later ones.
 		retirement = Task.WhenAll(
-			retirement,
+			Settled(retirement),
 			HostRuntimeRetirement.RetireNetworkAndMedia(
 				() => client?.Stop() ?? Task.CompletedTask,
 				() => media?.WaitForRetirement() ?? Task.CompletedTask,
@@ -1131,6 +1132,14 @@ public sealed class HostRuntime : IAsyncDisposable
 					() => previewMedia?.WaitForRetirement() ?? Task.CompletedTask,
 					() => previewMedia == null || previewMedia.RetirementConfirmed));
 		return retirement;
+	}
+
+	private static async Task Settled(Task task)
+	{
+		try {
+			await task.WaitAsync(RetirementWait);
+		} catch {
+		}
 	}
 
 	public Task Stop()
