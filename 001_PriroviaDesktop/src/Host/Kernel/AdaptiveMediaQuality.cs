@@ -451,7 +451,7 @@ public sealed class AdaptiveMediaQuality {
             // failure's retry time earns the bypass.
             if (!(observedBps is { } observed4 && observed4 >= predictedDemand * memoryPolicy.MarginPercent / 100.0)) {
                 var waited = saturatedSince is { } saturatedMs && now - saturatedMs >= SaturationHoldMs
-                    && now - retry.FailedAt >= memoryPolicy.StartMs * Math.Pow(2, earlyFailures);
+                    && now - retry.FailedAt >= backoffMs;
                 if (!waited) return null;
                 allowByMemory = true;
             }

@@ -32,6 +32,23 @@ public class AdaptiveMediaQualityTests
     }
 
     [Fact]
+    public void HeldSaturationRetriesAFailedRungInsideItsMemoryWindow()
+    {
+        var engine = new AdaptiveMediaQuality(2160, 60, null, false, 0);
+        // 18 Mbit/s fills 2k60 but is short of what 4k60 needs, so the climb to 4k60 fails early.
+        var link = Clean with { EstimateBps = 18_000_000 };
+        var (at, level) = (0.0, (AdaptiveMediaLevel?)null);
+        for (var step = 0; step < 3; step++) (at, level) = Run(engine, link, at);
+        Assert.Equal(new AdaptiveMediaLevel("4k", 60), level);
+        (at, level) = Run(engine, link, at);
+        Assert.Equal(new AdaptiveMediaLevel("2k", 60), level);
+        // Saturation held past the backoff earns the retry before the two-minute memory ends.
+        var (retriedAt, retried) = Run(engine, link, at);
+        Assert.Equal(new AdaptiveMediaLevel("4k", 60), retried);
+        Assert.True(retriedAt - at < 100_000);
+    }
+
+    [Fact]
     public void SamplesWithoutDeliveryFeedbackNeverMoveTheLadder()
     {
         var engine = new AdaptiveMediaQuality(2160, 60, null, false, 0);
