@@ -704,6 +704,7 @@ partial class SessionKernelHostClient
 				string result = await privacyScreen(binding, false, IsControlGrantActive);
 				if (result == "off")
 				{
+					current.PrivacyRequested = false;
 					current.TvRestrictedForPrivacy = false;
 				}
 				return result;
