@@ -143,6 +143,8 @@ public sealed partial class LocalPairingServer
         await _options.TrustController((JsonObject)record.Request["controllerIdentity"]!, Capabilities(record.Request));
         lock (_gate)
         {
+            ExpirePending();
+            if (record.Status != "pending") throw new InvalidOperationException("配对请求不存在或已结束。");
             record.Status = "approved";
             // Approval always grants exactly the capabilities the controller requested.
             record.GrantedCapabilities = (JsonArray)record.Request["requestedCapabilities"]!.DeepClone();
