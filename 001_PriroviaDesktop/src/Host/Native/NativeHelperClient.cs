@@ -254,6 +254,10 @@ public sealed class NativeHelperClient : INativeHelper
     {
       return existing;
     }
+    if (child is { } exitedChild)
+    {
+      FailChild(exitedChild, new NativeHelperException($"Native helper exited ({exitedChild.ExitCode})."), true);
+    }
 
     var started = start(helperPath);
     child = started;
