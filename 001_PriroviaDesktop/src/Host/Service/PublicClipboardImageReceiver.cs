@@ -207,8 +207,8 @@ public sealed class PublicClipboardImageReceiver
             }
             // Both limits are checked before the chunk is stored, so memory held never passes the
             // announced total. Example: totalBytes 100 with 60 received rejects a 41-byte chunk.
-            if (transfer.ReceivedBytes + data.Length > transfer.TotalBytes
-                || transfer.NextChunkIndex >= transfer.TotalChunks)
+            if (!(transfer.ReceivedBytes + data.Length <= transfer.TotalBytes)
+                || !(transfer.NextChunkIndex < transfer.TotalChunks))
             {
                 active = null;
                 return Failed(binding, "transfer-limit-exceeded");
