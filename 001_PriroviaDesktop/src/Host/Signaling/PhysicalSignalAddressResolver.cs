@@ -208,6 +208,8 @@ public sealed class PhysicalSignalAddressResolver : IPhysicalSignalAddressResolv
                 // The first verified address in answer order is cached.
                 return Store(answer.Addresses[0], "doh", ttl);
             }
+            // The last attempt to finish rethrows its own failure, so callers see the cause.
+            if (attempts.Count == 0) await first.ConfigureAwait(false);
             _ = first.Exception;
         }
         return null!;
