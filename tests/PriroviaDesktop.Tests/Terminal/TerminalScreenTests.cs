@@ -43,4 +43,17 @@ public class TerminalScreenTests
         // The row above the cursor goes to history as cut, without half of the wide glyph.
         Assert.Equal("中", string.Concat(screen.HistoryLine(screen.HistorySeq)!.Select(run => run.Text)));
     }
+
+    [Fact]
+    public void ShrinkingOnTheAlternateScreenKeepsThePrimaryCursorOnItsRow()
+    {
+        var screen = new TerminalScreen(20, 6);
+        screen.Write("a\r\nb\r\nc\r\nd\r\ne\r\nprompt$ ls");
+        screen.Write("\u001b[?1049h\u001b[Hvim");
+        Assert.True(screen.Resize(8, 3));
+        screen.Write("\u001b[?1049lX");
+        // The rows above the primary cursor went to history, and output resumes on its row.
+        Assert.Equal(["d", "e", "prompt$X"], Rows(screen));
+        Assert.Equal("c", string.Concat(screen.HistoryLine(screen.HistorySeq)!.Select(run => run.Text)));
+    }
 }

@@ -591,7 +591,12 @@ public sealed class TerminalScreen
         else
         {
             alternate = null;
-            if (saveCursor && savedPrimary != null) cursorState = savedPrimary.Copy();
+            if (saveCursor && savedPrimary != null)
+            {
+                cursorState = savedPrimary.Copy();
+                // The saved column may be from before a narrowing resize, so it is clamped.
+                cursorState.X = Math.Min(cursorState.X, cols - 1);
+            }
         }
         // Margins are reset because the new buffer is full height.
         top = 0;
@@ -1074,17 +1079,17 @@ public sealed class TerminalScreen
                 // row Y within newRows. Example: 24 rows shrinking to 10 with the cursor on row 20
                 // drops 20-10+1 = 11 rows; with the cursor on row 3 it drops none and the bottom
                 // rows are cut instead.
-                var hidden = Math.Min(rows.Count - newRows, Math.Max(0, cursorState.Y - newRows + 1));
+                var owner = captures && alternate != null ? savedPrimary : cursorState;
+                var hidden = Math.Min(rows.Count - newRows, Math.Max(0, (owner?.Y ?? 0) - newRows + 1));
                 var above = rows.GetRange(0, hidden);
                 rows.RemoveRange(0, hidden);
                 // Only the primary buffer feeds scrollback here; rows cut from the alternate
                 // screen are discarded.
                 if (captures) foreach (var line in above) PushHistory(line);
                 rows = rows.Take(newRows).ToList();
-                // The cursor belongs to the active buffer, so it shifts only when the buffer being
-                // reflowed is the one on screen: primary when no alternate exists, alternate
-                // otherwise.
-                if (captures == (alternate == null)) cursorState.Y -= hidden;
+                // Each buffer's own cursor shifts with it: the live cursor for the buffer on
+                // screen, and the saved primary cursor for primary while the alternate is active.
+                if (owner != null) owner.Y -= hidden;
             }
             while (rows.Count < newRows) rows.Add(Row(newCols));
             return rows;
