@@ -280,7 +280,7 @@ internal static partial class TrustJs
     };
 
     // JS StringToNumber/TrimWhitespace. Not decimal.TryParse, which accepts currency/''/whitespace variants.
-    [GeneratedRegex(@"^[+-]?(?:Infinity|(?:\d+\.?\d*|\.\d+)(?:[eE][+-]?\d+)?)\z")]
+    [GeneratedRegex(@"^[+-]?(?:Infinity|(?:[0-9]+\.?[0-9]*|\.[0-9]+)(?:[eE][+-]?[0-9]+)?)\z")]
     private static partial Regex DecimalLiteral();
 
     public static double StringToNumber(string text)
