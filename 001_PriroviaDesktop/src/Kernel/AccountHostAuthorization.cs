@@ -145,9 +145,9 @@ public static partial class AccountHostAuthorization
 
     public static JsonObject ValidateDecision(JsonNode? node)
     {
-        // Read before the shape check so the Kinds test works on the raw kind value even when the
+        // Read before the shape check so the Kinds test works on the string kind value even when the
         // node is not an object.
-        var kind = node is JsonObject objectNode ? JsJson.JsString(objectNode["kind"]) : "";
+        var kind = node is JsonObject objectNode ? JsJson.Str(objectNode["kind"]) ?? "" : "";
         if (node is not JsonObject o || !JsJson.HasExactKeys(o,
             "schemaVersion", "decisionId", "requestId", "kind", "decidedAt", "accountId", "controllerDeviceId", "capabilities")
             || JsJson.Num(o["schemaVersion"]) != SchemaVersion || !Test(DecisionId(), o["decisionId"]) || !Test(RequestId(), o["requestId"])
