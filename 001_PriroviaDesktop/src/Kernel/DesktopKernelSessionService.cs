@@ -293,6 +293,9 @@ public sealed partial class DesktopKernelSessionService : IDesktopKernelSessionB
             existing.Retired = true;
             controller?.Cancel(existing);
         }
+        // A new attempt starts unretired, even when this owner instance was retired by an earlier
+        // close.
+        owner.Retired = false;
         // All timing marks are relative to this origin, so they are cleared for each attempt.
         owner.TimingOrigin = mono();
         owner.TimingMarks.Clear();

@@ -65,6 +65,9 @@ public sealed class SurfaceBrokerClient : IDesktopKernelSessionBroker, IKernelDa
         // checks see it as superseded.
         if (owners.TryGetValue(owner.SessionKey, out var previous) && !ReferenceEquals(previous, owner))
             previous.Retired = true;
+        // A new attempt starts unretired, even when this owner instance was retired by an earlier
+        // close.
+        owner.Retired = false;
         owners[owner.SessionKey] = owner;
         // The old handle is dropped now; LinkClosed only reports a close for sessions whose
         // prepare completed.
