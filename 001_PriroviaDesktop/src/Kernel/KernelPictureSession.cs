@@ -262,7 +262,7 @@ public sealed class KernelPictureSession<TFrame> where TFrame : class, IKernelPi
         }
         async Task RequestCappedTier() {
             var result = await RemoteMediaTier.RequestTier(new() {
-                Tier = capped.Tier, MaxFps = options.MediaProfile.MaxFps, State = tier, LegacyRetry = false,
+                Tier = capped.Tier, MaxFps = capped.MaxFps, State = tier, LegacyRetry = false,
                 Send = send, Wait = ms => Task.Delay(ms), IsCurrent = Current
             });
             if (Current()) NoteTierNotice(result.Notice!);
