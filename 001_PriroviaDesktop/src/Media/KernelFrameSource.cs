@@ -6,7 +6,7 @@ public sealed record KernelFrameIdentity(string BindingTag, long Epoch);
 
 public static class KernelFrameSource {
     const int MaximumInspectionBytes = 4096;
-    static readonly byte[] Uuid = "PriroviaFrameSrc001"u8.ToArray();
+    static readonly byte[] Uuid = "PriroviaFrameSrc001"u8[..16].ToArray();
     static readonly Regex Tag = new("^[a-f0-9]{32}\\z", RegexOptions.CultureInvariant);
 
     public static KernelFrameIdentity Identity(string bindingTag, long epoch) {
