@@ -59,10 +59,15 @@ public sealed class MediaLoop : SynchronizationContext, IDisposable
 
     public override void Post(SendOrPostCallback callback, object state)
     {
-        if (disposed) return;
+        TryEnqueue(callback, state);
+    }
+
+    private bool TryEnqueue(SendOrPostCallback callback, object state)
+    {
+        if (disposed) return false;
         // CompleteAdding may run between the disposed check and Add; the resulting exception is
-        // swallowed and the work is dropped.
-        try { queue.Add((callback, state)); } catch (InvalidOperationException) { }
+        // swallowed and the work is reported as not queued.
+        try { queue.Add((callback, state)); return true; } catch (InvalidOperationException) { return false; }
     }
 
     public override void Send(SendOrPostCallback callback, object state)
@@ -71,12 +76,12 @@ public sealed class MediaLoop : SynchronizationContext, IDisposable
         if (OnLoop) { callback(state); return; }
         using var done = new ManualResetEventSlim();
         Exception failure = null;
-        Post(_ =>
+        if (!TryEnqueue(_ =>
         {
             try { callback(state); }
             catch (Exception error) { failure = error; }
             finally { done.Set(); }
-        }, null);
+        }, null)) throw new ObjectDisposedException(nameof(MediaLoop));
         done.Wait();
         // The exception from the loop thread is rethrown on the caller's thread.
         if (failure != null) throw failure;
@@ -96,11 +101,12 @@ public sealed class MediaLoop : SynchronizationContext, IDisposable
             TaskCreationOptions.RunContinuationsAsynchronously);
         // The async lambda becomes an async void delegate. Its exceptions are caught here and
         // routed to the task, not to the loop's error log.
-        Post(async () =>
+        if (!TryEnqueue(async _ =>
         {
             try { result.TrySetResult(await operation()); }
             catch (Exception error) { result.TrySetException(error); }
-        });
+        }, null))
+            result.TrySetException(new ObjectDisposedException(nameof(MediaLoop)));
         return result.Task;
     }
 
