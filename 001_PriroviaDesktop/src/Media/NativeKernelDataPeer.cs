@@ -11,7 +11,8 @@ public sealed class NativeKernelDataPeer : IKernelDataPeer, IKernelPreviewChanne
     internal static Func<NativeMediaProcessOptions, Task<NativeMediaProcess>> Spawn = NativeMediaProcess.CreateAsync;
     private const int PreviewSendSlots = 12;
     /// <summary>
-    /// 256 * 1024 = 262144 bytes of preview payload may be in flight across all preview channels.
+    /// 256 * 1024 = 262144 bytes of preview payload may be in flight across all preview channels,
+    /// except that a single larger payload may be in flight alone.
     /// This limit applies together with the 12-send slot limit.
     /// </summary>
     private const int PreviewSendBytes = 256 * 1024;
@@ -324,7 +325,7 @@ public sealed class NativeKernelDataPeer : IKernelDataPeer, IKernelPreviewChanne
         // This loops rather than waiting once, because a woken waiter may find the capacity
         // already taken by another sender. Each release wakes one waiter. EndPreviews wakes all
         // waiters, and they then throw on the closed or failed check.
-        while (sendSlots >= PreviewSendSlots || sendBytes + bytes > PreviewSendBytes)
+        while (sendSlots >= PreviewSendSlots || (sendBytes > 0 && sendBytes + bytes > PreviewSendBytes))
         {
             if (closed || failed)
             {
