@@ -26,6 +26,9 @@ public readonly record struct ControllerReceiver(bool Level52, int? HevcLevel)
         150 => 267_386_880,
         153 => 534_773_760,
         156 => 1_069_547_520,
+        180 => 1_069_547_520,
+        183 => 2_139_095_040,
+        186 => 4_278_190_080,
         _ => null,
     };
 
@@ -131,9 +134,9 @@ public static class ControllerMediaV2
         // design tier, above 60 — same rule the host's MaxFps cap uses.
         if (displayHz is not { } hz || !double.IsFinite(hz) || hz <= 0)
         {
-            // With no known display, a ceiling is returned only when it sits at the 60 floor.
-            // Anything faster reports null, meaning no known ceiling.
-            return byLevel <= 60 ? byLevel : null;
+            // With no known display, the decoder's level rate is the ceiling, never below the 60
+            // floor.
+            return byLevel;
         }
 
         // The result is the smallest of the display's fps tier, the fixed 144 ceiling and the
