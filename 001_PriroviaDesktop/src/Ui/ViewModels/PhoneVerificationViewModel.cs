@@ -223,7 +223,10 @@ public sealed partial class PhoneVerificationViewModel(
                 // resendAt = now + 30 s.
                 if (result.Code == "login-device-verification-rate-limited" &&
                     result.RetryAfterSeconds is {} delay)
+                {
                     resendAt = now().AddSeconds(delay);
+                    Ticking = true;
+                }
                 if (PhoneFailure(result.Code) is not null)
                 {
                     // A phone failure on a plain send switches the dialog into phone-entry mode on
