@@ -94,14 +94,14 @@ public static class MediaFoundationDecoders
             }
             // Incremented here and decremented per picture in Deliver, so the count covers
             // pictures in a posted callback.
-            queued += frames.Count;
+            Interlocked.Add(ref queued, frames.Count);
             if (status == NativeMedia.DecoderBacklog) { backlogged = true; status = 0; }
             var failed = status != 0;
             void Deliver()
             {
                 foreach (var picture in frames)
                 {
-                    queued--;
+                    Interlocked.Decrement(ref queued);
                     // Pictures arriving after Close are released here because nobody else will own
                     // them.
                     if (decoder == 0) picture.Close();
