@@ -157,10 +157,28 @@ internal static unsafe partial class ResidentTray
             }
             finally { ReleaseDC(0, dc); }
             // Some icons carry colour with every alpha byte at zero and use only the AND mask for
-            // shape. Without forcing them opaque, the 32-bit bitmap built below would come out
-            // fully transparent.
+            // shape. Their alpha is rebuilt from that mask, otherwise the 32-bit bitmap built below
+            // would come out fully transparent.
             if (!pixels.Any(pixel => (pixel >> 24) != 0))
-                for (var i = 0; i < pixels.Length; i++) pixels[i] |= 0xFF00_0000u; // opaque legacy BGRA icon
+            {
+                var shape = new uint[width * height];
+                var maskInfo = new BitmapInfoHeader
+                {
+                    Size = (uint)sizeof(BitmapInfoHeader), Width = width, Height = -height,
+                    Planes = 1, BitCount = 32,
+                };
+                var maskDc = GetDC(0);
+                try
+                {
+                    fixed (uint* bits = shape)
+                        if (info.Mask == 0 || GetDIBits(maskDc, info.Mask, 0, (uint)height, bits, &maskInfo,
+                            0) != height) return source;
+                }
+                finally { ReleaseDC(0, maskDc); }
+                // a set AND bit is transparent, a clear one is opaque legacy BGRA colour
+                for (var i = 0; i < pixels.Length; i++)
+                    pixels[i] = (shape[i] & 0x00FF_FFFFu) != 0 ? 0u : pixels[i] | 0xFF00_0000u;
+            }
             PaintDot(pixels, width, height);
             nint color;
             fixed (uint* bits = pixels) color = CreateBitmap(width, height, 1, 32, bits);
