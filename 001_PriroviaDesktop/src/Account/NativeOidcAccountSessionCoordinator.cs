@@ -88,7 +88,7 @@ public sealed class NativeOidcAccountSessionCoordinator {
     var now = clock.NowMs();
     var session = Record(tokens, accountId, now, now);
     if (priroviaCredential is not null) {
-      session = AccountSessionGovernance.Validate(session with { CredentialKind = (string?)"prirovia", IssuedVia = (string?)priroviaCredential.IssuedVia, MaskedPhone = (string?)priroviaCredential.MaskedPhone });
+      session = AccountSessionGovernance.Validate(session with { CredentialKind = "prirovia", IssuedVia = priroviaCredential.IssuedVia, MaskedPhone = priroviaCredential.MaskedPhone });
     }
 
     var (state, authGeneration) = await lifecycle.CompleteAuthenticationInGeneration(session, NativeOidcRules.FixedIso(now)).ConfigureAwait(false);
@@ -173,9 +173,9 @@ public sealed class NativeOidcAccountSessionCoordinator {
       // already have invalidated the previous one. RefreshAfter keeps the earlier of the stored
       // value and now, so an interrupted refresh is retried promptly.
       await lifecycle.SaveRefreshCheckpoint(existing with {
-        RefreshCredential = (string?)tokens.RefreshToken,
-        RefreshAfter = (string?)NativeOidcRules.FixedIso(System.Math.Min(JsDate.Parse(existing.RefreshAfter ?? NativeOidcRules.FixedIso(checkpointedAt)), checkpointedAt)),
-        UpdatedAt = (string?)NativeOidcRules.FixedIso(checkpointedAt),
+        RefreshCredential = tokens.RefreshToken,
+        RefreshAfter = NativeOidcRules.FixedIso(System.Math.Min(JsDate.Parse(existing.RefreshAfter ?? NativeOidcRules.FixedIso(checkpointedAt)), checkpointedAt)),
+        UpdatedAt = NativeOidcRules.FixedIso(checkpointedAt),
       }, generation).ConfigureAwait(false);
       // Once checkpointed the new credential is owned by the stored record and must not be revoked
       // as a leftover.
@@ -189,9 +189,9 @@ public sealed class NativeOidcAccountSessionCoordinator {
 
       var updatedAt = clock.NowMs();
       var session = Record(tokens, accountId, JsDate.Parse(existing.IssuedAt), updatedAt) with {
-        CredentialKind = (string?)existing.CredentialKind,
-        IssuedVia = (string?)existing.IssuedVia,
-        MaskedPhone = (string?)existing.MaskedPhone,
+        CredentialKind = existing.CredentialKind,
+        IssuedVia = existing.IssuedVia,
+        MaskedPhone = existing.MaskedPhone,
       };
       var refreshResult = await lifecycle.CompleteRefresh(session, NativeOidcRules.FixedIso(updatedAt), generation).ConfigureAwait(false);
       accessTokenValue = tokens.AccessToken;
@@ -331,7 +331,7 @@ public sealed class NativeOidcAccountSessionCoordinator {
       var saved = false;
       var endedHere = false;
       try {
-        var issued = AccountSessionGovernance.Validate(Record(tokens, existing.AccountId, now, now) with { CredentialKind = "prirovia", IssuedVia = (string?)"phone-login", MaskedPhone = maskedPhone is not null && PriroviaLogin.MaskedPhone().IsMatch(maskedPhone) ? (string?)maskedPhone : null });
+        var issued = AccountSessionGovernance.Validate(Record(tokens, existing.AccountId, now, now) with { CredentialKind = "prirovia", IssuedVia = "phone-login", MaskedPhone = maskedPhone is not null && PriroviaLogin.MaskedPhone().IsMatch(maskedPhone) ? maskedPhone : null });
         // 保存检查点前先清除当前进程访问令牌。
         accessTokenValue = null;
         await lifecycle.SaveRefreshCheckpoint(issued, generation).ConfigureAwait(false);

@@ -92,7 +92,7 @@ public sealed class PriroviaSessionClient {
       // On 429 the delay must be 1 to 3600; anything else is passed on as null rather than
       // rejected.
       int? value = retry is double item && JsJson.IsSafeInteger(item) && item >= 1 && item <= 3600
-        ? (int)item : (int?)null;
+        ? (int)item : null;
       throw new PhoneLoginRateLimitedException(value);
     }
     // Only these exact status and code pairs get specific failures; every other reply becomes

@@ -177,7 +177,7 @@ public static partial class DiagnosticPackage
                 FileSystemInfo info;
                 // Directory is tested first because FileInfo of a directory reports Exists false;
                 // entries that vanish mid-walk are skipped.
-                try { info = new DirectoryInfo(entry) is { Exists: true } d ? d : new FileInfo(entry) as FileSystemInfo; }
+                try { info = new DirectoryInfo(entry) is { Exists: true } d ? d : new FileInfo(entry); }
                 catch (Exception) { continue; }
                 // Reparse points are skipped so links cannot lead the walk outside the dump folder
                 // or into cycles.

@@ -81,7 +81,7 @@ public sealed class HostRuntime : IAsyncDisposable
 			() => kernelInput?.CloseComposition());
 		HttpClient fetchClient;
 		if (options.Fetch != null) {
-			fetchClient = new HttpClient((HttpMessageHandler)options.Fetch, false)
+			fetchClient = new HttpClient(options.Fetch, false)
 			{
 				Timeout = Timeout.InfiniteTimeSpan
 			};

@@ -216,7 +216,7 @@ public sealed class NativeKernelDataPeer : IKernelDataPeer, IKernelPreviewChanne
             : Process.CandidateAsync(
                 JsJson.Str(candidate["candidate"]) ?? throw NativeMediaException.InvalidError(),
                 JsJson.Str(candidate["sdpMid"]),
-                JsJson.Num(candidate["sdpMLineIndex"]) is { } index ? (int?)(int)index : null,
+                JsJson.Num(candidate["sdpMLineIndex"]) is { } index ? (int)index : null,
                 JsJson.Str(candidate["usernameFragment"]));
 
     /// <summary>

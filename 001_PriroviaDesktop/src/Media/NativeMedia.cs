@@ -237,7 +237,7 @@ public sealed class NativeMediaChildProcess : INativeMediaChild, INativeMediaChi
                         var segment = offset == 0 ? bytes : bytes[offset..];
                         if (!Win32.WriteFile(stdin, segment, segment.Length, out var written, nint.Zero) || written <= 0)
                             throw new IOException("stdin-write-failed");
-                        offset += (int)written;
+                        offset += written;
                     }
                 }
             }

@@ -1450,7 +1450,7 @@ public sealed class ResidentServices
                 var sent = await service.SendLoginDeviceVerification(phoneNumber);
                 var resend = JsJson.Num(sent["resendAfterSeconds"]);
                 return new LoginDeviceCallResult(true, null, null, null, JsJson.Str(sent["maskedPhone"]),
-                    resend is { } seconds ? (int)seconds : (int?)null, null, false, true);
+                    resend is { } seconds ? (int)seconds : null, null, false, true);
             });
         public Task<LoginDeviceCallResult> ConfirmVerificationAsync(string code)
             => Call("confirm", async service =>

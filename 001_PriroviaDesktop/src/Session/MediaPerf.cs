@@ -88,7 +88,7 @@ public static class MediaPerf
             // Values are clamped and then rounded away from zero, for example 2.5 becomes 3. NaN,
             // infinities and non-numbers keep the default.
             return JsJson.Num(input[key]) is { } number && double.IsFinite(number)
-                ? (int)Math.Round(Math.Min((double)maximum, Math.Max((double)minimum, number)), MidpointRounding.AwayFromZero)
+                ? (int)Math.Round(Math.Min(maximum, Math.Max(minimum, number)), MidpointRounding.AwayFromZero)
                 : Get(SessionMediaPerf.Default, key);
         });
         // An inconsistent block falls back to the defaults, keeping the switch.
@@ -294,7 +294,7 @@ public static class MediaPerf
         bool adaptive, DeviceCeilingState? ceiling, MediaCeiling? top)
     {
         if (!perf.Enabled) return (false, false);
-        var deviceCeiling = ceiling is null ? (MediaDeviceCeiling?)null : CeilingOf(ceiling);
+        var deviceCeiling = ceiling is null ? null : CeilingOf(ceiling);
         // The device ceiling is compared with the height class of the top, so a top of 1200 counts
         // as 1080 and a 1080 device ceiling is not treated as descended.
         var descended = deviceCeiling is { } c && top is { } t && (c.MaxVideoHeight < HeightClass(t.MaxVideoHeight) || c.MaxFps < t.MaxFps);

@@ -183,7 +183,7 @@ public static partial class UserNetworkStatus
         add((LossLabel, Loss(s?.Loss)));
         // The media panel's size wins over the kernel's whenever it reports a width.
         var (width, height) = media?.Width is { } mediaWidth
-            ? ((double?)mediaWidth, (double?)media.Height)
+            ? (mediaWidth, media.Height)
             : (host?.Width, host?.Height);
         // Resolution and codec share one row: with both it reads "1920×1080 · H.264" under the
         // resolution label, with only a codec it moves to the codec label, and with neither no row

@@ -190,7 +190,7 @@ public sealed partial class AccountDeviceAccessTokenSource(AccountDeviceAccessSo
             {
                 value = null;
             }
-            return ((int)response.Status, value);
+            return (response.Status, value);
         }
         catch (AccountDeviceContractException)
         {

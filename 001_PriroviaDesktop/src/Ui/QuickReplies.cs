@@ -117,7 +117,7 @@ public static class QuickReplies
     {
         try
         {
-            var saved = stored is null ? (JsonNode?)null : JsJson.Parse(stored);
+            var saved = stored is null ? null : JsJson.Parse(stored);
             // An empty saved array with no legacy list is treated as a deliberate choice to have
             // no replies, so nothing is seeded.
             if (saved is JsonArray rootArray && rootArray.Count == 0 && legacy is null)

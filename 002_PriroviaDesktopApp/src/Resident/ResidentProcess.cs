@@ -450,7 +450,7 @@ sealed class ResidentProcess
                 ExecutablePath = executable,
                 Release = location.Release,
                 Runtime = runtime,
-                ControllerIdentity = identity == null ? null : ((Func<IDeviceSigner>)(() => identity.Signer)),
+                ControllerIdentity = identity == null ? null : (() => identity.Signer),
                 InstallationId = () => clientInstanceId.Value,
                 SignalOrigin = runtime == null
                     ? null

@@ -304,7 +304,7 @@ public sealed class LiveSessionDriver : ISessionWindowDriver
     /// Reads the int written by the privacy-screen callback back into the three-state value the UI
     /// shows.
     /// </summary>
-    public bool? PrivacyScreen => privacyScreen == 0 ? false : privacyScreen == 1 ? (bool?)true : null;
+    public bool? PrivacyScreen => privacyScreen == 0 ? false : privacyScreen == 1 ? true : null;
     public void TogglePrivacyScreen() => Post(value => value.TogglePrivacyScreen());
 
     readonly Func<bool> highFpsTrial;

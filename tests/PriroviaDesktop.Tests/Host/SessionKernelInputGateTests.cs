@@ -37,7 +37,7 @@ public class SessionKernelInputGateTests
             (gate.Receive(Frame(2, "pointer-move", Move(0.1))), gate.Receive(Frame(3, "pointer-move", Move(0.9))))));
         Assert.Equal((2.0, false), (JsJson.Num((await replaced)!["sequence"]), JsJson.Bool((await replaced)!["applied"])));
         Assert.True(JsJson.Bool((await latest)!["applied"]));
-        Assert.Equal([("text", (double?)null), ("pointer-move", 0.9)], applied.Select(operation => (operation.Kind, JsJson.Num(operation.Body["normalizedX"]))));
+        Assert.Equal([("text", null), ("pointer-move", 0.9)], applied.Select(operation => (operation.Kind, JsJson.Num(operation.Body["normalizedX"]))));
     }
 
     [Fact]

@@ -79,8 +79,8 @@ public static partial class HostAuthorityDirectoryRevalidation
         var view = new JsonObject
         {
             ["accountId"] = (JsonNode)accountId,
-            ["devices"] = (JsonNode)devices,
-            ["self"] = (JsonNode)self
+            ["devices"] = devices,
+            ["self"] = self
         };
         // The key is the base64url SHA-256 of the canonical view text. A 32-byte digest gives a
         // 43-character key.

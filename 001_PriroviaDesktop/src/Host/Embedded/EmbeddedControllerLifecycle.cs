@@ -33,7 +33,7 @@ public static class EmbeddedControllerLifecycle
                     // ends with "invalid-frame".
                     if (count + buffer.Count > 64) { End("invalid-frame"); return; }
                     buffer.AddRange(chunk.AsSpan(0, count).ToArray());
-                    if (buffer.Contains((byte)10))
+                    if (buffer.Contains(10))
                     { End(buffer.SequenceEqual(Encoding.UTF8.GetBytes("{\"version\":1,\"operation\":\"shutdown\"}\n")) ? "shutdown-requested" : "invalid-frame"); return; }
                 }
             }

@@ -41,7 +41,7 @@ public sealed class LineFrames
                 var count = await input.ReadAsync(chunk);
                 if (count == 0) break;
                 buffer.AddRange(chunk.AsSpan(0, count).ToArray());
-                while (buffer.IndexOf((byte)10) is >= 0 and var newline)
+                while (buffer.IndexOf(10) is >= 0 and var newline)
                 {
                     var frame = buffer.GetRange(0, newline).ToArray();
                     buffer.RemoveRange(0, newline + 1);

@@ -25,7 +25,7 @@ namespace Prirovia.Desktop.Host.Kernel
             double? ReadDifference(string key)
             {
                 var current = Protocol.JsJson.Num(sampleValue[key]);
-                var earlier = previous is null ? (double?)null : Protocol.JsJson.Num(previous.Value.Sample[key]);
+                var earlier = previous is null ? null : Protocol.JsJson.Num(previous.Value.Sample[key]);
                 // A pair counts only if the gap is positive and at most 10 s and the counter did
                 // not go backwards; a reset or stale sample yields null rather than a negative
                 // delta.
@@ -47,7 +47,7 @@ namespace Prirovia.Desktop.Host.Kernel
                     ? s * 1000 / events
                     : null;
                 // Results that are non-finite or above 60 s are discarded as implausible.
-                return ms is double v && double.IsFinite(v) && v <= 60000 ? (double?)v : null;
+                return ms is double v && double.IsFinite(v) && v <= 60000 ? v : null;
             }
             double? ReadDimension(string key)
             {

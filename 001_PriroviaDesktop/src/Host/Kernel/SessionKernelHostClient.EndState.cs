@@ -18,7 +18,7 @@ public sealed partial class SessionKernelHostClient
         /// </summary>
         internal async Task CancelSendAsync()
         {
-            if (!notify || (object)Host.socket != closingSocket || !Host.SocketOpen(closingSocket) || !Host.options.IsCurrent())
+            if (!notify || Host.socket != closingSocket || !Host.SocketOpen(closingSocket) || !Host.options.IsCurrent())
             {
                 return;
             }
@@ -27,7 +27,7 @@ public sealed partial class SessionKernelHostClient
                 JsonObject value = await Host.SignAsync(Bound(current.Intent, "Cancel", cancelFields));
                 // Signing is awaited, so the same checks run again afterward, plus that no new
                 // active session has started; a stale or replaced socket never gets the notice.
-                if ((object)Host.socket == closingSocket && Host.active == null && Host.SocketOpen(closingSocket) && Host.options.IsCurrent())
+                if (Host.socket == closingSocket && Host.active == null && Host.SocketOpen(closingSocket) && Host.options.IsCurrent())
                 {
                     Host.Send(value);
                 }
@@ -36,7 +36,7 @@ public sealed partial class SessionKernelHostClient
             {
                 // If signing or sending throws, the connection is dropped instead, but only while
                 // it is still the live socket and no new session is active.
-                if ((object)Host.socket == closingSocket && Host.active == null)
+                if (Host.socket == closingSocket && Host.active == null)
                 {
                     Host.Terminate(closingSocket);
                 }

@@ -750,7 +750,7 @@ public sealed partial class SessionKernelProcessMedia : ISessionKernelNativeMedi
         {
             "4k" => 2160,
             "2k" or "2kw" => 1440,
-            null => (int?)null,
+            null => null,
             _ => 1080
         });
         int? maxFps = applied.MaxFps ?? current.Profile?.MaxFps;

@@ -134,7 +134,7 @@ internal sealed class SessionKernelTvDisplay(SessionKernelProcessMedia media, Ht
                 // A route that still reports the original epoch keeps the original source;
                 // otherwise the parent's current source is tried and must match the route's epoch.
                 var selected = routeSource == display.Source.SourceEpoch
-                    ? ((string SourceId, double SourceEpoch)?)display.Source
+                    ? display.Source
                     : parentCurrent() ? currentSource() : null;
                 var renewed = false;
                 if (route is not null && JsJson.Num(route["revision"]) is { } routeRevision

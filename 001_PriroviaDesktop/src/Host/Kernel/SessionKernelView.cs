@@ -23,7 +23,7 @@ public static partial class SessionKernelView
         if (value is not JsonObject profile || !HostJs.Exact(profile, ["maxFps", "quality"])
             || JsJson.Str(profile["quality"]) is not { } quality || Array.IndexOf(Qualities, quality) < 0
             || JsJson.Num(profile["maxFps"]) is not (15 or 30 or 60)) return null;
-        return new((string)quality, (int)JsJson.Num(profile["maxFps"])!.Value);
+        return new(quality, (int)JsJson.Num(profile["maxFps"])!.Value);
     }
 
     public static KernelMediaProfile? AnyMediaProfile(JsonNode? value)

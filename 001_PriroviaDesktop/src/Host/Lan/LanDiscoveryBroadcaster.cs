@@ -276,7 +276,7 @@ public sealed class LanDiscoveryBroadcaster
             try
             {
                 await socket.Send(packet, LanDiscovery.MulticastPort, LanDiscovery.MulticastAddress);
-                return (Exception?)null;
+                return null;
             }
             catch (Exception error)
             {

@@ -68,7 +68,7 @@ public sealed class CrtStdioProcess : IDisposable
             }
             for (int fd = 0; fd < slots.Count; fd++)
             {
-                if (IntPtr.Size == 8) BitConverter.TryWriteBytes(block.AsSpan(4 + slots.Count + fd * 8, 8), (long)handles[fd]);
+                if (IntPtr.Size == 8) BitConverter.TryWriteBytes(block.AsSpan(4 + slots.Count + fd * 8, 8), handles[fd]);
                 else BitConverter.TryWriteBytes(block.AsSpan(4 + slots.Count + fd * 4, 4), (int)handles[fd]);
             }
             var inherited = handles.Where(handle => handle != -1).ToArray();
@@ -88,7 +88,7 @@ public sealed class CrtStdioProcess : IDisposable
             try
             {
                 if (attributes != 0 && !UpdateProcThreadAttribute(attributes, 0, ProcThreadAttributeHandleList,
-                        list.AddrOfPinnedObject(), (nint)(inherited.Length * IntPtr.Size), 0, 0))
+                        list.AddrOfPinnedObject(), (inherited.Length * IntPtr.Size), 0, 0))
                     throw new Win32Exception();
                 var startup = new StartupInfoEx
                 {

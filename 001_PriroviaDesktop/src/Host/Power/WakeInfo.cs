@@ -51,7 +51,7 @@ public static class WakeInfo
             {
                 var network = RemotePowerContract.WakeNetwork(adapter.Address, adapter.PrefixLength);
                 var broadcast = RemotePowerContract.WakeNetworkBroadcast(network);
-                return broadcast is null ? (WakeInterface?)null : new WakeInterface(adapter.Address!, broadcast);
+                return broadcast is null ? null : new WakeInterface(adapter.Address!, broadcast);
             })
             .OfType<WakeInterface>()
             .DistinctBy(item => item.Address)

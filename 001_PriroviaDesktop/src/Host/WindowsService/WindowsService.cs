@@ -106,7 +106,7 @@ public static class WindowsHostServiceEnrollment {
             PersistRecovery = journal.Persist, Clock = options.Clock, Wait = options.Wait,
             Machine = NativeRecovery, Register = Register, Cancel = Cancel
         };
-        var now = options.Clock ?? (() => (double)DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+        var now = options.Clock ?? (() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
         string result;
         try {
             if (journal.Recovery() is { } recovery) {
@@ -168,7 +168,7 @@ public static class WindowsHostServiceEnrollment {
             }));
             return HostServiceEnrollment.ParseReply(reply, current);
         }
-        var now = options.Clock ?? (() => (double)DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+        var now = options.Clock ?? (() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
         try {
             if (await HostServiceEnrollmentRecovery.Recover(new HostServiceEnrollmentRecovery.Options {
                 Recovery = recovery, Identity = options.Identity, AccountId = options.AccountId, SignalOrigin = options.SignalOrigin,

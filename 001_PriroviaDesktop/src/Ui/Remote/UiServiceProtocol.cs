@@ -769,7 +769,7 @@ namespace Prirovia.Desktop.Ui.Remote
         public static JsonObject LoginDevices(ILoginDevices value) => new()
         {
             ["devices"] = new JsonArray(value.Devices.Select(device =>
-                (JsonNode)device.DeepClone()).ToArray()),
+                device.DeepClone()).ToArray()),
             ["verifiedUntil"] = value.VerifiedUntil,
             ["maskedPhone"] = value.MaskedPhone,
             ["refreshFailed"] = value.RefreshFailed,

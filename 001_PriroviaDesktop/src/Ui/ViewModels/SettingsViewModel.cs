@@ -153,7 +153,7 @@ public sealed class SettingsViewModel : IDisposable
         {
             int count = services.LoginDevices.Devices.Count;
             // A zero count is passed as null so the summary carries no number.
-            return Prirovia.Desktop.Account.LoginDevicesPresentation.EntrySummary(count > 0 ? count : (int?)null);
+            return Prirovia.Desktop.Account.LoginDevicesPresentation.EntrySummary(count > 0 ? count : null);
         }
     }
 
