@@ -876,7 +876,7 @@ public sealed class NativeMediaProcess : INativeStandbyHelper
         }, bytes)).Value;
         return (JsonShape.Boolean(value["sent"], Invalid),
             JsonShape.Integer(value["bufferedAmount"],
-                Invalid, 4194304));
+                Invalid, PreviewBufferLimit));
     }
 
     public (int Messages, long Bytes) InFlight => (pending.Count, pendingBytes);

@@ -254,14 +254,14 @@ public static class MediaPolicy
         {
             return null;
         }
-        if (custom && !SafeInt(obj["maxBitrateKbps"], 500, 1_000_000))
+        if (custom && !SafeInt(obj["maxBitrateKbps"], 500, CustomKbpsMax))
         {
             return null;
         }
         // Width and height go together: either key present requires both to be valid integers in
         // 320..8192.
         var hasWidth = obj.ContainsKey("maxWidth") || obj.ContainsKey("maxHeight");
-        if (hasWidth && (!SafeInt(obj["maxWidth"], 320, 8192) || !SafeInt(obj["maxHeight"], 320, 8192)))
+        if (hasWidth && (!SafeInt(obj["maxWidth"], BoxMin, BoxMax) || !SafeInt(obj["maxHeight"], BoxMin, BoxMax)))
         {
             return null;
         }
@@ -482,15 +482,15 @@ public static class MediaPolicy
             }
             // Unlike ParseProfileV2, a bad or partial box here is dropped rather than rejecting
             // the state; the same goes for an unknown mode or a bad bitrate.
-            var hasRequestWidth = SafeInt(reqObj["maxWidth"], 320, 8192) &&
-                SafeInt(reqObj["maxHeight"], 320, 8192);
+            var hasRequestWidth = SafeInt(reqObj["maxWidth"], BoxMin, BoxMax) &&
+                SafeInt(reqObj["maxHeight"], BoxMin, BoxMax);
             requested = new MediaStateRequested(
                 quality,
                 (int)JsJson.Num(reqObj["maxFps"])!.Value,
                 JsJson.Str(reqObj["bitrateMode"]) is { } requestMode && BitrateModes.Contains(requestMode)
                     ? requestMode
                     : null,
-                SafeInt(reqObj["maxBitrateKbps"], 500, 1_000_000)
+                SafeInt(reqObj["maxBitrateKbps"], 500, CustomKbpsMax)
                     ? (int)JsJson.Num(reqObj["maxBitrateKbps"])!.Value
                     : null,
                 hasRequestWidth ? (int)JsJson.Num(reqObj["maxWidth"])!.Value : null,

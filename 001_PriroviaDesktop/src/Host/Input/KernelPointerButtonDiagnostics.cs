@@ -14,7 +14,7 @@ public sealed class KernelPointerButtonDiagnostics
     private string? connection;
     private int connectionCount, processCount;
     private readonly object gate = new();
-    public KernelPointerButtonDiagnostics(Action<string, string> sink, int perConnection = 24, int perProcess = 256){this.sink=sink;this.perConnection=perConnection;this.perProcess=perProcess;}
+    public KernelPointerButtonDiagnostics(Action<string, string> sink, int perConnection = MaxPerConnection, int perProcess = MaxPerProcess){this.sink=sink;this.perConnection=perConnection;this.perProcess=perProcess;}
     /// <summary>
     /// Counting restarts only when the connection key changes, so switching away and back gets a
     /// fresh per-connection budget while the process cap keeps growing. The sink runs outside the
