@@ -29,7 +29,6 @@ public sealed class ControllerSessionQuality
         if (readyAt is not { } start || reported) return null; reported = true;
         // Duration floors to whole seconds: 2999 ms gives 2. First-frame time rounds half away
         // from zero: 12.5 ms gives 13. Negative gaps clamp to 0.
-        var result = new SessionQualityReport { Kind = "controller", Route = stats.Route(), Quality = quality, MaxFps = maxFps, DurationSeconds = (long)Math.Floor(Math.Max(0, at - start) / 1000), FirstFrameMs = firstFrameAt is { } first ? (long)Math.Round(Math.Max(0, first - start), MidpointRounding.AwayFromZero) : null, RttAvgMs = stats.RttAvgMs, RttP90Ms = stats.RttP90Ms, FpsAvg = stats.FpsAvg, BitrateKbpsAvg = stats.BitrateKbpsAvg, LossPercent = stats.LossPercent, FrameDelayMsAvg = stats.FrameDelayMsAvg, ResolutionBuckets = stats.Resolutions.ToArray(), EndReason = endReason };
-        return result;
+        return new SessionQualityReport { Kind = "controller", Route = stats.Route(), Quality = quality, MaxFps = maxFps, DurationSeconds = (long)Math.Floor(Math.Max(0, at - start) / 1000), FirstFrameMs = firstFrameAt is { } first ? (long)Math.Round(Math.Max(0, first - start), MidpointRounding.AwayFromZero) : null, RttAvgMs = stats.RttAvgMs, RttP90Ms = stats.RttP90Ms, FpsAvg = stats.FpsAvg, BitrateKbpsAvg = stats.BitrateKbpsAvg, LossPercent = stats.LossPercent, FrameDelayMsAvg = stats.FrameDelayMsAvg, ResolutionBuckets = stats.Resolutions.ToArray(), EndReason = endReason };
     }
 }
