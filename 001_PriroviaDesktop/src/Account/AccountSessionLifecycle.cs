@@ -3,7 +3,7 @@ using Prirovia.Desktop.Protocol;
 
 namespace Prirovia.Desktop.Account;
 
-// 账户会话生命周期（方案 §8.2）— 纯状态机。协调器只负责取得/立即持久化/发布候选会话。
+// 账户会话生命周期 — 纯状态机。协调器只负责取得/立即持久化/发布候选会话。
 public static partial class AccountSessionLifecycle
 {
     /// <summary>

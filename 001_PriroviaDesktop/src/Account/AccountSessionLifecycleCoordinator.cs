@@ -1,6 +1,6 @@
 namespace Prirovia.Desktop.Account;
 
-// 串行写协调器（方案 §8.2.8） — 状态转移和会话保险库持久化共用单调代号; 刷新完成 /
+// 串行写协调器 — 状态转移和会话保险库持久化共用单调代号; 刷新完成 /
 // 撤销 / 登出出现交错时只能发布当前代号的候选状态。
 public sealed class AccountSessionLifecycleCoordinator(AccountSessionVault vault)
 {

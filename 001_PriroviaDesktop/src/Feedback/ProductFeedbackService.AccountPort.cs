@@ -5,7 +5,7 @@ using Prirovia.Desktop.Account;
 
 namespace Prirovia.Desktop.Feedback;
 
-// The composer account boundary (SDD-1094 D1): bearer-owner HTTP through an owner session
+// The composer account boundary: bearer-owner HTTP through an owner session
 // when one is offered, otherwise a read access token. The signed-in account, the call and
 // the session pin are re-checked before every credential action so an account switch cannot
 // redirect credentials. Authentication, transport and configuration outcomes stay distinct.
@@ -18,7 +18,7 @@ public sealed class ProductFeedbackService : IProductFeedbackAccountPort
         _options = options;
     }
 
-    // Refused authentication subcode of the product-feedback endpoints (SDD-1094 D1).
+    // Refused authentication subcode of the product-feedback endpoints.
     public const string AuthRefusedCode = "product-feedback-auth-refused";
 
     public Task<ProductFeedbackClientOutcome> SubmitAsync(
@@ -30,7 +30,7 @@ public sealed class ProductFeedbackService : IProductFeedbackAccountPort
         Run(call, ProductFeedbackContract.IsRequestId(requestId) ? requestId : null,
             client => client.Result(requestId, call.Signal));
 
-    // The session-ending answer for a determinate non-200 answer (SDD-1094 D1): the
+    // The session-ending answer for a determinate non-200 answer: the
     // account registry's session-ending answer first, then refused product-feedback
     // authentication (401); everything else stays ordinary delivery state. Raising
     // ProductFeedbackSessionRefusal keeps the outcome with it.

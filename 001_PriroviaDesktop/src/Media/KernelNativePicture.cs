@@ -126,7 +126,7 @@ public sealed class KernelNativePicture<TFrame> where TFrame : class, IKernelPic
     public bool SwitchingSource => sourceSwitch is not null;
     public KernelNativeConnection? Connection => connection;
 
-    // The (D3) truth: compositor liveness — the UI gates dependent controls on it.
+    // The truth: compositor liveness — the UI gates dependent controls on it.
     public bool Connected
     {
         get

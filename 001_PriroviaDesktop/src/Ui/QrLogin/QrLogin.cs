@@ -15,7 +15,7 @@ namespace Prirovia.Desktop.Ui.QrLogin;
 public sealed record QrLoginDesktop(string Platform, string DeviceName, string AppVersion);
 
 /// <summary>
-/// The app's own app-session tokens (ADR-0010), handed over by the redeem
+/// The app's own app-session tokens, handed over by the redeem
 /// answer. Only an https endpoint or a loopback one is ever assigned, so the
 /// refresh credential does not travel in cleartext.
 /// </summary>
@@ -30,7 +30,7 @@ public sealed record QrLoginTokens(
 /// <summary>
 /// The account service's account.qr_login.v1, as seen from the desktop: no
 /// shared gRPC session the app does not yet have, so one HTTP/JSON resource
-/// per step (ADR-0090, ADR-0096).
+/// per step.
 /// </summary>
 public sealed partial class HttpQrLoginClient : IQrLoginClient
 {
@@ -254,7 +254,7 @@ public sealed partial class HttpQrLoginClient : IQrLoginClient
             {
                 // Abandoned after the service answered but before sign-in (the
                 // window closed): the minted pair would otherwise live on with no
-                // app to ever use it — revoke it instead (ADR-0010), best effort.
+                // app to ever use it — revoke it instead, best effort.
                 await this.RevokeQuietly(refresh);
                 return CancelledCode;
             }
@@ -323,7 +323,7 @@ public sealed partial class HttpQrLoginClient : IQrLoginClient
             this.handshakes.Remove(ticket.TicketId);
         }
 
-        // Dismissal is tell-the-service (ADR-0096) — but the answer is
+        // Dismissal is tell-the-service — but the answer is
         // unread: the dying window cannot usefully show it.
         using CancellationTokenSource timeout = new(TimeSpan.FromSeconds(5));
         // The handshake is already gone locally, so a failing or timed-out request here changes
