@@ -101,7 +101,7 @@ public sealed partial class SessionKernelHostClient
             KernelLoop.Forget(relay.RelayControlAsync());
         }
 
-        internal void OnSourceClosed2(double sourceEpoch)
+        internal void OnSourceClosed(double sourceEpoch)
         {
             // Whether the source was a secondary display is read before OnSourceClosed runs,
             // because that callback may change what the predicate reports.
@@ -264,7 +264,7 @@ public sealed partial class SessionKernelHostClient
         public Func<bool> allowed = null!;
         public ActiveRequestScope Session = null!;
 
-        internal bool IsServiceInputAuthorized()
+        internal bool IsMagicButtonFocusAuthorized()
         {
             return allowed() && Session.Host.InputAuthorityActive(Session.binding.SessionId, Session.generation);
         }
@@ -275,7 +275,7 @@ public sealed partial class SessionKernelHostClient
         public Func<bool> allowed = null!;
         public ActiveRequestScope Session = null!;
 
-        internal bool IsViewInputAuthorized()
+        internal bool IsInputContextAuthorized()
         {
             return allowed() && Session.Host.InputAuthorityActive(Session.binding.SessionId, Session.generation);
         }

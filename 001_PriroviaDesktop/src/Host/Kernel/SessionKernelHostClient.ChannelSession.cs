@@ -565,12 +565,12 @@ partial class SessionKernelHostClient
 			{
 				throw new InvalidOperationException("kernel-focus-unavailable");
 			}
-			JsonObject jsonObject = await Host.options.FocusedInput(sourceId, gate.IsControlInputAuthorized);
+			JsonObject focused = await Host.options.FocusedInput(sourceId, gate.IsControlInputAuthorized);
 			if (!gate.IsControlInputAuthorized())
 			{
 				throw new InvalidOperationException("kernel-focus-retired");
 			}
-			return jsonObject;
+			return focused;
 		}
 
 		internal async Task<JsonObject> FocusMagicButtonAsync(string sourceId, Func<bool> allowed)
@@ -580,16 +580,16 @@ partial class SessionKernelHostClient
 				Session = this,
 				allowed = allowed
 			};
-			if (!context.IsServiceInputAuthorized() || Host.options.MagicButtonFocus == null)
+			if (!context.IsMagicButtonFocusAuthorized() || Host.options.MagicButtonFocus == null)
 			{
 				throw new InvalidOperationException("kernel-focus-unavailable");
 			}
-			JsonObject jsonObject = await Host.options.MagicButtonFocus(sourceId, context.IsServiceInputAuthorized);
-			if (!context.IsServiceInputAuthorized())
+			JsonObject focused = await Host.options.MagicButtonFocus(sourceId, context.IsMagicButtonFocusAuthorized);
+			if (!context.IsMagicButtonFocusAuthorized())
 			{
 				throw new InvalidOperationException("kernel-focus-retired");
 			}
-			return jsonObject;
+			return focused;
 		}
 
 		internal bool HasInputAuthority()
@@ -604,16 +604,16 @@ partial class SessionKernelHostClient
 				Session = this,
 				allowed = allowed
 			};
-			if (!request.IsViewInputAuthorized() || Host.options.InputContext == null)
+			if (!request.IsInputContextAuthorized() || Host.options.InputContext == null)
 			{
 				throw new InvalidOperationException("kernel-context-unavailable");
 			}
-			JsonObject jsonObject = await Host.options.InputContext(sourceId, request.IsViewInputAuthorized);
-			if (!request.IsViewInputAuthorized())
+			JsonObject inputContext = await Host.options.InputContext(sourceId, request.IsInputContextAuthorized);
+			if (!request.IsInputContextAuthorized())
 			{
 				throw new InvalidOperationException("kernel-context-retired");
 			}
-			return jsonObject;
+			return inputContext;
 		}
 
 		internal async Task<IReadOnlyList<KernelHostTimingEntry>> GetHostTimingAsync(Func<bool> allowed)
@@ -644,15 +644,15 @@ partial class SessionKernelHostClient
 			{
 				return null;
 			}
-			JsonObject? jsonObject = Host.options.Media.MediaState(generation);
+			JsonObject? state = Host.options.Media.MediaState(generation);
 			// The displays flag is advertised only when more than one display is listed and
 			// switching is possible: display recovery is available, no privacy screen is
 			// requested, and SelectDisplay is set.
-			if (jsonObject?["caps"] is JsonObject jsonObject2 && !current.PrivacyRequested && current.DesktopTransition?.CanRecover() == true && Host.options.SelectDisplay != null && Host.options.ListDisplays?.Invoke(allowed).Count > 1)
+			if (state?["caps"] is JsonObject caps && !current.PrivacyRequested && current.DesktopTransition?.CanRecover() == true && Host.options.SelectDisplay != null && Host.options.ListDisplays?.Invoke(allowed).Count > 1)
 			{
-				jsonObject2["displays"] = true;
+				caps["displays"] = true;
 			}
-			return jsonObject;
+			return state;
 		}
 
 		internal void ReportMediaFeedback(MediaReceiverFeedback feedback)

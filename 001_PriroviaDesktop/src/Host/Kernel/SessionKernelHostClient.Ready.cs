@@ -247,7 +247,7 @@ public sealed partial class SessionKernelHostClient
             FailureCode = scope.SetCancelCode,
             Failed = scope.HandleDesktopInputFailure,
             Control = scope.RelayControlMessage,
-            SourceClosed = scope.OnSourceClosed2,
+            SourceClosed = scope.OnSourceClosed,
             PreviewStatus = scope.ObservePreviewStatus,
             Service = scope.RelayServiceMessage
         });
