@@ -421,14 +421,14 @@ public sealed partial class LocalPairingServer
         if (root["payload"] is not JsonObject request) return (null, "payload-shape");
         if (request["controllerIdentity"] is not JsonObject identity) return (null, "identity-shape");
         if (JsJson.Num(request["protocolVersion"]) != PairingProtocolVersion || JsJson.Str(request["service"]) != "arc-local-pairing-request") return (null, "payload-version");
-        if (JsJson.Num(identity["schemaVersion"]) != 1 || JsJson.Str(identity["deviceId"]) is not { } deviceId0 || !DeviceId().IsMatch(deviceId0)) return (null, "identity-id");
-        if (JsJson.Str(identity["displayName"]) is not { } displayName0 || displayName0.Length is < 1 or > 64) return (null, "identity-display-name");
-        if (JsJson.Str(identity["platform"]) is not { } platform0 || !Platforms.Contains(platform0)) return (null, "identity-platform");
-        if (JsJson.Str(identity["publicKeyAlgorithm"]) != "ed25519" || identity["roles"] is not JsonArray roles0 || !roles0.Any((System.Text.Json.Nodes.JsonNode? role) => JsJson.Str(role) == "controller")) return (null, "identity-role");
+        if (JsJson.Num(identity["schemaVersion"]) != 1 || JsJson.Str(identity["deviceId"]) is not { } deviceId || !DeviceId().IsMatch(deviceId)) return (null, "identity-id");
+        if (JsJson.Str(identity["displayName"]) is not { } displayName || displayName.Length is < 1 or > 64) return (null, "identity-display-name");
+        if (JsJson.Str(identity["platform"]) is not { } platform || !Platforms.Contains(platform)) return (null, "identity-platform");
+        if (JsJson.Str(identity["publicKeyAlgorithm"]) != "ed25519" || identity["roles"] is not JsonArray roles || !roles.Any((System.Text.Json.Nodes.JsonNode? role) => JsJson.Str(role) == "controller")) return (null, "identity-role");
         if (!IdentityKeyIsValid(identity)) return (null, "identity-key");
         // Accepts 1 to 7 entries, all from the host list, with no duplicates.
-        if (request["requestedCapabilities"] is not JsonArray capabilities || capabilities.Count < 1 || capabilities.Count > HostActiveProductRemoteCapabilities.Length || !capabilities.All((System.Text.Json.Nodes.JsonNode? item) => JsJson.Str(item) is { } cap0 && HostActiveProductRemoteCapabilities.Contains(cap0)) || capabilities.Select((System.Text.Json.Nodes.JsonNode? item) => JsJson.Str(item)!).Distinct().Count() != capabilities.Count) return (null, "capabilities");
-        if (JsJson.Str(request["controllerNonce"]) is not { } nonce0 || !ControllerNonce().IsMatch(nonce0)) return (null, "controller-nonce");
+        if (request["requestedCapabilities"] is not JsonArray capabilities || capabilities.Count < 1 || capabilities.Count > HostActiveProductRemoteCapabilities.Length || !capabilities.All((System.Text.Json.Nodes.JsonNode? item) => JsJson.Str(item) is { } capability && HostActiveProductRemoteCapabilities.Contains(capability)) || capabilities.Select((System.Text.Json.Nodes.JsonNode? item) => JsJson.Str(item)!).Distinct().Count() != capabilities.Count) return (null, "capabilities");
+        if (JsJson.Str(request["controllerNonce"]) is not { } nonce || !ControllerNonce().IsMatch(nonce)) return (null, "controller-nonce");
         if (!IsIsoTimestamp(request["issuedAt"]) || !IsIsoTimestamp(request["expiresAt"])) return (null, "timestamps-format");
         var issuedAt = JsDate.Parse(JsJson.Str(request["issuedAt"]));
         var expiresAt = JsDate.Parse(JsJson.Str(request["expiresAt"]));
