@@ -16,7 +16,7 @@ public sealed record MediaStateRequested(
         // Quality and maxFps are always present; the other fields appear only when set.
         var o = new JsonObject { ["quality"] = Quality, ["maxFps"] = MaxFps };
         if (BitrateMode is not null) o["bitrateMode"] = BitrateMode;
-        if (MaxBitrateKbps is int bkps) o["maxBitrateKbps"] = bkps;
+        if (MaxBitrateKbps is int kbps) o["maxBitrateKbps"] = kbps;
         // Width and height are written only as a pair; if either is null, both keys are left out
         // so a reader never sees one dimension alone.
         if (MaxWidth is int mw && MaxHeight is int mh) { o["maxWidth"] = MaxWidth; o["maxHeight"] = MaxHeight; }
