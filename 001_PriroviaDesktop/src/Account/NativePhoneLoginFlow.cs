@@ -82,8 +82,8 @@ public sealed class NativePhoneLoginFlow
                 return new NativePhoneLoginResult(result, PriroviaLogin.MaskPhone(number));
             }
             if (client == null) throw PhoneLogin.Failure("phone-login-expired");
-            var result0 = await client.VerifyCode(number, code).ConfigureAwait(false); Check(revision);
-            return new NativePhoneLoginResult(result0, null);
+            var verified = await client.VerifyCode(number, code).ConfigureAwait(false); Check(revision);
+            return new NativePhoneLoginResult(verified, null);
         }
         finally { busy = false; }
     }

@@ -25,7 +25,7 @@ public static class NativeWindows
                 : ParseHex(text);
         // Handles are compared as text, so spellings of one number collapse to one key: "0x00FF",
         // "255" and "ff" all become "0xff".
-        return number is not { } value2 ? null : "0x" + ToHex(value2);
+        return number is not { } parsed ? null : "0x" + ToHex(parsed);
     }
 
     public static string? NativeWindowSourceId(string? value)

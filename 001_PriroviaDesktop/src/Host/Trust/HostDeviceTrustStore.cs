@@ -1199,26 +1199,26 @@ public sealed class HostDeviceTrustStore : IDeviceSigner, IDisposable {
     }
     var items = new List<JsonObject>();
     foreach (var node in array) {
-      if (node is not JsonObject item0)
+      if (node is not JsonObject stored)
         throw Error("invalid-paired-devices", "配对设备记录包含无效或重复字段。");
-      var ownerNode = item0["ownerAccountId"];
+      var ownerNode = stored["ownerAccountId"];
       if (ownerNode != null && (Js.Str(ownerNode) is not { } ownerId || !TrustJs.AccountIdPattern().IsMatch(ownerId))
-        || !TrustJs.IsBoundedText(item0["deviceId"], 160) || !TrustJs.IsBoundedText(item0["displayName"], 64)
-        || !DevicePlatforms.Contains(TrustJs.JsStringOf(item0, "platform"))
-        || !TrustJs.PublicKeyMatchesFingerprint(item0["publicKeySpkiBase64"], item0["publicKeyFingerprintSha256"])
-        || !TrustStates.Contains(TrustJs.JsStringOf(item0, "trustState"))
-        || item0["allowedTransports"] is not JsonArray allowed || !TrustJs.HasUniqueStrings(allowed)
+        || !TrustJs.IsBoundedText(stored["deviceId"], 160) || !TrustJs.IsBoundedText(stored["displayName"], 64)
+        || !DevicePlatforms.Contains(TrustJs.JsStringOf(stored, "platform"))
+        || !TrustJs.PublicKeyMatchesFingerprint(stored["publicKeySpkiBase64"], stored["publicKeyFingerprintSha256"])
+        || !TrustStates.Contains(TrustJs.JsStringOf(stored, "trustState"))
+        || stored["allowedTransports"] is not JsonArray allowed || !TrustJs.HasUniqueStrings(allowed)
         || !allowed.All(transport => Transports.Contains(Js.JsString(transport)))
-        || item0["grantedCapabilities"] is not JsonArray capabilities
+        || stored["grantedCapabilities"] is not JsonArray capabilities
         || !TrustJs.HasUniqueStrings(capabilities)
         || !capabilities.All(RemoteCapabilityPolicy.IsSessionGrantCapability)
-        || !TrustJs.IsIsoTimestamp(item0["pairedAt"])
-        || !TrustJs.IsNullableIsoTimestamp(item0, "lastConnectedAt")
-        || !TrustJs.IsNullableIsoTimestamp(item0, "revokedAt"))
+        || !TrustJs.IsIsoTimestamp(stored["pairedAt"])
+        || !TrustJs.IsNullableIsoTimestamp(stored, "lastConnectedAt")
+        || !TrustJs.IsNullableIsoTimestamp(stored, "revokedAt"))
         throw Error("invalid-paired-devices", "配对设备记录包含无效或重复字段。");
       // Copies the record and sets ownerAccountId explicitly, so later code can rely on the key
       // being present even when its value is null.
-      var item = TrustJs.Spread(item0, new JsonObject { ["ownerAccountId"] = ownerNode?.DeepClone() });
+      var item = TrustJs.Spread(stored, new JsonObject { ["ownerAccountId"] = ownerNode?.DeepClone() });
       var deviceId = Js.Str(item["deviceId"])!;
       // A record is forced to revoked when any of these hold: it comes from a v1 file and is not
       // already revoked; it is trusted but has no owner account; it is the device named by an
@@ -1246,7 +1246,7 @@ public sealed class HostDeviceTrustStore : IDeviceSigner, IDisposable {
       }
       // A record without the ownerAccountId key is normalised to an explicit null by the spread
       // above, so the file is rewritten to store that key.
-      if (!item0.ContainsKey("ownerAccountId")) rewriteRequired = true;
+      if (!stored.ContainsKey("ownerAccountId")) rewriteRequired = true;
       items.Add(item);
     }
     // Device ids must be unique across the whole list. The check runs after normalisation.
