@@ -124,7 +124,7 @@ public sealed class PriroviaSessionClient {
     (string? oauth, string? domain) = OAuthError(body);
     // Account conflict and deleting codes pass through as-is so the caller can show them; other
     // invalid_grant replies mean a wrong or expired code.
-    string? code0 = response.Status switch {
+    string? failure = response.Status switch {
       400 when oauth == "invalid_grant"
         && (domain == "phone-login-account-conflict" || domain == "phone-login-account-deleting") => domain,
       400 when oauth == "invalid_grant" => "phone-login-code-rejected",
@@ -132,7 +132,7 @@ public sealed class PriroviaSessionClient {
       429 => "phone-login-rate-limited",
       _ => "phone-login-unavailable"
     };
-    throw PhoneLogin.Failure(code0!);
+    throw PhoneLogin.Failure(failure!);
   }
 
   public async Task<PriroviaExchangeResult> Exchange(string authingAccessToken) {

@@ -197,10 +197,10 @@ public sealed record HostDataLocation(string Root)
             : environment.GetValueOrDefault(key);
         var resolvedFlavor = flavor ?? DesktopDataLocation.CompiledFlavor;
         // DoNotVerify returns the path even when the folder does not yet exist.
-        var base0 = Path.GetFullPath(appData ?? Environment.GetFolderPath(
+        var baseDirectory = Path.GetFullPath(appData ?? Environment.GetFolderPath(
             Environment.SpecialFolder.ApplicationData,
             Environment.SpecialFolderOption.DoNotVerify));
-        var live = Path.Combine(base0, ProductHostDirectory);
+        var live = Path.Combine(baseDirectory, ProductHostDirectory);
         if (resolvedFlavor == DesktopDataLocation.BuildFlavor.Release)
             return new HostDataLocation(live);
         // Only the exact value "1" enables the live profile.
@@ -223,11 +223,11 @@ public sealed record HostDataLocation(string Root)
         {
             root = devUseLive
                 ? live
-                : Path.Combine(base0, "com.drarano.remote.native-development", ProductHostDirectory);
+                : Path.Combine(baseDirectory, "com.drarano.remote.native-development", ProductHostDirectory);
         }
         // This catches an explicit root that points at the live profile as well, unless the switch
         // is set.
-        if (DesktopDataLocation.IsLiveProfilePath(root, base0) && !devUseLive)
+        if (DesktopDataLocation.IsLiveProfilePath(root, baseDirectory) && !devUseLive)
             throw new DesktopDataLocation.RefusedException("live-profile-refused",
                 $"development Host refused the live profile {root}; set {"PRIROVIA_NATIVE_DEV_USE_LIVE_DATA"}=1 only for an owner-approved check");
         return new HostDataLocation(root);

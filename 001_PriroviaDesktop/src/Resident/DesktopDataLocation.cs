@@ -40,10 +40,10 @@ public sealed record DesktopDataLocation(DesktopDataLocation.BuildFlavor Flavor,
             ? Environment.GetEnvironmentVariable(key)
             : environment.GetValueOrDefault(key);
         var resolvedFlavor = flavor ?? CompiledFlavor;
-        var base0 = Path.GetFullPath(appData ?? Environment.GetFolderPath(
+        var baseDirectory = Path.GetFullPath(appData ?? Environment.GetFolderPath(
             Environment.SpecialFolder.ApplicationData,
             Environment.SpecialFolderOption.DoNotVerify));
-        var live = Path.Combine(base0, ProductIdentity.ProductName);
+        var live = Path.Combine(baseDirectory, ProductIdentity.ProductName);
         if (resolvedFlavor == BuildFlavor.Release)
             return new DesktopDataLocation(resolvedFlavor, live);
         // Only the exact value "1" enables the live profile.
@@ -58,9 +58,9 @@ public sealed record DesktopDataLocation(DesktopDataLocation.BuildFlavor Flavor,
         }
         else
         {
-            root = devUseLive ? live : Path.Combine(base0, DevelopmentDirectory, ProductIdentity.ProductName);
+            root = devUseLive ? live : Path.Combine(baseDirectory, DevelopmentDirectory, ProductIdentity.ProductName);
         }
-        if (IsLiveProfilePath(root, base0) && !devUseLive)
+        if (IsLiveProfilePath(root, baseDirectory) && !devUseLive)
             throw new RefusedException("live-profile-refused",
                 $"development controller refused the live profile {root}; set {LiveDataEnvironmentKey}=1 only for an owner-approved check");
         return new DesktopDataLocation(resolvedFlavor, root);
