@@ -107,10 +107,10 @@ public sealed class WindowsWakeSystem : IWakeSystem
         var capabilities = new byte[76];
         if (!GetPwrCapabilities(capabilities))
             return new WakePowerFacts(null, null, ReadFastStartup(null));
-        // Any one of the three sleep-state flags counts as hibernate support.
-        var hibernate = capabilities[3] != 0 || capabilities[4] != 0 || capabilities[5] != 0;
+        // Any one of the three sleep-state flags counts as sleep support.
+        var sleepStates = capabilities[3] != 0 || capabilities[4] != 0 || capabilities[5] != 0;
         var fast = capabilities[6] != 0 && capabilities[8] != 0;
-        return new WakePowerFacts(hibernate, capabilities[20] != 0, ReadFastStartup(fast));
+        return new WakePowerFacts(sleepStates, capabilities[20] != 0, ReadFastStartup(fast));
     }
 
     /// <summary>HiberbootEnabled under SYSTEM\CurrentControlSet\Control\

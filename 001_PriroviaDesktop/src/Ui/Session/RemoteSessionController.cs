@@ -1047,20 +1047,20 @@ public sealed class RemoteSessionController<TFrame> where TFrame : class, IKerne
         var media = PlanOf(attempt);
         var notice = SessionPresentation.TierNotice(attempt?.TierNotice);
         bool connected = Connected;
-        // Without an "adaptive-host" notice the applied tier is shown as "4k".
-        string chosenQuality = RemoteMediaTier.MediaTier(Profile.Quality), applied = attempt?.TierNotice == "adaptive-host" ? "adaptive" : "4k";
+        // The tier notice shows under the "adaptive" row for an "adaptive-host" notice, otherwise under "4k".
+        string chosenQuality = RemoteMediaTier.MediaTier(Profile.Quality), noticeFor = attempt?.TierNotice == "adaptive-host" ? "adaptive" : "4k";
         if (attempt?.Media is { V2: true } lane && lane.State is { } state && attempt.Session is { } session)
         {
             var result = BuildMedia(attempt, session, attempt.Pending ?? Profile, state, true);
             return SessionPresentation.PerformanceV2(Profile, result, state, attempt.Policy, PlanFor(attempt, state, true), highFpsTrial, notice,
-                connected, AdaptiveLabel(chosenQuality, attempt), applied, purchaseOpen, null,
+                connected, AdaptiveLabel(chosenQuality, attempt), noticeFor, purchaseOpen, null,
                 choice => BuildMedia(attempt, session, choice, state, true),
                 Relayed(attempt));
         }
         var config = ControllerMediaV2.Legacy(Profile);
         var model = SessionPresentation.Performance(config.MaxFps, config.Quality, notice, connected, media,
             SessionPresentation.FpsOptions(KernelPerformanceProfiles.FpsOptions(options.MediaExperiment)),
-            AdaptiveLabel(chosenQuality, attempt), applied, purchaseOpen, false);
+            AdaptiveLabel(chosenQuality, attempt), noticeFor, purchaseOpen, false);
         return attempt?.Media is { } v1
             && ControllerMediaV2.LegacyHostNote(v1.Mode, Display(), MediaPolicyCopy.Current) is { } hostNote
             ? model with { FpsNote = hostNote } : model;
