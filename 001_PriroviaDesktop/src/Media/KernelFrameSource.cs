@@ -95,11 +95,11 @@ public static class KernelFrameSource {
                         for (var current = cursor + 33; current < cursor + 41; current++)
                             epoch = (epoch << 8) | rbsp[current];
                         if (epoch < 1 || epoch > 9007199254740991) return null;
-                        var next2 = Identity(tag, (long)epoch);
+                        var frameIdentity = Identity(tag, (long)epoch);
                         // Several identity messages in one frame must all agree, or the frame is
                         // rejected.
-                        if (value != null && value != next2) return null;
-                        value = next2;
+                        if (value != null && value != frameIdentity) return null;
+                        value = frameIdentity;
                     }
                     cursor += length.Value;
                 }

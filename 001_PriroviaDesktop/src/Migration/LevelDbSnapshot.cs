@@ -365,7 +365,7 @@ public sealed class LevelDbSnapshot
             // A manifest that never states its comparator is rejected rather than assumed to be
             // bytewise.
             if (!comparator) throw new MigrationDataException("leveldb-manifest-comparator-missing");
-            foreach (var file2 in live) manifest.LiveFiles.Add(file2.Number);
+            foreach (var liveFile in live) manifest.LiveFiles.Add(liveFile.Number);
             return manifest;
         }
     }

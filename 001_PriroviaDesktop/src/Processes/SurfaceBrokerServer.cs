@@ -228,15 +228,15 @@ public sealed class SurfaceBrokerServer {
         TaskCompletionSource<JsonObject> cancelled = new(TaskCreationOptions.RunContinuationsAsynchronously);
         CancellationTokenRegistration registration = options.Signal.Register(() => cancelled.TrySetException(new NativeMediaException("desktop-native-media-closed")));
         try {
-            Task<JsonObject> request2 = Link.Request("media-create", request);
+            Task<JsonObject> createRequest = Link.Request("media-create", request);
             // The request task may still fault after cancellation wins the race, so it is handed
             // to KernelLoop.Forget rather than left unobserved.
-            KernelLoop.Forget(request2);
+            KernelLoop.Forget(createRequest);
             // Waits on whichever finishes first, the create request or the caller's cancellation;
             // the outer await then rethrows the loser's fault or unwraps the response, so a
             // cancelled signal surfaces as desktop-native-media-closed even while the surface
             // never answers.
-            JsonObject response = await await Task.WhenAny(request2, cancelled.Task);
+            JsonObject response = await await Task.WhenAny(createRequest, cancelled.Task);
             // The link can close, or the surface can report media-closed, while the request is in
             // flight; a session closed in that window is not returned as opened.
             if (session.Closed) throw new NativeMediaException("desktop-native-media-closed");

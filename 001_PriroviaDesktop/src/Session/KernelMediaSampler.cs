@@ -320,7 +320,7 @@ public sealed class KernelMediaSampler
                 values[name] = count;
         // A stream missing either an id or a timestamp yields no baseline, so no loss is measured
         // for this report or the next.
-        var move = Str(counted, "id") is { } id2 && Num(counted, "timestamp") is { } stamp ? new Baseline(id2, stamp, values) : null;
+        var move = Str(counted, "id") is { } countedId && Num(counted, "timestamp") is { } stamp ? new Baseline(countedId, stamp, values) : null;
         // Loss is a delta between two reports of the same stream, so a delta is only taken when the ids
         // match and the timestamp strictly advances — a first interval simply has none.
         var comparable = move is not null && previous is not null && previous.Id == move.Id && move.Timestamp > previous.Timestamp;

@@ -30,7 +30,7 @@ public static class MediaLanCeiling
 
     public static SessionLanCeiling? Read(JsonNode? media)
     {
-        if (media is not JsonObject media2 || media2["lanCeiling"] is not JsonObject ceiling)
+        if (media is not JsonObject mediaObject || mediaObject["lanCeiling"] is not JsonObject ceiling)
             return null;
         if (!IsHeight(ceiling["maxVideoHeight"]) || !IsFps(ceiling["maxFps"]))
             return null;

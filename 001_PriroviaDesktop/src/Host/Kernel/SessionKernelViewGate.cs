@@ -215,7 +215,7 @@ public sealed partial class SessionKernelViewGate(
             // ms after the previous start. Throttled calls get ok false.
             if (cursorStateBusy || options.CursorState == null || Now() - cursorStateAt < 35) return reply;
             cursorStateBusy = true; cursorStateAt = Now();
-            var source2 = new KernelCommandSource(
+            var cursorSource = new KernelCommandSource(
                 "screen:primary", (long)JsJson.Num(source["sourceEpoch"]).Value);
             string after = JsJson.Str(source["after"]);
             try
@@ -225,13 +225,13 @@ public sealed partial class SessionKernelViewGate(
                 // is unchanged.
                 for (int i = 0; i < 24 && allowed(); i++)
                 {
-                    KernelCursorSnapshot snapshot = await options.CursorState(source2, allowed);
+                    KernelCursorSnapshot snapshot = await options.CursorState(cursorSource, allowed);
                     if (!allowed()) return reply;
                     if (snapshot.StateId != after || i == 23)
                     {
-                        JsonObject replyState = KernelCursorState.Reply(source2, after, snapshot);
+                        JsonObject replyState = KernelCursorState.Reply(cursorSource, after, snapshot);
                         // A reply that fails its own parse is left as ok false rather than sent.
-                        if (KernelCursorState.Parse(replyState, source2, after) == null) break;
+                        if (KernelCursorState.Parse(replyState, cursorSource, after) == null) break;
                         reply["ok"] = true; reply["result"] = replyState;
                         break;
                     }

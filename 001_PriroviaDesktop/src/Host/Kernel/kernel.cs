@@ -188,8 +188,8 @@ public sealed partial class KernelApplicationFraming
                 () => allowed() && current() == scoped && catalog.TryGetValue(id, out var live) && ReferenceEquals(live, entry)), "applications.frame");
             // Checked again after the await: scope or catalog may have changed while the helper
             // ran, and a stale result is reported as unavailable.
-            if (!allowed() || current() != scoped || !catalog.TryGetValue(id, out var live2) ||
-                !ReferenceEquals(live2, entry)) return Status("unavailable");
+            if (!allowed() || current() != scoped || !catalog.TryGetValue(id, out var liveAfter) ||
+                !ReferenceEquals(liveAfter, entry)) return Status("unavailable");
             if (HostJs.Is(payload["status"], "ready"))
             {
                 var region = ApplicationRegion(payload);

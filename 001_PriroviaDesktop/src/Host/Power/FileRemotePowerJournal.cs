@@ -85,10 +85,10 @@ public sealed partial class FileRemotePowerJournal : IRemotePowerJournal
             // The document is checked again after update, so a change that breaks the schema
             // throws and is never written.
             if (!ValidDocument(document, actions)) throw new InvalidOperationException("power-journal-invalid");
-            var bytes2 = JsJson.StringifyUtf8(document);
+            var updatedBytes = JsJson.StringifyUtf8(document);
             using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
-                await stream.WriteAsync(bytes2);
+                await stream.WriteAsync(updatedBytes);
                 // The temporary file is flushed to disk before the rename, so a crash leaves
                 // either the old journal or the complete new one.
                 stream.Flush(true);

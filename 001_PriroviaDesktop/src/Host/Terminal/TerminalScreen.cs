@@ -541,11 +541,11 @@ public sealed class TerminalScreen
             case 'r':
                 // DECSTBM
                 var t = P(1, rows);
-                var t2 = Math.Max(1, P(0, 1)) - 1;
+                var newTop = Math.Max(1, P(0, 1)) - 1;
                 var b = Math.Min(rows, t == 0 ? rows : t) - 1;
                 // A region needs at least two rows; otherwise it is ignored. Setting it also homes
                 // the cursor, which MoveTo makes relative to the region when origin mode is on.
-                if (t2 < b) { top = t2; bottom = b; MoveTo(0, 0); }
+                if (newTop < b) { top = newTop; bottom = b; MoveTo(0, 0); }
                 break;
             case 's': SaveCursor(); break;
             case 'u': RestoreCursor(); break;

@@ -110,14 +110,14 @@ public sealed partial class HostServiceEnrollment
             // A restored certificate is kept rather than re-signed, which is why its service key
             // is compared with the receipt below.
             certificate ??= HostServiceDelegation.VerifyCertificate(new JsonObject { ["payload"] = payload, ["signatureAlgorithm"] = "ed25519", ["signatureBase64"] = ports.SignOwnerPayload(serialized) }, Root(), issueNow);
-            var issued2 = certificate;
-            if (JsJson.Str(issued2["payload"]!["servicePublicKeySpkiBase64"]) != JsJson.Str(receipt["servicePublicKeySpkiBase64"])) throw new InvalidOperationException("enrollment-recovery-key-mismatch");
+            var issuedCertificate = certificate;
+            if (JsJson.Str(issuedCertificate["payload"]!["servicePublicKeySpkiBase64"]) != JsJson.Str(receipt["servicePublicKeySpkiBase64"])) throw new InvalidOperationException("enrollment-recovery-key-mismatch");
             // The certificate is persisted before registration so a crash after registering can
             // still cancel it.
             await ports.PersistRecovery(Recovery()); Current();
-            var registered = await ports.Register(issued2); Current();
-            if (Canonical(registered) != Canonical(issued2)) throw new InvalidOperationException("enrollment-registration-mismatch");
-            var document = JsJson.Parse(HostServiceOwnerClient.SerializeMachineEnrollment(signalOrigin, identity, issued2, accountId, Now()));
+            var registered = await ports.Register(issuedCertificate); Current();
+            if (Canonical(registered) != Canonical(issuedCertificate)) throw new InvalidOperationException("enrollment-registration-mismatch");
+            var document = JsJson.Parse(HostServiceOwnerClient.SerializeMachineEnrollment(signalOrigin, identity, issuedCertificate, accountId, Now()));
             // Commit errors are ignored because the status readback that follows is what decides
             // success.
             try { await Request("commit", document); } catch { }
