@@ -124,6 +124,7 @@ public sealed class ConnectionRecordsViewModel(
         var token = ++generation;
         Loading = true;
         Failed = false;
+        LoadingMore = false;
         MoreFailed = false;
         changed();
         var result = await CallAsync(() => source.ConnectionRecordsAsync(
